@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace PriviTro
+{
+    public class CmdServicesResult
+    {
+        public List<JsonDevice> devices;
+    }
+}

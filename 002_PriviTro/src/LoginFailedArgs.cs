@@ -1,0 +1,10 @@
+using NodeNet;
+
+namespace PriviTro
+{
+	public class LoginFailedArgs : GCallbackArgs
+	{
+		public string Status;
+		public string Message;
+	}
+}

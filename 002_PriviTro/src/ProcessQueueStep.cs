@@ -1,0 +1,17 @@
+using NodeNet;
+using System.Collections.Generic;
+using MyDriveFileIO;
+
+namespace PriviTro {
+// Queue utility
+
+public class ProcessQueueStep {
+	public string Name;
+	public ProcessQueueStepCallback Func;
+	public ProcessQueueStep (string name, ProcessQueueStepCallback func) {
+		Name = name;
+		Func = func;
+	}
+
+}
+}

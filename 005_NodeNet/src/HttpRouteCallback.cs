@@ -1,0 +1,3 @@
+namespace NodeNet {
+	public delegate void HttpRouteCallback(HttpServerRequestArgs e);
+}

@@ -1,0 +1,8 @@
+namespace NodeNet
+{
+	public class KeyValue
+	{
+		public string Key;
+		public object Value;
+	}
+}

@@ -1,0 +1,3 @@
+namespace NodeNet {
+	public delegate void LogCallback(LogArgs e);
+}

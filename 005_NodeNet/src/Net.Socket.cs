@@ -1,0 +1,8 @@
+namespace NodeNet {
+	public enum SocketEncoding {
+		Default,
+		Ascii,
+		Utf8,
+		Binary
+	}
+}

@@ -1,0 +1,9 @@
+using System.Net.Sockets;
+
+namespace NodeNet {
+	public enum SocketStatus {
+		Disconnected,
+		Connecting,
+		Connected
+	}
+}

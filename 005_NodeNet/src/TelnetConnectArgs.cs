@@ -1,0 +1,7 @@
+namespace NodeNet
+{
+	public class TelnetConnectArgs : GCallbackArgs
+	{
+		public TelnetConnection Connection;
+	}
+}

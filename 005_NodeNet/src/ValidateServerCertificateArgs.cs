@@ -1,0 +1,3 @@
+namespace NodeNet {
+	public delegate void SslSocketStream_ValidateServerCertificateCallback(ValidateServerCertificateArgs e);
+}

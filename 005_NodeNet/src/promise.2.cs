@@ -1,0 +1,3 @@
+namespace NodeNet {
+	public delegate object PromiseResolvedCallback(Promise p);
+}
