@@ -1,6 +1,4 @@
 namespace NodeNet {
-	public delegate void GCallbackNoArgs();
-	public delegate void GCallback(object e);
 
 	public delegate void ReadyCallback(IReady obj);
 

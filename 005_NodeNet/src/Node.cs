@@ -68,7 +68,9 @@ namespace NodeNet
 
         public static NodeThread EventThread = null;
         public static System.Windows.Forms.Form Form = null;
-        public static System.Windows.Window Window = null;
+        public static System.Windows.Window Window { get { return Wpf.Window; } set { Wpf.Window = value; } }
+        // The WPF window is held in its own class, so Node loads where PresentationFramework is absent.
+        static class Wpf { public static System.Windows.Window Window = null; }
 
 
         /// <summary>
@@ -143,8 +145,12 @@ namespace NodeNet
             try
             {
 
+                // Drive letters are Windows path rules.
+                if (System.IO.Path.DirectorySeparatorChar == '\\')
+                {
                 Assert.AreEqual("c:folder", System.IO.Path.Combine("c:", "folder"));
                 Assert.AreEqual("c:\\folder", CombinePath("c:", "folder"));
+                }
                 Assert.AreEqual("100ms", NiceTime(100));
                 Assert.AreEqual("1.200s", NiceTime(1200));
                 Assert.AreEqual("1:01.200s", NiceTime(61200));
@@ -1026,7 +1032,7 @@ namespace NodeNet
         /// A non-null LogHandler replaces the "log" event, so subscribers are then not notified.
         /// Null text is logged as "&lt;null&gt;".
         /// </summary>
-        public static void Log(string id, string text, [CallerMemberName] string name = "", [CallerLineNumber] int line = 0)
+        public static void Log(string id, string text, string name, [CallerLineNumber] int line = 0)
         {
             if (text == null)
                 text = "<null>";

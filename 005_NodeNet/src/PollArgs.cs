@@ -3,7 +3,7 @@ using System.Net.Sockets;
 
 namespace NodeNet
 {
-    public class PollArgs
+    public class PollArgs : EPOLL_EVENTS
     {
         public Socket Socket;
         public long SocketHandle;

@@ -6,6 +6,8 @@ namespace NodeNet.Database
 {
     public abstract class NodeDatabase
     {
+        public const string EMPTY = "EMPTY";
+
         /// <summary>
         /// Only the [SQLITE] prefix is recognised, in any case. Null or any other prefix returns
         /// null. Options follow as name=value pairs split on ';'. For example,
