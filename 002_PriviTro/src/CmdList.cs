@@ -1,8 +1,4 @@
 using log4net;
-using MyDrive.API;
-using MyDrive.Module;
-using MyDrive.Module.Main;
-using MyDrive.Module.Shares;
 using NodeNet;
 using Newtonsoft.Json;
 using System;
@@ -316,7 +312,7 @@ namespace PriviTro
                     if(token.HasFile(spath))
                     {
                         Log("and it has the file '"+spath+"'");
-		                this.ShareModule.CheckPermission((Channel)this.Channel,this.LocalAccount,token.AsUser,p).
+		                ShareModule.CheckPermission((Channel)this.Channel,this.LocalAccount,token.AsUser,p).
                             ThenOnBackground(new PromiseResolvedCallback(onCheckPermission));
 						return;
                     }
@@ -351,7 +347,7 @@ namespace PriviTro
 				return;
 			}
 
-			this.ShareModule.CheckPermission(this.Channel,p).
+			ShareModule.CheckPermission(this.Channel,p).
                 ThenOnBackground(new PromiseResolvedCallback(onCheckPermission));
         }
 

@@ -94,7 +94,9 @@ namespace PriviTro
 
 			this.PlayList = new PlayListFile();
 
-			realMediaPlayer = new RealMediaPlayerWindows(this);
+			// WPF is absent under Mono, where the WPF player is never made (see NewWindowsPlayer).
+			if (Type.GetType("Mono.Runtime") == null)
+				realMediaPlayer = NewWindowsPlayer();
 			if (realMediaPlayer == null)
 				realMediaPlayer = new RealMediaPlayerNone(this);
 
@@ -113,6 +115,12 @@ namespace PriviTro
 			Node.NextTick(NotifyIfStateChanged);
 			Log("LocalMediaPlayer.ctor 13");
 			App.AllowAccess("LocalMediaPlayer");
+		}
+
+		// Its own method, so that only this method fails to compile where WPF is absent.
+		private RealMediaPlayer NewWindowsPlayer()
+		{
+			return new RealMediaPlayerWindows(this);
 		}
 
 		private void Log(string t)

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using NodeNet;
-using MyDriveFileIO;
 
 namespace PriviTro {
 public abstract class MyDriveCmd : Cmd {

@@ -1,6 +1,5 @@
 using NodeNet;
 using System.Collections.Generic;
-using MyDriveFileIO;
 
 namespace PriviTro {
 // Queue utility

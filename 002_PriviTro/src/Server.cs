@@ -139,7 +139,7 @@ namespace PriviTro {
 				/// synchronously after the first swipeout. We queue a no-op
 				/// timer then call StartBackground(null) to bring
 				/// node.exe back to life
-				Node.StartBackground(null); 
+				Node.StartBackground((GCallback)null); 
 			}
 		}
 		private void onNoOp() {

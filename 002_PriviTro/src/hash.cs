@@ -62,9 +62,9 @@ namespace PriviTro
     Promise pRead;
 
     public static ChunkyFile Create(Account account, string fileName) {
-      // The name must contain a colon, and only a local implementation is tried. A null result
+      // The name must be a full path, and only a local implementation is tried. A null result
       // means that implementation did not accept the name.
-      Assert.AreEqual(true, fileName.Contains(":"), "Wrong fileName [" + fileName + "]");
+      Assert.AreEqual(true, Path.IsPathRooted(fileName), "Wrong fileName [" + fileName + "]");
       ChunkyFile f = null;
       if ((object)f == null) f = LocalChunkyFile.TryCreate(account, fileName);
       return f;

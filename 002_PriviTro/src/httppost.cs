@@ -79,7 +79,7 @@ namespace PriviTro
 					OnComplete(e);
 			});
 			// Written after the listener is attached and before End; Payload must not be null.
-			req.Write(Payload, SocketEncoding.ASCII);
+			req.Write(Payload, SocketEncoding.Ascii);
 			req.End();
 		}
 

@@ -1,10 +1,9 @@
 using Newtonsoft.Json;
-using node;
 using NodeNet;
 
 namespace PriviTro
 {
-    public enum ChannelMode {Buffered=1, Line=2, Packet=3, FullPacket=4}
+    public enum ChannelMode {Buffered=1, Line=2, Packet=3, FullPacket=4, Text=5, TextRW=6}
     
 
     
@@ -28,11 +27,21 @@ namespace PriviTro
         PreAuth       =   2+100,
         Auth          =   3+100,
         Connected     =   4+100,
+        /// <summary> Logged in: channels to the other side's services open. </summary>
+        Online        =   5+100,
+        LoggingIn     =   6+100,
+        SocketConnected = 7+100,
+        Authenticating =  8+100,
     
         NotPossible   =   5+200,
         Offline       =   6+200,
         Disconnected  =   7+200,
         Redirected    =   8+200,
+        NotConnected  =   9+200,
+        CloudFailover =  10+200,
+        Redirect      =  11+200,
+        Closed        =  12+200,
+        Unused        =  13+200,
     
         Disposed      =      300,
     }   

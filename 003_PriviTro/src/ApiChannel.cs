@@ -590,7 +590,7 @@ namespace PriviTro
 
             ConnectionInputArgs oldargs;
 
-            if (Mode == ChannelMode.Buffered)
+            if (Mode == ChannelMode.Buffered || Mode == ChannelMode.Text || Mode == ChannelMode.TextRW)
             {
                 if (e.IsEOF)
                 {

@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.Linq;
+using PriviTro;
 
 namespace DokanNetMirror {
   /// <summary>
@@ -301,7 +302,7 @@ namespace DokanNetMirror {
       Log("Unmounting...");
       // After unmounting, the running count must drop to zero. The 5 s sleep gives background work
       // time to wind down before the assert.
-      bool r=DokanNet.Dokan.RemoveMountPoint("p:\\");
+      bool r=DokanModule.Dokan.RemoveMountPoint("p:\\");
       Log("Unmounted "+r);
       foreach(string h in Mirror.handles) {
         Log("  > "+h);

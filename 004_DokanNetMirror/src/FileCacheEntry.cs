@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using static DokanNet.DokanOperationProxy;
+using static DokanNetMirror.DokanOperationProxy;
 
 namespace DokanNetMirror
 {

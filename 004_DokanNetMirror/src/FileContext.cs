@@ -4,6 +4,7 @@ using NodeNet;
 using System.Diagnostics;
 using System;
 using System.IO;
+using PriviTro;
 
 namespace DokanNetMirror {
 	class FileContext  {
@@ -412,7 +413,7 @@ namespace DokanNetMirror {
 					this.Cache.OpenForWrite();
 					this.Cache.Type = FileCacheEntry.EntryType.FOLDER;
 					this.Cache.Attributes = FileAttributes.Directory;
-					this.Cache.CreationTime = DokanNet.DokanOperationProxy.ToFileTime(DateTime.Now);
+					this.Cache.CreationTime = DokanOperationProxy.ToFileTime(DateTime.Now);
 					this.Cache.LastAccessTime = DateTime.Now;
 					this.Cache.LastWriteTime = DateTime.Now;
 					this.Cache.Length = 0;
@@ -423,7 +424,7 @@ namespace DokanNetMirror {
 					App.Log("res.IsFile");
 					this.Cache.OpenForWrite();
 					this.Cache.Attributes = (FileAttributes) res.Attributes;
-					if (string.IsNullOrEmpty(res.CreationTime) == false) this.Cache.CreationTime = DokanNet.DokanOperationProxy.ToFileTime(Node.TimeStampToUtcDateTime(res.CreationTime));
+					if (string.IsNullOrEmpty(res.CreationTime) == false) this.Cache.CreationTime = DokanOperationProxy.ToFileTime(Node.TimeStampToUtcDateTime(res.CreationTime));
 					if (string.IsNullOrEmpty(res.LastAccessTime) == false) this.Cache.LastAccessTime = Node.TimeStampToUtcDateTime(res.LastAccessTime);
 					if (string.IsNullOrEmpty(res.LastWriteTime) == false) this.Cache.LastWriteTime = Node.TimeStampToLocalDateTime(res.LastWriteTime);
 					this.Cache.Type = FileCacheEntry.EntryType.FILE;

@@ -2,6 +2,7 @@ using DokanNet;
 using NodeNet;
 using System;
 using System.IO;
+using PriviTro;
 
 namespace DokanNetMirror {
 	public class FileInfoCache {
@@ -92,7 +93,7 @@ namespace DokanNetMirror {
 						n.Name = t[i];
 						n.Type = FileCacheEntry.EntryType.FOLDER;
 						n.Attributes = FileAttributes.Directory;
-						n.CreationTime = DokanNet.DokanOperationProxy.ToFileTime(DateTime.Now);
+						n.CreationTime = DokanOperationProxy.ToFileTime(DateTime.Now);
 						n.LastAccessTime = DateTime.Now;
 						n.LastWriteTime = DateTime.Now;
 						n.Length = 0;
@@ -133,7 +134,7 @@ namespace DokanNetMirror {
 						n.Name = t[i];
 						n.Type = FileCacheEntry.EntryType.FOLDER;
 						n.Attributes = FileAttributes.Directory;
-						n.CreationTime = DokanNet.DokanOperationProxy.ToFileTime(DateTime.Now);
+						n.CreationTime = DokanOperationProxy.ToFileTime(DateTime.Now);
 						n.LastAccessTime = DateTime.Now;
 						n.LastWriteTime = DateTime.Now;
 						n.Length = 0;

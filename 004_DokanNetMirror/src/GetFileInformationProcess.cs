@@ -2,6 +2,7 @@ using DokanNet;
 using NodeNet;
 using System;
 using System.IO;
+using PriviTro;
 
 namespace DokanNetMirror {
 	/// <summary>
@@ -71,7 +72,7 @@ namespace DokanNetMirror {
 				Result = (NtStatus)res.Result;
 				FileInfo = new FileInformation();
 				FileInfo.Attributes = (FileAttributes)res.Attributes;
-				if (res.CreationTime != null) FileInfo.CreationTime = DokanOperationProxy.ToFileTime(Node.TimeStampToUtcDateTime(res.CreationTime));
+				if (res.CreationTime != null) FileInfo.CreationTime = Node.TimeStampToUtcDateTime(res.CreationTime);
 				if (res.LastAccessTime != null) FileInfo.LastAccessTime = Node.TimeStampToUtcDateTime(res.LastAccessTime);
 				if (res.LastWriteTime != null) FileInfo.LastWriteTime = Node.TimeStampToUtcDateTime(res.LastWriteTime);
 				FileInfo.Length = res.Length;

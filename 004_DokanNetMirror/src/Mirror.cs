@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
 using FileAccess = DokanNet.FileAccess;
+using PriviTro;
 
 namespace DokanNetMirror
 {
@@ -562,7 +563,7 @@ namespace DokanNetMirror
 
                 Log("Check for '\\user@company.com'");
                 // MyDrivePath parses forward-slash paths, so backslashes are converted first.
-                PriviTro.MyDrivePath path = new PriviTro.MyDrivePath(fixedFileName.Replace("\\", "/"));
+                PriviTro.PriviTroPath path = new PriviTro.PriviTroPath(fixedFileName.Replace("\\", "/"));
                 if (path.User != null)
                 {
                     Log("p.User=" + path.User);
@@ -742,7 +743,7 @@ namespace DokanNetMirror
             {
                 EnterFunc("CleanUp");
                 Node.AssertIsNotEventThread();
-                Log(info, "BEGIN:Cleanup " + fileName + ", DeleteOnClose=" + info.DeleteOnClose);
+                Log(info, "BEGIN:Cleanup " + fileName + ", DeletePending=" + info.DeletePending);
 
 
                 AddHandle(-1, fileName);
@@ -755,7 +756,7 @@ namespace DokanNetMirror
                     ExitFunc("CleanUp");
                     return;
                 }
-                fc.CleanUp(fileName, info.DeleteOnClose);
+                fc.CleanUp(fileName, info.DeletePending);
 
                 ExitFunc("CleanUp");
             }
@@ -1128,7 +1129,7 @@ namespace DokanNetMirror
                         }
 
                         file.Attributes = fileInfo.Attributes;
-                        file.CreationTime = fileInfo.CreationTime;
+                        file.CreationTime = DokanOperationProxy.ToFileTime(fileInfo.CreationTime);
                         file.LastAccessTime = fileInfo.LastAccessTime;
                         file.LastWriteTime = fileInfo.LastWriteTime;
                         file.Length = fileInfo.Length;
@@ -1168,7 +1169,7 @@ namespace DokanNetMirror
             {
                 FileName = fileName,
                 Attributes = finfo.Attributes,
-                CreationTime = DokanOperationProxy.ToFileTime(finfo.CreationTime),
+                CreationTime = finfo.CreationTime,
                 LastAccessTime = finfo.LastAccessTime,
                 LastWriteTime = finfo.LastWriteTime,
                 Length = bytes,
@@ -1259,7 +1260,7 @@ namespace DokanNetMirror
                     Log(info, "--cached " + cache.Debug());
                     fileInfo.FileName = cache.FullName;
                     fileInfo.Attributes = cache.Attributes;
-                    fileInfo.CreationTime = cache.CreationTime;
+                    fileInfo.CreationTime = DokanOperationProxy.FromFileTime(cache.CreationTime);
                     fileInfo.LastAccessTime = cache.LastAccessTime;
                     fileInfo.LastWriteTime = cache.LastWriteTime;
                     fileInfo.Length = cache.Length;
@@ -2111,7 +2112,7 @@ namespace DokanNetMirror
             }
         }
 
-        public NtStatus Mounted(IDokanFileInfo info)
+        public NtStatus Mounted(string mountPoint, IDokanFileInfo info)
         {
             App.Mounted = true;
             Log("BEGIN:Mounted");
@@ -2423,7 +2424,7 @@ namespace DokanNetMirror
                                 {
                                     FileName = c.Name,
                                     Attributes = c.Attributes,
-                                    CreationTime = c.CreationTime,
+                                    CreationTime = DokanOperationProxy.FromFileTime(c.CreationTime),
                                     LastAccessTime = c.LastAccessTime,
                                     LastWriteTime = c.LastWriteTime,
                                     Length = c.Length,
@@ -2450,7 +2451,7 @@ namespace DokanNetMirror
                 select new FileInformation
                 {
                     Attributes = finfo.Attributes,
-                    CreationTime = DokanOperationProxy.ToFileTime(finfo.CreationTime),
+                    CreationTime = finfo.CreationTime,
                     LastAccessTime = finfo.LastAccessTime,
                     LastWriteTime = finfo.LastWriteTime,
                     Length = FileInfoLength(finfo),

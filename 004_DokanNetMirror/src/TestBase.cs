@@ -2,6 +2,7 @@ using NodeNet;
 using System;
 using System.IO;
 using System.Threading;
+using PriviTro;
 
 namespace DokanNetMirror {
   public class TestBase {

@@ -62,12 +62,12 @@ namespace NodeNet
         /// </summary>
         public void Invoke(GCallbackArgs p = null)
         {
-            if (FireOnUIThread && Node.Window != null)
+            if (FireOnUIThread && Node.HasWindow)
             {
                 try
                 {
-                    if (cb0 != null) Node.Window.Dispatcher.BeginInvoke(cb0);
-                    if (cb1 != null) Node.Window.Dispatcher.BeginInvoke(cb1, p);
+                    if (cb0 != null) Node.WindowBeginInvoke(cb0);
+                    if (cb1 != null) Node.WindowBeginInvoke(cb1, p);
                 }
                 catch (Exception exc)
                 {

@@ -110,9 +110,9 @@ namespace NodeNet
 			StringBuilder s = new StringBuilder();
 			s.Append ("HTTP/1.1 ");
 			s.Append (StatusCode);
+			s.Append (" "); // the status line keeps this space even when the phrase is empty
 			if (Phrase != null)
 			{
-				s.Append (" ");
 				s.Append (Phrase);
 			}
 			s.Append ("\r\n");
@@ -151,7 +151,7 @@ namespace NodeNet
 			{
 				if (buffer != null)
 				{
-					byte[] buf = Request.Socket.Encode(buffer.ToString(), SocketEncoding.Default);
+					byte[] buf = Request.Socket.Encode(buffer.ToString(), SocketEncoding.Utf8); // as Write's default
 					SetHeader ("Content-Length", "" + buf.Length);
 					buffer = null;
 					Write (buf);

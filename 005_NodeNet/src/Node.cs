@@ -68,9 +68,14 @@ namespace NodeNet
 
         public static NodeThread EventThread = null;
         public static System.Windows.Forms.Form Form = null;
-        public static System.Windows.Window Window { get { return Wpf.Window; } set { Wpf.Window = value; } }
-        // The WPF window is held in its own class, so Node loads where PresentationFramework is absent.
-        static class Wpf { public static System.Windows.Window Window = null; }
+        public static System.Windows.Window Window { get { return (System.Windows.Window)window; } set { window = value; } }
+        // The WPF window is held as an object, so Node loads where PresentationFramework is absent.
+        // Code that also runs there tests HasWindow and reaches the window only through the two
+        // helpers below: a method that names the Window type cannot be compiled without WPF.
+        static object window;
+        internal static bool HasWindow { get { return window != null; } }
+        internal static bool WindowCheckAccess() { return Window.Dispatcher.CheckAccess(); }
+        internal static void WindowBeginInvoke(Delegate d, params object[] args) { Window.Dispatcher.BeginInvoke(d, args); }
 
 
         /// <summary>
@@ -393,9 +398,9 @@ namespace NodeNet
         public static bool IsBackgroundThread()
         {
             if (Node.IsEventThread()) return false;
-            if (Window != null)
+            if (HasWindow)
             {
-                if (Window.Dispatcher.CheckAccess())
+                if (WindowCheckAccess())
                     return false;
             }
             if (Form != null)
@@ -410,8 +415,8 @@ namespace NodeNet
         /// </summary>
         public static bool IsUIThread()
         {
-            if (Node.Window != null)
-                return Node.Window.Dispatcher.CheckAccess();
+            if (Node.HasWindow)
+                return Node.WindowCheckAccess();
             else if (Node.Form != null)
             {
                 if (Node.Form.InvokeRequired)

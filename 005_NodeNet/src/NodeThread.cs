@@ -434,13 +434,13 @@ namespace NodeNet
         /// </summary>
         public void Invoke()
         {
-            if (FireOnUIThread && Node.Window != null)
+            if (FireOnUIThread && Node.HasWindow)
             {
                 // Callback on window thread
                 try
                 {
                     GCallbackNoArgs gcb = new GCallbackNoArgs(InvokeOnCurrentThread);
-                    Node.Window.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, gcb);
+                    Node.WindowBeginInvoke(gcb); // at DispatcherPriority.Normal
                 }
                 catch (System.Exception e)
                 {

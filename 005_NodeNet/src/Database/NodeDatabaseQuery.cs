@@ -297,13 +297,15 @@ namespace NodeNet.Database
         }
 
         /// <summary>
-        /// The result is whatever RecordCount the database left after running, not a count of
-        /// Records.
+        /// The result is the COUNT(*) value of the one row the database returns; on an error it
+        /// is whatever RecordCount the database left.
         /// </summary>
         public long Count()
         {
             QueryType = "COUNT";
             ExecuteQuery();
+            if (Status == "OK")
+                RecordCount = GetInt64(0, 0);
             return RecordCount;
         }
 

@@ -52,7 +52,7 @@ namespace NodeNet.Database
 
         private void onGotTableInfo(DBQuery q)
         {
-            if(q.Status != "OK")  // Assume no table, or table is corrupt.  try to create
+            if(q.Status != "OK" || q.RecordCount == 0)  // No table (the pragma gives no rows), or table is corrupt.  try to create
             {
                 Node.QueueBackground(createTable);
                 return;

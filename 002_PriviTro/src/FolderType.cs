@@ -1,0 +1,8 @@
+namespace PriviTro
+{
+	public enum FolderType
+	{
+		Folder,
+		Link
+	}
+}

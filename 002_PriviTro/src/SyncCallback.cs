@@ -1,0 +1,4 @@
+namespace PriviTro
+{
+	public delegate void SyncCallback(SyncState state);
+}

@@ -1,0 +1,9 @@
+namespace PriviTro
+{
+	public enum UdpConnectionState
+	{
+		None,
+		Opening,
+		Open,
+	}
+}

@@ -1,0 +1,74 @@
+namespace PriviTro
+{
+    /// <summary>
+    /// Where a channel goes: a user (e-mail-like, kept upper case) and a service on that user's
+    /// devices (a device name, DEVICE-TYPE, or CLOUD). Written as "USER/SERVICE"; "/CLOUD",
+    /// "/FRONTEND/" and "USER/" leave a part empty, and "" is the peer itself.
+    /// </summary>
+    public class Destination
+    {
+        private string _User;
+        public string Service;
+
+        public string User
+        {
+            get { return _User; }
+            set { _User = string.IsNullOrEmpty(value) ? null : value.ToUpper(); }
+        }
+
+        public Destination()
+        {
+        }
+
+        public Destination(string user, string service)
+        {
+            User = user;
+            Service = string.IsNullOrEmpty(service) ? null : service;
+        }
+
+        public Destination(string destination)
+        {
+            if (destination == null)
+                return;
+            string[] parts = destination.Trim('/').Split('/');
+            if (parts.Length == 1)
+            {
+                // One part is a user only when it looks like one, as in PriviTroPath.
+                if (parts[0].Contains("@"))
+                    User = parts[0];
+                else if (parts[0].Length > 0)
+                    Service = parts[0];
+            }
+            else
+            {
+                User = parts[0];
+                Service = parts[1].Length > 0 ? parts[1] : null;
+            }
+        }
+
+        public bool IsEmpty
+        {
+            get { return User == null && Service == null; }
+        }
+
+        public bool IsSameAs(Destination d)
+        {
+            if (d == null)
+                return false;
+            return string.Equals(User ?? "", d.User ?? "", System.StringComparison.OrdinalIgnoreCase)
+                && string.Equals(Service ?? "", d.Service ?? "", System.StringComparison.OrdinalIgnoreCase);
+        }
+
+        public override string ToString()
+        {
+            if (IsEmpty)
+                return "";
+            return (User ?? "") + "/" + (Service ?? "");
+        }
+
+        public string ToUpperString()
+        {
+            return ToString().ToUpper();
+        }
+    }
+}

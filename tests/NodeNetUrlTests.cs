@@ -1,0 +1,31 @@
+using NodeNet;
+using Xunit;
+using Assert = Xunit.Assert;
+
+public class NodeNetUrlTests
+{
+    [Fact]
+    public void UrlParsesFullUrlsAndRequestTargetsAndRoundTrips()
+    {
+        var u = new Url("wss://relay.example:8443/my%20drive/ws?user=ann%26bob&x=1#top");
+        Assert.Equal("wss", u.Protocol);
+        Assert.Equal("relay.example", u.HostName);
+        Assert.Equal(8443, u.Port);
+        Assert.Equal("/my drive/ws", u.Path);
+        Assert.Equal("ann&bob", u.GetQueryValue("user"));
+        Assert.Equal("wss://relay.example:8443/my%20drive/ws?user=ann%26bob&x=1#top", u.ToString());
+        Assert.Equal("wss://relay.example:8443/my drive/ws?user=ann&bob&x=1#top", u.ToNiceString());
+
+        var t = new Url("/u/a+b%2Fc?q=hello+world&empty");
+        Assert.Null(t.Protocol);
+        Assert.Equal(-1, t.Port);
+        Assert.Equal("/u/a+b/c", t.Path);
+        Assert.Equal("hello world", t.GetQueryValue("q"));
+        Assert.Equal("", t.GetQueryValue("empty"));
+        Assert.Equal("none", t.GetQueryValue("nope", "none"));
+        t.SetQueryValue("q", "x y");
+        t.Path = "/new path";
+        Assert.Equal("/new%20path?empty=&q=x%20y", t.PathQueryHash(true));
+        Assert.Equal("http://h/", new Url("http://h/").ToString());
+    }
+}
