@@ -91,6 +91,7 @@ namespace PriviTro
 					return NtStatus.ObjectNameCollision;
 				if (changes || mode == FileMode.Create || mode == FileMode.Truncate)
 					return NtStatus.AccessDenied;
+				res.FileOpened = true;
 				return NtStatus.Success;
 			}
 
@@ -123,6 +124,9 @@ namespace PriviTro
 				if (!exists)
 					Directory.CreateDirectory(localName);
 				DirectoryInfo di = new DirectoryInfo(localName);
+				// An open folder keeps the handle's channel like an open file; the drive takes
+				// ObjectNameCollision without FileOpened as a failure.
+				res.FileOpened = true;
 				res.IsDirectory = true;
 				res.Attributes = (int)di.Attributes;
 				res.CreationTime = TimeStamp(di.CreationTimeUtc);

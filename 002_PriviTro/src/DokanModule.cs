@@ -19,6 +19,9 @@ namespace PriviTro
 		public static DokanNet.Dokan Dokan;
 
 		static Dictionary<ApiChannel, DokanOpenFile> openFiles = new Dictionary<ApiChannel, DokanOpenFile>();
+		/// <summary>
+		/// The mounted drive, kept for as long as the process runs.
+		/// </summary>
 		static DokanNet.DokanInstance instance;
 
 		public DokanModule()

@@ -110,12 +110,22 @@ namespace PriviTro
 
         public void Flush()
         {
+            if (!Node.IsEventThread())
+            {
+                Node.OnEventThread(Flush);
+                return;
+            }
             if (Channel != null)
                 Channel.Flush();
         }
 
         public void EOF()
         {
+            if (!Node.IsEventThread())
+            {
+                Node.OnEventThread(EOF);
+                return;
+            }
             if (Channel != null)
                 Channel.EOF();
         }
@@ -151,6 +161,12 @@ namespace PriviTro
         /// </summary>
         public void CommandFinished()
         {
+            // Channels write on the event thread; commands may finish on a background one.
+            if (!Node.IsEventThread())
+            {
+                Node.OnEventThread(CommandFinished);
+                return;
+            }
             if (isFinished)
                 return;
             isFinished = true;

@@ -402,7 +402,9 @@ namespace PriviTro
             ch.SetHopCount(pkt.HopCount);
             ch.NetworkID = pkt.TheirNetworkID;
             ch.LocalDestination = to;
-            ch.RemoteDestination = new Destination(pkt.DestinationFrom);
+            // An empty sender is the peer itself, known by its login.
+            Destination from = new Destination(pkt.DestinationFrom);
+            ch.RemoteDestination = from.IsEmpty ? null : from;
             channels[ch.ChannelID] = ch;
             ch.Listen(this, "input", onCommandInput);
 
