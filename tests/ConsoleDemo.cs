@@ -1,7 +1,7 @@
 // A small console program over NodeNet's ConsoleUI: a window holding a Grid and an EditBox.
 // Not part of Tests.dll: NodeNetConsoleUiTests compiles it with mcs and runs it in a pseudo
-// terminal. By hand, from the test output folder:
-//   mcs -r:NodeNet.dll -out:/tmp/demo.exe ConsoleDemo.cs && MONO_PATH=$PWD tmux new 'mono /tmp/demo.exe'
+// terminal. By hand, in the test output folder (tests/bin/Debug/net48):
+//   mcs -r:NodeNet.dll ConsoleDemo.cs && tmux new 'mono ConsoleDemo.exe'
 // Arrows move in the grid, Tab moves to the edit box, Esc quits.
 using System;
 using NodeNet;

@@ -6,25 +6,22 @@ using System.Net.Sockets;
 using System.Threading;
 
 /// <summary>
-/// A device app (PriviTro.exe) started under Mono as a user starts it, with its own config
-/// in a temporary folder and a free HTTP port; Dispose stops it.
+/// A program of the tree (PriviTro.exe, the relay stand-in) started under Mono as a user starts
+/// it, with its own config in a temporary folder and a free port; Dispose stops it.
 /// </summary>
-class DeviceProcess : IDisposable
+class StartedProgram : IDisposable
 {
-    public readonly int Port;
-    public readonly string Folder;
-    readonly Process process;
+    public readonly int Port = FreePort();
+    public readonly string Folder = Loop.TempDir();
+    Process process;
     readonly System.Text.StringBuilder output = new System.Text.StringBuilder();
 
-    public DeviceProcess(string device, string extraIni = "")
+    protected void Start(string exeName, string ini, string readyPath)
     {
-        Port = FreePort();
-        Folder = Loop.TempDir();
-        string ini = Path.Combine(Folder, "device.ini");
-        File.WriteAllText(ini, "[server]\nhome=" + Folder + "\n[http]\nport=" + Port + "\n[client]\ndevice=" + device
-            + "\nuser=alice@example.com\npassword=secret\nip=127.0.0.1\n" + extraIni);
-        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PriviTro.exe");
-        var psi = new ProcessStartInfo("mono", "\"" + exe + "\" --config=\"" + ini + "\"")
+        string config = Path.Combine(Folder, "config.ini");
+        File.WriteAllText(config, ini);
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exeName);
+        var psi = new ProcessStartInfo("mono", "\"" + exe + "\" --config=\"" + config + "\"")
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
@@ -36,7 +33,24 @@ class DeviceProcess : IDisposable
         process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        WaitUntilAnswering();
+        for (int i = 0; i < 150; i++)
+        {
+            if (process.HasExited)
+                throw new Exception(exeName + " exited with " + process.ExitCode + ":\n" + output);
+            try
+            {
+                if (readyPath != null)
+                    Get(readyPath);
+                else
+                    new TcpClient("127.0.0.1", Port).Close();
+                return;
+            }
+            catch (Exception e) when (e is WebException || e is SocketException)
+            {
+                Thread.Sleep(200);
+            }
+        }
+        throw new TimeoutException(exeName + " did not answer on port " + Port);
     }
 
     public static int FreePort()
@@ -50,27 +64,11 @@ class DeviceProcess : IDisposable
 
     public string Get(string path)
     {
-        using (var wc = new WebClient())
-            return wc.DownloadString("http://127.0.0.1:" + Port + path);
-    }
-
-    void WaitUntilAnswering()
-    {
-        for (int i = 0; i < 150; i++)
-        {
-            if (process.HasExited)
-                throw new Exception("PriviTro.exe exited with " + process.ExitCode + ":\n" + output);
-            try
-            {
-                Get("/mydrive/ver");
-                return;
-            }
-            catch (WebException)
-            {
-                Thread.Sleep(200);
-            }
-        }
-        throw new TimeoutException("PriviTro.exe did not answer on port " + Port);
+        var req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + Port + path);
+        req.Timeout = 5000;
+        using (var res = req.GetResponse())
+        using (var r = new StreamReader(res.GetResponseStream()))
+            return r.ReadToEnd();
     }
 
     public void Dispose()
@@ -83,5 +81,37 @@ class DeviceProcess : IDisposable
         catch (InvalidOperationException)
         {
         }
+    }
+}
+
+/// <summary>
+/// A device of alice@example.com with a share "docs"; signed in to the relay when one is given.
+/// </summary>
+class DeviceProcess : StartedProgram
+{
+    public readonly string Docs;
+
+    public DeviceProcess(string device, RelayProcess relay = null, string extraIni = "", string ip = "127.0.0.1", string user = "alice@example.com", string password = "secret")
+    {
+        Docs = Path.Combine(Folder, "docs");
+        Directory.CreateDirectory(Docs);
+        string ini = "[server]\nhome=" + Folder + "\n[http]\nport=" + Port + "\n[client]\ndevice=" + device
+            + "\nuser=" + user + "\npassword=" + password + "\nip=" + ip + "\n";
+        if (relay != null)
+            ini += "cloud=ws://127.0.0.1:" + relay.Port + "/mydrive/ws\nhttp=http://127.0.0.1:" + relay.Port + "\n";
+        Start("PriviTro.exe", ini + "[Folders]\ndocs=" + Docs + "\n" + extraIni, "/mydrive/ver");
+    }
+}
+
+/// <summary>
+/// The relay stand-in with the accounts alice@example.com/secret and bob@example.com/bobpw.
+/// </summary>
+class RelayProcess : StartedProgram
+{
+    public RelayProcess()
+    {
+        string accounts = Path.Combine(Folder, "accounts.txt");
+        File.WriteAllText(accounts, "alice@example.com secret\nbob@example.com bobpw\n");
+        Start("CloudRelay.exe", "[relay]\nport=" + Port + "\naccounts=" + accounts + "\nfiles=" + Path.Combine(Folder, "files") + "\n", null);
     }
 }

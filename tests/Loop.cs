@@ -14,8 +14,11 @@ static class Loop
     static Loop()
     {
         Node.EnableWatcher = false;
+        // The first run of a path is JIT-compiled by Mono inside its callback, which can pass the
+        // 1 s slow-callback limit on a busy machine; the tests check results, not timing.
+        Node.MaxCallbackMS = 0;
         Node.InitWinForms();
-        Node.Events.Listen("error", (object o) =>
+        Node.Events.Listen(typeof(Loop), "error", (object o) =>
         {
             ErrorArgs e = (ErrorArgs)o;
             e.Handled = true;

@@ -39,7 +39,7 @@ public class NodeNetConsoleUiTests
                 while ((c = p.StandardOutput.Read()) != -1)
                     lock (screen) screen.Append((char)c);
             }) { IsBackground = true }.Start();
-            WaitFor(screen, "three");
+            WaitFor(screen, "two   3:00");
             p.StandardInput.Write("\u001bOB");      // down arrow
             WaitFor(screen, "[row 1, grid]");
             p.StandardInput.Write("\t");

@@ -83,22 +83,25 @@ public class NodeNetHttpServerTests
     }
 
     [Fact]
-    public void RangePastTheEndIsNotSatisfiable()
+    public void RangesPastTheEndAreRefusedAndSuffixRangesServeTheTail()
     {
         string dir = Loop.TempDir();
         File.WriteAllText(Path.Combine(dir, "b.txt"), "0123456789");
-        string got = null;
+        var r = new List<string>();
         Loop.Run(() =>
         {
             HttpServer server = Serve(dir);
             int port = server.Sockets[0].LocalEndPoint.Port;
             Node.OnBackgroundThread(() =>
             {
-                got = Raw(port, "GET /files/b.txt HTTP/1.1\r\nRange: bytes=10-20\r\n\r\n");
+                r.Add(Raw(port, "GET /files/b.txt HTTP/1.1\r\nRange: bytes=10-20\r\n\r\n"));
+                r.Add(Raw(port, "GET /files/b.txt HTTP/1.1\r\nRange: bytes=-3\r\n\r\n"));
                 Node.OnEventThread(() => { server.Close(); Loop.Done(); });
             });
         });
-        Assert.StartsWith("HTTP/1.1 416 ", got);
+        Assert.StartsWith("HTTP/1.1 416 ", r[0]);
+        Assert.Contains("Content-Range: bytes 7-9/10", r[1]);
+        Assert.EndsWith("\r\n\r\n789", r[1]);
     }
 
     [Fact]

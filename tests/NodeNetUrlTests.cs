@@ -28,4 +28,16 @@ public class NodeNetUrlTests
         Assert.Equal("/new%20path?empty=&q=x%20y", t.PathQueryHash(true));
         Assert.Equal("http://h/", new Url("http://h/").ToString());
     }
+
+    [Fact]
+    public void UrlKeepsSchemesInQueryValuesAndPortsAfterIPv6Hosts()
+    {
+        var u = new Url("/login?next=https://other:9/x%3Fy");
+        Assert.Null(u.Protocol);
+        Assert.Equal("/login", u.Path);
+        Assert.Equal("https://other:9/x?y", u.GetQueryValue("next"));
+        var v6 = new Url("http://[::1]:8080/");
+        Assert.Equal("[::1]", v6.HostName);
+        Assert.Equal(8080, v6.Port);
+    }
 }

@@ -591,6 +591,10 @@ namespace PriviTro
                             req.NetworkID = dc.NetworkID;
                         }
                     }
+                    else if (dc.Status == ConnectionStatus.NotPossible)
+                    {
+                        // No direct path to the device: the request goes through the cloud below.
+                    }
                     else
                     {
                         dc.GetChannel(req);

@@ -3,6 +3,10 @@ using NodeNet;
 
 namespace PriviTro
 {
+    /// <summary>
+    /// Text reads like Buffered (the whole reply at EOF); TextRW like FullPacket (each frame as it
+    /// comes, then EOF), so a reply can be passed on while it streams.
+    /// </summary>
     public enum ChannelMode {Buffered=1, Line=2, Packet=3, FullPacket=4, Text=5, TextRW=6}
     
 

@@ -590,7 +590,7 @@ namespace PriviTro
 
             ConnectionInputArgs oldargs;
 
-            if (Mode == ChannelMode.Buffered || Mode == ChannelMode.Text || Mode == ChannelMode.TextRW)
+            if (Mode == ChannelMode.Buffered || Mode == ChannelMode.Text)
             {
                 if (e.IsEOF)
                 {
@@ -769,7 +769,7 @@ namespace PriviTro
 
                 // but the input() handler might switch us to line mode
             }
-            else if (Mode == ChannelMode.FullPacket)
+            else if (Mode == ChannelMode.FullPacket || Mode == ChannelMode.TextRW)
             {
                 if (e.IsEOF)
                 {

@@ -307,6 +307,18 @@ namespace PriviTro
             ApiChannel ch = FindChannel(b);
             if (ch == null)
                 return;
+            if (ch.ForwardingChannel != null)
+            {
+                // A relayed channel: the frame goes on unchanged but for the other leg's id.
+                if (kind == 'C')
+                {
+                    Unpair(ch);
+                    ch.ClosedByOtherSide();
+                }
+                else
+                    ((Connection)ch.ForwardingChannel.Connection).WriteFrame(e.OpCode == 2, b, ch.ForwardingChannel.ChannelID);
+                return;
+            }
             ConnectionInputArgs input = new ConnectionInputArgs();
             switch (kind)
             {
@@ -349,6 +361,41 @@ namespace PriviTro
             ch.FireInput(input);
         }
 
+        void WriteFrame(bool binary, ByteBuffer frame, int channelID)
+        {
+            if (ws == null || ws.Socket == null)
+                return;
+            byte[] data = frame.GetBytes();
+            byte[] id = System.Text.Encoding.ASCII.GetBytes(Base62.ToString(channelID, 4));
+            Array.Copy(id, 0, data, 1, 4);
+            BytesOut += data.Length;
+            if (binary)
+                ws.BeginBinaryFrame(data.Length);
+            else
+                ws.BeginTextFrame(data.Length);
+            ws.Write(data);
+        }
+
+        /// <summary>
+        /// Joins two channels so that each one's frames go out on the other.
+        /// </summary>
+        public static void Pair(ApiChannel a, ApiChannel b)
+        {
+            a.ForwardingChannel = b;
+            b.ForwardingChannel = a;
+        }
+
+        /// <summary>
+        /// Parts a relayed channel from its other leg and closes that leg.
+        /// </summary>
+        static void Unpair(ApiChannel ch)
+        {
+            ApiChannel other = ch.ForwardingChannel;
+            ch.ForwardingChannel = null;
+            other.ForwardingChannel = null;
+            other.Close();
+        }
+
         void onChannelOpened(ByteBuffer b)
         {
             ChannelOpenedPacket pkt = new ChannelOpenedPacket();
@@ -383,12 +430,40 @@ namespace PriviTro
             reply.TheirNetworkID = pkt.TheirNetworkID;
 
             Destination to = new Destination(pkt.DestinationTo);
-            if (pkt.ChannelID == 0 || channels.ContainsKey(pkt.ChannelID) || (pkt.HopCount & 255) > 5 || !IsForThisDevice(to))
-            {
-                reply.Status = 1;
-                WriteTextFrame(reply.Serialize());
-                return;
-            }
+            if (pkt.ChannelID == 0 || channels.ContainsKey(pkt.ChannelID) || (pkt.HopCount & 255) > 5)
+                RefuseChannel(pkt);
+            else
+                X_OpenChannel(pkt, to, new Destination(pkt.DestinationFrom));
+        }
+
+        protected virtual void X_OpenChannel(OpenChannelPacket pkt, Destination to, Destination from)
+        {
+            if (IsForThisDevice(to))
+                AcceptChannel(pkt, to, from, true, pkt.HopCount);
+            else
+                RefuseChannel(pkt);
+        }
+
+        protected void RefuseChannel(OpenChannelPacket pkt)
+        {
+            ChannelOpenedPacket reply = new ChannelOpenedPacket();
+            reply.ChannelID = pkt.ChannelID;
+            reply.HopCount = pkt.HopCount;
+            reply.TheirNetworkID = pkt.TheirNetworkID;
+            reply.Status = 1;
+            WriteTextFrame(reply.Serialize());
+        }
+
+        /// <summary>
+        /// Opens the channel the other side asked for; with takeCommands its input goes to the
+        /// command reader.
+        /// </summary>
+        protected Channel AcceptChannel(OpenChannelPacket pkt, Destination to, Destination from, bool takeCommands, int hopCount)
+        {
+            ChannelOpenedPacket reply = new ChannelOpenedPacket();
+            reply.ChannelID = pkt.ChannelID;
+            reply.HopCount = hopCount;
+            reply.TheirNetworkID = pkt.TheirNetworkID;
 
             if (to.User == null)
                 to.User = LocalUserNameUpper;
@@ -399,17 +474,18 @@ namespace PriviTro
             ch.Connection = this;
             ch.ChannelID = pkt.ChannelID;
             ch.Status = ApiChannelStatus.Open;
-            ch.SetHopCount(pkt.HopCount);
+            ch.SetHopCount(hopCount);
             ch.NetworkID = pkt.TheirNetworkID;
             ch.LocalDestination = to;
             // An empty sender is the peer itself, known by its login.
-            Destination from = new Destination(pkt.DestinationFrom);
             ch.RemoteDestination = from.IsEmpty ? null : from;
             channels[ch.ChannelID] = ch;
-            ch.Listen(this, "input", onCommandInput);
+            if (takeCommands)
+                ch.Listen(this, "input", onCommandInput);
 
             reply.Status = 0;
             WriteTextFrame(reply.Serialize());
+            return ch;
         }
 
         /// <summary>
@@ -444,11 +520,13 @@ namespace PriviTro
 
             Channel ch = (Channel)e.Channel;
             if (command.CommandIs("login"))
-            {
-                Login(ch, command);
-                return;
-            }
+                X_Login(ch, command);
+            else
+                X_RunCommand(ch, command);
+        }
 
+        protected virtual void X_RunCommand(Channel ch, GCommand command)
+        {
             foreach (Module m in App.Server.Modules)
             {
                 if (m.HasCommand(command.Command, ch.LocalAccount))
@@ -469,7 +547,7 @@ namespace PriviTro
             Reply(ch, "errNotFound Unknown command '" + command.Command + "'.");
         }
 
-        static void Reply(ApiChannel ch, string text)
+        protected static void Reply(ApiChannel ch, string text)
         {
             ch.Write(text);
             ch.EOF();
@@ -480,7 +558,7 @@ namespace PriviTro
         /// [client] settings) or with a token the cloud issued for a direct link, which the cloud
         /// confirms (tokencheck).
         /// </summary>
-        void Login(Channel ch, GCommand command)
+        protected virtual void X_Login(Channel ch, GCommand command)
         {
             CmdLoginRequest req = Json.TryParse<CmdLoginRequest>(command.Parameters);
             if (req == null)
@@ -536,7 +614,7 @@ namespace PriviTro
             Accept(ch, account, user, req.DeviceName);
         }
 
-        void Accept(Channel ch, Account account, string user, string device)
+        protected void Accept(Channel ch, Account account, string user, string device)
         {
             LocalAccount = account;
             RemoteUserName = user;
@@ -560,6 +638,8 @@ namespace PriviTro
             foreach (ApiChannel ch in new List<ApiChannel>(channels.Values))
             {
                 freeChannels.Remove(ch);
+                if (ch.ForwardingChannel != null)
+                    Unpair(ch);
                 ch.ClosedByOtherSide();
             }
             channels.Clear();

@@ -1,0 +1,39 @@
+using System.IO;
+using Xunit;
+using Assert = Xunit.Assert;
+
+public class SignInTests
+{
+    const string ListB = "list {\"name\":\"/alice@example.com/DeviceB/docs\"}";
+    const string StatsB = "native {\"command\":\"getconnectionstats\",\"p1\":\"alice@example.com/DeviceB\"}";
+
+    static string[] RunOnAAgainstB(string bIp)
+    {
+        using (var relay = new RelayProcess())
+        using (var a = new DeviceProcess("DeviceA", relay))
+        using (var b = new DeviceProcess("DeviceB", relay, ip: bIp))
+        {
+            File.WriteAllText(Path.Combine(b.Docs, "b.txt"), "file on B");
+            var replies = DeviceClient.Run(a.Port, DeviceClient.AliceLogin, ListB, StatsB);
+            replies.Add(b.Port.ToString());
+            return replies.ToArray();
+        }
+    }
+
+    [Fact]
+    public void ACommandFromARunsOnBThroughTheRelayWhenBHasNoLink()
+    {
+        string[] r = RunOnAAgainstB("");
+        Assert.StartsWith("OK {", r[1]);
+        Assert.Contains("\"name\":\"b.txt\"", r[1]);
+        Assert.Contains("\"address\":null", r[2]);
+    }
+
+    [Fact]
+    public void ACommandFromARunsOnBDirectlyWithTheRelaysToken()
+    {
+        string[] r = RunOnAAgainstB("127.0.0.1");
+        Assert.Contains("\"name\":\"b.txt\"", r[1]);
+        Assert.Contains("\"address\":\"ws://127.0.0.1:" + r[3] + "/mydrive/ws\"", r[2]);
+    }
+}
