@@ -23,6 +23,9 @@ namespace PriviTro
 				App.Events = new EventEmitter();
 				App.Dependencies = new DependencyController();
 				App.Init();
+				// [server] log=Y writes what the program logs to the log file that OpenLog shows.
+				if (App.Config.GetValue("server", "log", "N") == "Y")
+					Node.Events.Listen(App.Events, "log", delegate (object e) { App.LogToFile(((LogArgs)e).Text); });
 				new NativeApp();
 				App._Server = new Server();
 
