@@ -101,6 +101,40 @@ class DeviceProcess : StartedProgram
             ini += "cloud=ws://127.0.0.1:" + relay.Port + "/mydrive/ws\nhttp=http://127.0.0.1:" + relay.Port + "\n";
         Start("PriviTro.exe", ini + "[Folders]\ndocs=" + Docs + "\n" + extraIni, "/mydrive/ver");
     }
+
+    /// <summary>
+    /// The device's log so far (written with [server] log=Y).
+    /// </summary>
+    public string Log
+    {
+        get
+        {
+            try
+            {
+                using (var f = new FileStream(Path.Combine(Folder, "mydrive", "private", "privitro.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (var r = new StreamReader(f))
+                    return r.ReadToEnd();
+            }
+            catch (IOException)
+            {
+                return "";
+            }
+        }
+    }
+
+    /// <summary>
+    /// Waits up to 20 s for the condition; false when it never held.
+    /// </summary>
+    public static bool Until(Func<bool> condition)
+    {
+        for (int i = 0; i < 100; i++)
+        {
+            if (condition())
+                return true;
+            Thread.Sleep(200);
+        }
+        return false;
+    }
 }
 
 /// <summary>

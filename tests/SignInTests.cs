@@ -14,7 +14,7 @@ public class SignInTests
         using (var b = new DeviceProcess("DeviceB", relay, ip: bIp))
         {
             File.WriteAllText(Path.Combine(b.Docs, "b.txt"), "file on B");
-            var replies = DeviceClient.Run(a.Port, DeviceClient.AliceLogin, ListB, StatsB);
+            var replies = DeviceClient.Run(a.Port, DeviceClient.AliceLogin, ListB, StatsB, "list {\"name\":\"/\"}");
             replies.Add(b.Port.ToString());
             return replies.ToArray();
         }
@@ -27,6 +27,8 @@ public class SignInTests
         Assert.StartsWith("OK {", r[1]);
         Assert.Contains("\"name\":\"b.txt\"", r[1]);
         Assert.Contains("\"address\":null", r[2]);
+        Assert.Contains("\"name\":\"DeviceA\"}", r[3]);
+        Assert.Contains("\"name\":\"DeviceB\"}", r[3]);
     }
 
     [Fact]
@@ -34,6 +36,19 @@ public class SignInTests
     {
         string[] r = RunOnAAgainstB("127.0.0.1");
         Assert.Contains("\"name\":\"b.txt\"", r[1]);
-        Assert.Contains("\"address\":\"ws://127.0.0.1:" + r[3] + "/mydrive/ws\"", r[2]);
+        Assert.Contains("\"address\":\"ws://127.0.0.1:" + r[4] + "/mydrive/ws\"", r[2]);
+    }
+
+    [Fact]
+    public void AWrongPasswordIsRefusedWithTheRelaysErrorAndTheDeviceStaysSignedOut()
+    {
+        using (var relay = new RelayProcess())
+        using (var a = new DeviceProcess("DeviceA", relay, "[server]\nlog=Y\n", password: "wrong"))
+        {
+            Assert.True(DeviceProcess.Until(() => a.Log.Contains("Sign-in refused: ")));
+            Assert.Contains("Sign-in refused: errLogin Wrong user name, password or token.", a.Log);
+            var r = DeviceClient.Run(a.Port, DeviceClient.AliceLogin.Replace("secret", "wrong"), "list {\"name\":\"/\"}");
+            Assert.StartsWith("errOffline", r[1]);
+        }
     }
 }

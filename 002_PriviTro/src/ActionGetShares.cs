@@ -73,6 +73,7 @@ namespace PriviTro
 				CmdShareListResponse resp = Json.TryParse<CmdShareListResponse>(e.Text.Substring(3));
 
 				Shares = resp.Shares;
+				Version = resp.Version;
 				if (Shares != null)
 				{
 					foreach (Share s in Shares)

@@ -3,8 +3,8 @@ using NodeNet;
 namespace PriviTro
 {
 	/// <summary>
-	/// Remote desktop and calls, over native.dll (CallModuleNative). It registers no commands yet,
-	/// and loading it does not touch native.dll.
+	/// Remote desktop and calls, over native.dll (CallModuleNative), and the UdpConnections that
+	/// other devices open to this one (udp.incoming). Loading it does not touch native.dll.
 	/// </summary>
 	public class CallModule : Module
 	{
@@ -15,6 +15,7 @@ namespace PriviTro
 
 		public override void RegisterCommands()
 		{
+			AddCommand("udp.incoming", typeof(CmdUdpIncoming));
 		}
 	}
 }

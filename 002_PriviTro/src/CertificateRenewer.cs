@@ -18,6 +18,9 @@ namespace PriviTro
         public CertificateRenewer(MyHttpServer http)
         {
             this.http = http;
+            // Made once HTTPS is on: renew now, then twice a day.
+            Node.NextTick(onTimer);
+            Node.SetInterval(12 * 60 * 60 * 1000, onTimer);
         }
 
         void onTimer()
@@ -76,7 +79,7 @@ namespace PriviTro
 
         void RenewStartdev()
         {
-            HttpGet.Download("http://www.cert-host.example/mydrive/static/t1.pfx", App.Config.GetValue("http", "ssl.pfx"), delegate(HttpDownloadEventArg e)
+            HttpGet.Download(App.Config.GetValue("http", "ssl.testpfxurl", "http://www.cert-host.example/mydrive/static/t1.pfx"), App.Config.GetValue("http", "ssl.pfx"), delegate(HttpDownloadEventArg e)
             {
                 if (e.Status == "ok")
                 {

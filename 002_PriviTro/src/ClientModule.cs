@@ -195,6 +195,7 @@ namespace PriviTro
         void OnLoggedIn(string user, string device)
         {
             bool changed = App.UserName != null && App.UserName.ToUpper() != user.ToUpper();
+            string signedIn = App.UpperUserName + "/" + App.DeviceName;
             App.UserName = user;
             App.DeviceName = device;
             if (App.LocalAccount == null || changed)
@@ -210,6 +211,8 @@ namespace PriviTro
             Cloud.SetStatus(ConnectionStatus.Online);
             ConnectionManager.CloudConnected();
             ReportServices();
+            if (signedIn != App.UpperUserName + "/" + App.DeviceName)
+                App.Events.Emit("UserOrPasswordChanged");
             App.Events.Emit("login.completed");
             callConnected();
         }
@@ -291,6 +294,7 @@ namespace PriviTro
             DisconnectByUser();
             App.UserName = null;
             App.LocalAccount = null;
+            App.Events.Emit("UserOrPasswordChanged");
         }
 
         public void SendUdp(string address, int port, string data)

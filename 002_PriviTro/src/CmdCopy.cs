@@ -1137,7 +1137,7 @@ public class CmdCopy : MyDriveCmd {
 			MyDrivePath x = new MyDrivePath();
 			if(arg.sourceFolder != "") {
 				x.Parse(arg.sourceFolder, LocalUserNameUpper);
-				arg.sourceFolder = x.GetFullPath();
+				arg.sourceFolder = x.GetFullPath() + "/";
 			}
 			else {
 				foreach(CmdCopyFile file in arg.files) {

@@ -507,7 +507,7 @@ namespace PriviTro
 				return;
 			}
 
-            if(!fullPathFS.Contains(":\\"))
+            if(Path.DirectorySeparatorChar=='\\' && !fullPathFS.Contains(":\\"))
             {
                 Assert.AreEqual(false,fullPathFS.Contains(":"));
             }

@@ -147,6 +147,7 @@ namespace PriviTro
             if (req.Command == "openlog")
             {
                 App.Client.OpenLog();
+                Finish("OK");
                 return;
             }
 

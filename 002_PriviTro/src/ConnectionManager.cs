@@ -420,6 +420,10 @@ namespace PriviTro
         public static void OnConnectionChanged(Connection con)
         {
             NotifyConnectionInfo(con);
+            // The download queue pauses and resumes with the cloud connection (CloudStatus).
+            Destination d = con.RemoteDevice.Destination;
+            if (App.Events != null && d != null && d.Service == "CLOUD")
+                App.Events.Emit("connection.changed");
         }
 
     

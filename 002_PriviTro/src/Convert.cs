@@ -73,7 +73,8 @@ namespace PriviTro {
 				Node.Log("  not found", "_run", 104);
 				// Launch ffmpeg here.
 				try {
-					string cmd = @"c:\ffmpeg\bin\ffmpeg.exe";
+					// [convert] ffmpeg: the ffmpeg program, such as /usr/bin/ffmpeg.
+					string cmd = App.Config.GetValue("convert", "ffmpeg", @"c:\ffmpeg\bin\ffmpeg.exe");
 					ProcessStartInfo psi = new ProcessStartInfo(cmd);
 					psi.WindowStyle = ProcessWindowStyle.Minimized;
 					psi.Arguments = "-nostdin -i \"" + src + "\" \"" + dest + "\"";
@@ -83,6 +84,7 @@ namespace PriviTro {
 					OnTimeout();
 				} catch (Exception ex) {
 					Node.Log("Convert: " + ex.ToString(), "_run", 120);
+					Error("errError", "ffmpeg could not be started.");
 				}
 			}
 		}

@@ -126,6 +126,9 @@ namespace PriviTro
                 Node.Log("Setting ErrorReporter.EmailErrors=" + val);
                 EmailErrors = val;
             }
+            // Events stored by earlier runs go out once the event loop runs.
+            if (App.Dependencies != null)
+                App.Dependencies.CreateModule("errorreporter", delegate () { SendStoredEvents(); App.Dependencies.Resolve("errorreporter"); }).Requires("eventloop");
         }
 
         public static List<ErrorReporterLog> Logs = null;
@@ -164,14 +167,14 @@ namespace PriviTro
         }
 
         /// <summary>
-        /// The server that should receive erros
+        /// The server that should receive erros: [server] errorurl, else the fixed hosts
         /// </summary>
         static string GetUrl()
         {
             // Returning null turns off both immediate posting and resending stored events.
             if (App.Debugging) return null;    // Don't send when debugging
-            if (App.Server.IsTesting) return "https://test.errors.example:14101/mydrive/api/error";
-            return "https://www.errors.example/mydrive/api/error";
+            if (App.Server.IsTesting) return App.GetLocalOption("server", "errorurl", "https://test.errors.example:14101/mydrive/api/error");
+            return App.GetLocalOption("server", "errorurl", "https://www.errors.example/mydrive/api/error");
         }
 
         public void SetTag(string name, string value)
@@ -372,9 +375,8 @@ namespace PriviTro
             Promise p = new Promise();
             HttpPost.Post(url, Json.Stringify(ev), (HttpClientRequest_ResponseArgs e) =>
             {
-                // A missing response resolves "error". A non-200 response never resolves, so
-                // stored-event sending stops silently.
-                if (e.Response == null)
+                // A missing or non-200 response resolves "error", which stops stored-event sending.
+                if (e.Response == null || e.Response.StatusCode != "200")
                 {
                     p.ResolveString("error");
                 }

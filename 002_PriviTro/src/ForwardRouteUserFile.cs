@@ -28,7 +28,9 @@ namespace PriviTro
 			Node.Log("ForwardRouteUserFile " + mdPath, "ForwardRouteUserFile");
 
 			e.Request.Socket.Listen(this, "close", onSocketClosed);
-			ConnectionManager.GetChannelFromTo(new Destination(App.UpperUserName, App.DeviceName),
+			// The request is the browser's, not this device's: it goes as the front end, which
+			// gets a file only by its token, a public link or a public folder.
+			ConnectionManager.GetChannelFromTo(new Destination("FRONTEND@SERVICES.EXAMPLE", "FRONTEND"),
 				new Destination(account.UserName, deviceName), onGotChannel);
 		}
 

@@ -5,7 +5,8 @@ using NodeNet;
 namespace PriviTro
 {
 	/// <summary>
-	/// The first line of a proxy reply: "OK {...}", followed by the body as binary data and EOF.
+	/// The first line of a proxy reply: "OK {...}" and a line feed (as list's "OK file{...}" line
+	/// before file data), followed by the body as binary data and EOF.
 	/// </summary>
 	public class HttpProxyResponse
 	{
@@ -71,7 +72,7 @@ namespace PriviTro
 			foreach (KeyValue h in e.Response.Headers)
 				res.Headers[h.Key] = h.Value == null ? null : h.Value.ToString();
 
-			cmd.Write("OK " + Json.Stringify(res));
+			cmd.Write("OK " + Json.Stringify(res) + "\n");
 			cmd.Flush();
 			if (e.Data != null && e.Data.Length > 0)
 			{

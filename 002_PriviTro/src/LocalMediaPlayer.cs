@@ -171,6 +171,8 @@ namespace PriviTro
 			Log("LocalMediaPlayer.onUserOrPasswordChanged - create room");
 			if (room != null)
 			{
+				// Close only ends a joined room; the room this device owns stays, so stop listening.
+				room.RemoveListener(this);
 				room.Close();
 				room = null;
 			}
@@ -877,7 +879,7 @@ namespace PriviTro
 
 				var mdFile = new MyDrivePath(CurrentItem.FileName);
 				Destination dest = new Destination(CurrentItem.FileName);
-				Assert.AreEqual(dest.Service, mdFile.Device.ToUpper());
+				Assert.AreEqual(dest.Service.ToUpper(), mdFile.Device.ToUpper());
 				// A file owned by this device and user is played in place, without the cache.
 				if (mdFile.Device.ToUpper() == App.DeviceNameUpper)
 				{

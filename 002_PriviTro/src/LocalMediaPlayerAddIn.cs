@@ -17,6 +17,7 @@ namespace PriviTro
 			ModuleName = "MyDrive.Media";
 			Assert.IsNull(DevicePlayer);
 			DevicePlayer = new LocalMediaPlayer();
+			CurrentPlayer = DevicePlayer;
 		}
 
 		public override void Destroy()
@@ -29,6 +30,7 @@ namespace PriviTro
 		public static IRemoteMediaPlayer SwitchToLocalPlayer()
 		{
 			App.LogToFile("LocalMediaPlayerAddIn.SwitchToLocalPlayer 1");
+			CurrentPlayer = DevicePlayer;
 			App.LogToFile("LocalMediaPlayerAddIn.SwitchToLocalPlayer 4");
 
 			return CurrentPlayer;

@@ -51,7 +51,7 @@ public class Mailgun {
 		boundary = "------------------------719344dcd0c8e24a";
 		
 		HttpPost post = new HttpPost ();
-		post.Url  = "https://api.mailgun.net/v3/mg.galvavo.com/messages";
+		post.Url  = App.Config.GetValue ("server", "mailgunurl", "https://api.mailgun.net/v3/mg.galvavo.com/messages");
 		post.AddHeader ("Authorization", "Basic <MAILGUN_API_KEY_BASE64>");
 		post.AddHeader ("Accept", "*/*");
 		post.AddHeader ("Content-Type", "multipart/form-data; boundary=" + boundary);

@@ -41,6 +41,28 @@ namespace PriviTro
         }
 
         /// <summary>
+        /// The routes MyHttpServer leaves to the modules: /u/USER/DEVICE/... (a user's file, by
+        /// token or public link), {url}/help/NAME (help articles fetched from the cloud) and
+        /// {url}/page/NAME (pages and templates of the [http] pages folder).
+        /// </summary>
+        public override bool OnRequest(HttpServerRequestArgs e)
+        {
+            string path = e.Request.Url.Path ?? "";
+            string url = App.Config.GetValue("http", "url", "/mydrive").ToLower();
+            RouteHandler route;
+            if (path.ToLower().StartsWith("/u/"))
+                route = new RouteUserFile();
+            else if (path.ToLower().StartsWith(url + "/help/"))
+                route = new RouteHelpArticle();
+            else if (path.ToLower().StartsWith(url + "/page/"))
+                route = new RoutePage();
+            else
+                return false;
+            route.Process(e);
+            return route.Handled;
+        }
+
+        /// <summary>
         /// The folder of a share, with a trailing separator, or null when there is no such share.
         /// </summary>
         public string GetUserFolderPathFS(string share)

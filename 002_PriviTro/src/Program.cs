@@ -23,6 +23,10 @@ namespace PriviTro
 				App.Events = new EventEmitter();
 				App.Dependencies = new DependencyController();
 				App.Init();
+				// The file manager entries start the program with a verb, which runs and ends.
+				int verb = ShellVerbs.Run(args);
+				if (verb != -1)
+					return verb;
 				// [server] log=Y writes what the program logs to the log file that OpenLog shows.
 				if (App.Config.GetValue("server", "log", "N") == "Y")
 					Node.Events.Listen(App.Events, "log", delegate (object e) { App.LogToFile(((LogArgs)e).Text); });

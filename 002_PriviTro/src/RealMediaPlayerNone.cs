@@ -67,7 +67,9 @@ namespace PriviTro
 			{
 				_SetVolume();
 
-				EndLoad();
+				// There is no real media, so the load completes at once; OnLoadComplete ends the
+				// load command.
+				OnLoadComplete();
 			}
 
 		}

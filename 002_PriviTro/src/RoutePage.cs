@@ -15,7 +15,7 @@ namespace PriviTro {
 		private string ContentFolder;
 
 		protected override void Process() {
-			ContentFolder= @"g:\dev\mydrive\articles";
+			ContentFolder= App.ResolveFileName(App.Config.GetValue("http", "pages", "~/mydrive/pages"));
 			Node.Log("RoutePage '"+e.Url.Path+"'", "Process", 77);
 			string fileName= e.Url.Path;
 			int i= fileName.LastIndexOf("/");

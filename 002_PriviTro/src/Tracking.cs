@@ -26,7 +26,7 @@ namespace PriviTro
             {
                 try
                 {
-                    hit = System.IO.File.ReadAllText("c:\\dev\\tracking.txt");
+                    hit = System.IO.File.ReadAllText(App.ResolveFileName("{app.private}/tracking.txt"));
                 }
                 catch (Exception)
                 {
@@ -36,7 +36,7 @@ namespace PriviTro
             }
             if (hit.Contains(line)) return;
             hit += line;
-            System.IO.File.AppendAllText("c:\\dev\\tracking.txt", line + "\r\n");
+            System.IO.File.AppendAllText(App.ResolveFileName("{app.private}/tracking.txt"), line + "\r\n");
         }
     }
 }

@@ -64,7 +64,8 @@ namespace PriviTro
         {
             if (timerID != 0)
                 return;
-            timerID = Node.SetTimeout(5000, onTimer);
+            // Close must run on the UI thread that made the form.
+            timerID = Node.SetUITimeout(5000, onTimer);
         }
 
         void onTimer()

@@ -120,6 +120,9 @@ namespace PriviTro
         void Attach(WebSocket s)
         {
             ws = s;
+            // A connection lives until one side closes it; the HTTP server's idle limit is for requests.
+            if (s.Socket != null)
+                s.Socket.IdleTimeAllowed = 0;
             ConnectTime = DateTime.Now;
             try
             {
@@ -478,7 +481,10 @@ namespace PriviTro
             ch.NetworkID = pkt.TheirNetworkID;
             ch.LocalDestination = to;
             // An empty sender is the peer itself, known by its login.
-            ch.RemoteDestination = from.IsEmpty ? null : from;
+            Destination peer = RemoteDevice.Destination;
+            if (from.IsEmpty)
+                from = peer == null || RemoteUserName == null ? null : new Destination(peer.User, peer.Service);
+            ch.RemoteDestination = from;
             channels[ch.ChannelID] = ch;
             if (takeCommands)
                 ch.Listen(this, "input", onCommandInput);
@@ -622,6 +628,8 @@ namespace PriviTro
             {
                 RemoteDevice.Destination = new Destination(user, device);
                 ConnectionManager.AddConnection(user, this);
+                if (ch.RemoteDestination == null)
+                    ch.RemoteDestination = new Destination(user, device);
             }
             CmdLoginResponse res = new CmdLoginResponse();
             res.UserName = user;

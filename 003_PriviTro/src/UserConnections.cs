@@ -36,7 +36,7 @@ namespace PriviTro
             {
                 foreach (Connection c in Connections.ToArray())
                 {
-                    if (c.Status == ConnectionStatus.Offline || c.Status == ConnectionStatus.NotPossible)
+                    if (c.Status == ConnectionStatus.Offline || c.Status == ConnectionStatus.NotPossible || c.Status == ConnectionStatus.Disconnected)
                     {
                         Connections.Remove(c);
                         c.Dispose();

@@ -415,7 +415,7 @@ namespace DokanNetMirror
 
                 // Paths under \Device are answered as directories without asking the remote
                 // service.
-                if (mode == FileMode.Open && fixedFileName.StartsWith("\\Device"))
+                if (mode == FileMode.Open && (fixedFileName == "\\Device" || fixedFileName.StartsWith("\\Device\\")))
                 {
                     App.Log(" \\Device - return Success");
                     info.IsDirectory = true;
@@ -1880,6 +1880,7 @@ namespace DokanNetMirror
                         cache.LastWriteTime = og.LastWriteTime;
                         cache.Length = og.Length;
                         cache.CacheResult = NtStatus.Success;
+                        cache.Exists = true;
                         cache.SetFresh();
                         cache.Close();
                         App.Log("to: " + cache.Debug());

@@ -960,7 +960,9 @@ namespace NodeNet
 			if(nAutoFlush == 0)
 				Flush();
 
-			if(wantClose)
+			// Under Mono a send still in flight fails once the socket is shut down, so the close
+			// waits for the writes to finish (their completion wakes the loop).
+			if(wantClose && (NativeSocket == null || NativeSocket.pendingWrites == 0))
 			{
 				wantClose = false;
 				Native.socket_close(Handle);

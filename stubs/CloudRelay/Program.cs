@@ -37,7 +37,7 @@ namespace CloudRelay
 
             App._Server = new Server();
             App._Server.Modules = new List<Module>();
-            foreach (Module m in new Module[] { new RelayModule(), new RoomsModule() })
+            foreach (Module m in new Module[] { new RelayModule(), new RoomsModule(), new FilesModule(), new SharesModule(), new UdpModule(), new DokanModule() })
             {
                 App._Server.Modules.Add(m);
                 m.Init();
@@ -57,6 +57,7 @@ namespace CloudRelay
                     });
                     con.SetIncomingSocket(new WebSocket(e));
                 });
+                RelayHttp.AddRoutes(http);
                 int port = App.Config.GetIntValue("relay", "port", 1900);
                 http.Listen(IPAddress.Loopback, port);
                 Console.WriteLine("Relay listening on 127.0.0.1:" + http.Sockets[0].LocalEndPoint.Port);

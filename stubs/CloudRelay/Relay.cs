@@ -1,7 +1,8 @@
 // Stand-in for the cloud relay, which is an outside server and not part of this tree. It does
 // the relay's work for the calls the device code makes, on the project's own NodeNet and
 // protocol classes: accounts from a plain file, sign-in, the map of online devices, direct
-// links and their tokens, and the relay of channels between two devices of a user.
+// links and their tokens, the relay of channels between devices, the users' /cloud/ files with
+// their change room, shares and port-forward lists, and /u/ links and help pages over HTTP.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -55,6 +56,25 @@ namespace CloudRelay
                 Passwords[parts[0].ToUpper()] = parts[1];
                 UserNames[parts[0].ToUpper()] = parts[0];
             }
+        }
+
+        static Dictionary<string, Account> accounts = new Dictionary<string, Account>();
+
+        /// <summary>
+        /// The account of a user of the accounts file; null for anyone else.
+        /// </summary>
+        public static Account GetAccount(string user)
+        {
+            if (user == null || !UserNames.ContainsKey(user.ToUpper()))
+                return null;
+            Account a;
+            if (!accounts.TryGetValue(user.ToUpper(), out a))
+            {
+                a = new Account();
+                a.UserName = UserNames[user.ToUpper()];
+                accounts[user.ToUpper()] = a;
+            }
+            return a;
         }
 
         public static Dictionary<string, OnlineDevice> GetDevices(string user)

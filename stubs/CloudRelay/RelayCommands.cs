@@ -97,7 +97,11 @@ namespace CloudRelay
             }
             if (target.User.ToUpper() != Caller.User.ToUpper())
             {
-                Deny();
+                // Another user's device is reached through the relay only.
+                CmdGetServiceLinkResponse relayed = new CmdGetServiceLinkResponse();
+                relayed.DeviceID = target.User.ToUpper() + "/" + target.Name;
+                relayed.Links = new List<CmdGetServiceLinkAddress>();
+                Finish("OK", relayed);
                 return;
             }
 

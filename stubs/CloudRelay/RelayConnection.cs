@@ -50,7 +50,12 @@ namespace CloudRelay
 
             if (toCloud)
             {
-                AcceptChannel(pkt, to, from, true, 1);
+                // Commands on a user's cloud act for that user, whoever asks.
+                Account account = Relay.GetAccount(to.User);
+                if (account == null)
+                    RefuseChannel(pkt);
+                else
+                    AcceptChannel(pkt, to, from, true, 1).LocalAccount = account;
                 return;
             }
 
@@ -150,6 +155,7 @@ namespace CloudRelay
         {
             if (Device != null && Device.Connection == this)
                 Device.Connection = null;
+            CloudFileLock.ReleaseAll(this);
         }
     }
 }
