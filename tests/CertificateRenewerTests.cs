@@ -25,7 +25,7 @@ public class CertificateRenewerTests
 
     static string CertificateServedAt(int port)
     {
-        using (var tcp = new TcpClient("127.0.0.1", port))
+        using (var tcp = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 5000, SendTimeout = 5000 })
         using (var ssl = new SslStream(tcp.GetStream(), false, (s, c, ch, e) => true))
         {
             ssl.AuthenticateAsClient("localhost");
@@ -43,7 +43,7 @@ public class CertificateRenewerTests
         // A testing device downloads its renewed certificate from [http] ssl.testpfxurl.
         using (var sink = new HttpSink((path, body) => (path == "/t1.pfx" ? 200 : 404, path == "/t1.pfx" ? renewed : new byte[0])))
         using (var device = new DeviceProcess("DeviceA", extraIni: "[server]\ntesting=Y\nlog=Y\n[http]\nssl.port=" + sslPort + "\nssl.pfx=" + pfx
-            + "\nssl.pfxpassword=test\nssl.testpfxurl=http://127.0.0.1:" + sink.Port + "/t1.pfx\n"))
+            + "\nssl.pfxpassword=test\nssl.servername=localhost\nssl.testpfxurl=http://127.0.0.1:" + sink.Port + "/t1.pfx\n"))
         {
             string subject = null;
             for (int i = 0; i < 100 && subject != "CN=renewed"; i++)

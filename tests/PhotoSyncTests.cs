@@ -1,12 +1,56 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using NodeNet;
+using PriviTro;
 using Xunit;
 using Assert = Xunit.Assert;
 
 public class PhotoSyncTests
 {
+    /// <summary>
+    /// As the device's own UI: joins its room DEVICEA-CLIENT, runs the native commands on another
+    /// channel and collects the photo.update posts until one contains the text.
+    /// </summary>
+    static List<string> Updates(int port, string until, params string[] commands)
+    {
+        var updates = new List<string>();
+        Loop.Run(() =>
+        {
+            var ws = new WebSocket("ws://127.0.0.1:" + port + "/mydrive/ws", 5000);
+            ws.ListenOnce(updates, "connect", o =>
+            {
+                var con = new Connection("TESTER", true);
+                con.SetOutgoingClientSocket(ws);
+                con.GetControlChannel(e => e.Channel.ExecuteCommand(DeviceClient.AliceLogin).ThenOnEvent(p =>
+                {
+                    e.Channel.SetBufferedMode();
+                    e.Channel.OnInput(input =>
+                    {
+                        if (!input.IsText)
+                            return;
+                        RoomPost post = input.Text.StartsWith("OK") ? null : Json.TryParse<RoomPost>(input.Text);
+                        if (post == null)
+                            con.GetControlChannel(c => commands.Aggregate(new Promise().Resolve(),
+                                (done, command) => done.ThenOnEvent(x => c.Channel.ExecuteCommand(command))));
+                        else if (post.Name == "photo.update")
+                            updates.Add(post.Content);
+                        if (post != null && post.Content.Contains(until))
+                        {
+                            ws.Close();
+                            Loop.Done();
+                        }
+                    });
+                    e.Channel.Execute("room.join DeviceA-CLIENT");
+                    return null;
+                }));
+            });
+        }, 60000);
+        return updates;
+    }
+
     [Fact]
-    public void PhotosOfACameraFolderAreCopiedToTheTargetInDevicesIniOnce()
+    public void PhotosOfTheCameraFolderGoToTheTargetInDevicesIniOnceAndPauseStopsIt()
     {
         using (var relay = new RelayProcess())
         {
@@ -14,24 +58,36 @@ public class PhotoSyncTests
             Directory.CreateDirectory(Path.GetDirectoryName(ini));
             File.WriteAllText(ini, "[DeviceA]\nphotosyncfromfolder=/DeviceA/docs\nphotosynctofolder=/alice@example.com/DeviceB/docs/photos\n"
                 + "photosyncwifionly=0\nphotosyncdirectonly=0\nphotosynclastsynctimestamp=\nphotosyncpaused=0\n");
-            using (var a = new DeviceProcess("DeviceA", relay, "[server]\nlog=Y\n"))
-            using (var b = new DeviceProcess("DeviceB", relay, "[server]\nlog=Y\n"))
+            using (var a = new DeviceProcess("DeviceA", relay))
+            using (var b = new DeviceProcess("DeviceB", relay))
             {
+                // B, signed in, adds its own photo sync keys (sign-in starts photo sync there).
+                Assert.True(DeviceProcess.Until(() => File.ReadAllText(ini).Contains("[DeviceB]\nphotosyncfromfolder=/DeviceB/Camera")));
                 string camera = Path.Combine(a.Docs, "Camera");
+                string photos = Path.Combine(b.Docs, "photos");
                 Directory.CreateDirectory(camera);
+                Directory.CreateDirectory(photos);
                 File.WriteAllText(Path.Combine(camera, "p1.jpg"), "photo one");
                 File.WriteAllText(Path.Combine(camera, "p2.jpg"), "photo two");
-                Directory.CreateDirectory(Path.Combine(b.Docs, "photos"));
+                File.SetLastWriteTimeUtc(Path.Combine(camera, "p1.jpg"), new System.DateTime(2024, 5, 1, 10, 0, 0));
+                const string Start = "native {\"command\":\"photosync.start\",\"p1\":\"userinitiated\"}";
+
+                var first = Updates(a.Port, " - Updated", Start);
+                Assert.Contains(first, u => u.Contains("\"syncstate\":\"active.copy\""));
+                Assert.Equal("photo one", File.ReadAllText(Path.Combine(photos, "p1.jpg")));
+                Assert.Equal("photo two", File.ReadAllText(Path.Combine(photos, "p2.jpg")));
+                string newest = Node.GetTimeStamp(File.GetLastWriteTimeUtc(Path.Combine(camera, "p2.jpg")));
+                Assert.True(DeviceProcess.Until(() => File.ReadAllText(ini).Contains("photosynclastsynctimestamp=" + newest + "\n")));
+
+                File.Delete(Path.Combine(photos, "p1.jpg"));
+                Updates(a.Port, " - Nothing to update", Start);
+                Assert.False(File.Exists(Path.Combine(photos, "p1.jpg")));
+
+                File.WriteAllBytes(Path.Combine(camera, "p3.jpg"), new byte[30000000]);
+                Updates(a.Port, "\"syncstate\":\"paused\"", Start, "native {\"command\":\"photosync.pause\"}");
                 System.Threading.Thread.Sleep(3000);
-                var r = DeviceClient.Run(a.Port, DeviceClient.AliceLogin, "native {\"command\":\"photosync.start\",\"p1\":\"userinitiated\"}");
-                Assert.Equal("OK", r[1]);
-                string photos = Path.Combine(b.Docs, "photos");
-                bool ok = DeviceProcess.Until(() => File.Exists(Path.Combine(photos, "p2.jpg")));
-                File.WriteAllText("/tmp/sync-a.log", a.Log); File.WriteAllText("/tmp/sync-b.log", b.Log);
-                Assert.True(ok);
-                Assert.True(DeviceProcess.Until(() => File.ReadAllText(ini).Contains("photosynclastsynctimestamp=2")));
-                System.Threading.Thread.Sleep(2000);
-                File.WriteAllText("/tmp/sync-a.log", a.Log); File.WriteAllText("/tmp/sync-b.log", b.Log);
+                string p3 = Path.Combine(photos, "p3.jpg");
+                Assert.True(!File.Exists(p3) || new FileInfo(p3).Length < 30000000);
             }
         }
     }

@@ -10,6 +10,7 @@ namespace PriviTro {
 		public long TotalBytesToCopy;
 		public long TotalBytesCopied;
 		public long TotalBytesSkipped;
+		string fileError;
 
 		protected override void Start() {
 			NodeNet.Node.AssertIsEventThread();
@@ -44,6 +45,11 @@ namespace PriviTro {
 			}
 			if (ia.Text.StartsWith("STAT ")) {
 				return;							// Let the node connection handler have it.
+			} else if (ia.Text.StartsWith("- ")) {
+				// One file failed and the copying device goes on with the next; the copy ends with this error.
+				CmdCopyError e = NodeNet.Json.TryParse<CmdCopyError>(ia.Text.Substring(2));
+				if (e != null && fileError == null) fileError = e.error;
+				return;
 			} else if (ia.Text.StartsWith("P ")) {
 				CopyQueue[CurrentIndex].Action = "prompt";
 				CallCallbackNow();
@@ -81,6 +87,10 @@ namespace PriviTro {
 				CallCallbackNow();
 			} else {
 				if (ia.Text == "OK") {
+					if (fileError != null) {
+						Finish(fileError);
+						return;
+					}
 					UpdateCopied(null);
 				}
 				Finish(ia.Text);

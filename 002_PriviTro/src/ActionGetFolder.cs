@@ -20,10 +20,7 @@ namespace PriviTro {
 		}
 
 		protected override void OnGotChannel() {
-			if (RemoteChannel == null) {
-				Finish("errOffline");
-				return;
-			}
+			if (RemoteChannel == null) return;	// gotChannel has finished it with errOffline
 			RemoteChannel.SetBufferedMode();
 			RemoteChannel.OnInput(onListRemote);
 

@@ -23,6 +23,8 @@ namespace PriviTro
         void onLogin()
         {
             PhotoSyncModule.Init();
+            // So are the folder syncs kept on this device, once their list is up to date.
+            FolderSync.RefreshSyncsFromCloud(FolderSync.ExecuteRunningSyncs);
         }
 
         public virtual string GetConnectionType()

@@ -8,6 +8,7 @@ namespace PriviTro {
     public bool Locked;
     Promise pLoad;
     Promise pSave;
+    protected Promise PendingSave { get { return pSave; } }
 
     public CloudFile() {
     }
@@ -22,10 +23,11 @@ namespace PriviTro {
       Node.Log("CloudFile.Load " + FileName + " " + Environment.StackTrace);
       Assert.IsNull(pSave, "Can't call Load when Save is pending");
       if (pLoad != null) return pLoad;
-      pLoad = new Promise();
+      // Kept apart from pLoad, which is cleared when the channel fails before GetChannelTo returns.
+      Promise p = pLoad = new Promise();
       pLoad.SetObjectValue("file", this);
       ConnectionManager.GetChannelTo(new MyDrivePath(FileName), onGotChannel, 1);
-      return pLoad;
+      return p;
     }
     void onGotChannel(ConnectionNewChannelArgs e) {
       ApiChannel channel = e.Channel;

@@ -224,6 +224,12 @@ namespace PriviTro
 		{
 			if (App.Client.IsLoggedIn)
 			{
+				// A load is refused while a save is pending, so the refresh waits until the save ends.
+				if (PendingSave != null)
+				{
+					PendingSave.Then(delegate (Promise p) { Node.NextTick(doRefresh2); return null; });
+					return;
+				}
 				Node.Log("doRefresh2a " + FileName);
 				Load();
 			}

@@ -303,7 +303,9 @@ public class CmdCopy : MyDriveCmd {
 
 		if(this.Channel != null) {
 			_ch = Channel;
-			Channel.Listen(this, "input", onChannelInput);
+			// Taken with OnInput, so that "cancel" and the overwrite answers reach this command and
+			// not the connection's reader of new commands.
+			Channel.OnInput(delegate (ConnectionInputArgs e) { onChannelInput(e); });
 			Channel.Listen(this, "close", onClientChannelClosed);
 			Channel.SetBufferedMode();
 		}

@@ -115,9 +115,12 @@ namespace PriviTro
 			Finish("OK", x);
 		}
 
+		/// <summary>
+		/// In lower case, as the device names in the conflict copies that Sync names.
+		/// </summary>
 		private string LocalMachineName
 		{
-			get { return App.DeviceName; }
+			get { return App.DeviceName.ToLower(); }
 		}
 
 		void resolveModifiedConflict(string conflict)

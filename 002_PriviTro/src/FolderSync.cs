@@ -74,8 +74,19 @@ namespace PriviTro
 		/// <returns></returns>
 		public static List<FolderSync> GetAllSyncs()
 		{
-			return null;
+			var list = new List<FolderSync>();
+			if (!Directory.Exists(GetPath())) return list;
+			foreach (string f in Directory.GetFiles(GetPath(), "sync.*"))
+			{
+				var x = NodeNet.Json.TryParse<SyncOptions>(File.ReadAllText(f, Encoding.UTF8));
+				if (x != null && x.name != null)
+					Load(x.name, (FolderSync sync, string result) => { if (sync != null) list.Add(sync); });
+			}
+			return list;
 		}
+
+		/// <summary>Names of the syncs whose last pass failed; a sync is tried again once it is saved again.</summary>
+		static HashSet<string> failed = new HashSet<string>();
 
 		/// <summary>
 		/// Get all existing, non-paused syncs that have not failed.
@@ -84,16 +95,42 @@ namespace PriviTro
 		/// <returns></returns>
 		public static List<FolderSync> GetRunningSyncs()
 		{
-			return null;
+			lock (failed)
+				return GetAllSyncs().FindAll(s => !s.Paused && !failed.Contains(s.Name.ToLower()));
 		}
 
 		/// <summary>
 		/// Pull any changes from the cloud that form multi-laptop syncs.
+		/// No sync definitions are kept in the cloud yet, so the local list is already the latest.
 		/// </summary>
 		public static void RefreshSyncsFromCloud(NodeNet.GCallbackNoArgs cb = null)
 		{
-
+			if (cb != null) cb();
 		}
+
+		/// <summary>
+		/// Runs a pass of each running sync, one after the other (those for Wi-Fi only, only on
+		/// Wi-Fi); each result, such as a failed pass's error, is logged.
+		/// </summary>
+		public static void ExecuteRunningSyncs()
+		{
+			// One round at a time: a sign-in during a round adds no second one.
+			if (executing) return;
+			executing = true;
+			var queue = new Queue<FolderSync>(GetRunningSyncs().FindAll(s => !s.WiFiOnly || App.Native.GetConnectionType().StartsWith("WIFI")));
+			FolderSyncCallback next = null;
+			next = (FolderSync done, string result) =>
+			{
+				if (done != null)
+					NodeNet.Node.Log("Folder sync '" + done.Name + "': " + result, "ExecuteRunningSyncs");
+				if (queue.Count > 0)
+					queue.Dequeue().Execute(next);
+				else
+					executing = false;
+			};
+			next(null, null);
+		}
+		static bool executing;
 
 		/// <summary>
 		/// Load a sync from its name.
@@ -173,6 +210,7 @@ namespace PriviTro
 			// save it locally
 			App.CreateFolder(GetPath());
 			File.WriteAllText(GetFileName(Name), NodeNet.Json.Stringify(x), Encoding.UTF8);
+			lock (failed) failed.Remove(Name.ToLower());
 			if (cb != null) cb.Invoke(this, "ok");
 		}
 
@@ -183,6 +221,24 @@ namespace PriviTro
 
 			// sync it
 			var engine = new Sync();
+			// A finished pass reports "ok" and keeps its time, or reports its first error and
+			// counts as failed (unless a device was only offline).
+			engine.OnComplete(() =>
+			{
+				string result = "ok";
+				if (engine.Errors != null && engine.Errors.Count > 0)
+				{
+					result = engine.Errors[0].Code + " " + engine.Errors[0].Text;
+					if (engine.Errors[0].Code != "errOffline")
+						lock (failed) failed.Add(Name.ToLower());
+				}
+				else
+				{
+					LastSyncTimestamp = NodeNet.Node.GetTimeStamp();
+					Save();
+				}
+				if (cb != null) cb.Invoke(this, result);
+			});
 			engine.Process(x, App.LocalAccount);
 		}
 	}

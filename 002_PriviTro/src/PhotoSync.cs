@@ -661,8 +661,8 @@ namespace PriviTro
         string lastts;
 
         /// <summary>
-        /// Only the first call writes through the locked file; later ones only update lastts and
-        /// trigger the direct save.
+        /// Only the first call locks the file; later ones while it is locked and saved only update
+        /// lastts, which that round writes.
         /// </summary>
         void SetLastSyncTimeStamp(string ts)
         {
@@ -676,19 +676,20 @@ namespace PriviTro
             file.Lock().Then(delegate (Promise p) {
                 if (file.Locked)
                 {
-                    file.Ini.SetValue(App.DeviceName, "photosynclastsynctimestamp", ts);
-                    file.Save();
+                    // The newest time asked for while the lock was awaited is the one written; a
+                    // newer one asked for during the save is written by another round after it.
+                    string saving = lastts;
+                    file.Ini.SetValue(App.DeviceName, "photosynclastsynctimestamp", saving);
+                    file.Save().Then(delegate (Promise p2) {
+                        string next = lastts;
+                        lastts = null;
+                        if (next != saving)
+                            Node.NextTick(delegate () { SetLastSyncTimeStamp(next); });
+                        return null;
+                    });
                 }
                 return null;
             });
-
-            // Even if the file is not locked, we can still cause a "save" to happen
-            // it'll just get dirty-checked and all the waiting 
-            // save operations will be aborted
-
-            CloudIniFile file2 = CloudIniFiles.Get("/cloud/.private/devices.ini", null, null);
-            file2.Ini.SetValue(App.DeviceName, "photosynclastsynctimestamp", ts);
-            file2.Save();
         }
 
         string GetCurrentTime()

@@ -253,18 +253,29 @@ namespace PriviTro
 		}
 
 		/// <summary>
+		/// Until devices.ini has been loaded there is no Ini, so the options wait for one load
+		/// (the defaults are used if it fails).
+		/// </summary>
+		public static Promise GetOptions()
+		{
+			CloudIniFile file = CloudIniFiles.Get("/cloud/.private/devices.ini");
+			if (file.Ini == null)
+				return file.Load().Then(delegate (Promise l) { return ReadOptions(file.Ini); });
+			return ReadOptions(file.Ini);
+		}
+
+		/// <summary>
 		/// The promise is resolved before it is returned. With no section for this device, the
 		/// defaults of PhotoSyncOptions are used.
 		/// </summary>
-		public static Promise GetOptions()
+		static Promise ReadOptions(IniFile ini)
 		{
 			Promise p = new Promise();
 
 			Node.Log("PhotoSyncModule.GetOptions...", "GetOptions");
 			PhotoSyncOptions opts = new PhotoSyncOptions();
 
-			IniFile ini = CloudIniFiles.Get("/cloud/.private/devices.ini").Ini;
-			IniSection section = ini.FindSection(App.DeviceName);
+			IniSection section = ini == null ? null : ini.FindSection(App.DeviceName);
 			if (section != null)
 			{
 				opts.FromFolderMD = section.GetValue("photosyncfromfolder");

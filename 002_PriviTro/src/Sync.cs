@@ -17,6 +17,7 @@ namespace PriviTro
         private GCallbackNoArgs         _OnComplete;
         private string                  remoteMachineName;
         private SyncFolder              rootFolder;
+        private string                  listResult;
 
         public Sync()
         {
@@ -102,6 +103,7 @@ namespace PriviTro
                 action.Folder = path;
                 action.Recursive = true;
                 action.Go((Action a) => {
+                    if (a.Result != "OK") listResult = a.Result;
                     ListFolderResult(folder, action.Root, isPrime);
                     cb(folder);
                 });
@@ -243,6 +245,17 @@ namespace PriviTro
         void ProcessAfterGetFolder(SyncFolder folder)
         {
             rootFolder = folder;
+            // A missing root folder (or one on a device that is offline) is reported and nothing
+            // is copied or deleted, since all its files would otherwise look deleted.
+            if (!folder.AlphaExists || !folder.PrimeExists)
+            {
+                string missing = folder.AlphaExists ? opt.primeFolder : opt.alphaFolder;
+                Errors = new List<SyncError>();
+                if (listResult == "errOffline") AddError("errOffline", "'" + missing + "' is not online.");
+                else AddError("errNotFound", "Folder '" + missing + "' does not exist.");
+                _OnComplete();
+                return;
+            }
             paused = 1;
 
             SyncAlphaToPrime(new SyncState(folder));

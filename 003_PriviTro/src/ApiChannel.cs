@@ -948,6 +948,8 @@ namespace PriviTro
 
         public void Ping()
         {
+            if (Connection == null)
+                return;
             Connection.Ping(this);
         }
 
