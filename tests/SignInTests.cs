@@ -14,6 +14,12 @@ public class SignInTests
         using (var b = new DeviceProcess("DeviceB", relay, ip: bIp))
         {
             File.WriteAllText(Path.Combine(b.Docs, "b.txt"), "file on B");
+            // Both have signed in and B has told the relay its link, if it has one.
+            Assert.True(DeviceProcess.Until(() =>
+            {
+                var links = DeviceClient.Run(relay.Port, DeviceClient.AliceLogin, "getservicelink {\"device\":\"DeviceA\"}", "getservicelink {\"device\":\"DeviceB\"}");
+                return links[1].Contains("ws://") && links[2].StartsWith("OK") && (bIp == "" || links[2].Contains("ws://"));
+            }));
             var replies = DeviceClient.Run(a.Port, DeviceClient.AliceLogin, ListB, StatsB, "list {\"name\":\"/\"}");
             replies.Add(b.Port.ToString());
             return replies.ToArray();
