@@ -8,30 +8,19 @@ namespace PriviTro
 	/// The start of the device app. Options: --config=FILE names the ini file (default
 	/// ~/.privitro/privitro.ini). All arguments are also kept in App.Args for the server.
 	/// </summary>
-	static class Program
+	public static class Program
 	{
 		[STAThread]
 		static int Main(string[] args)
 		{
 			try
 			{
-				// The event loop asserts that a UI system was chosen before it starts.
-				Node.InitWinForms();
-				App.Args = args;
-				App.Config = LoadConfig(args);
-				// NativeApp's base listens on App.Events, so it must exist first.
-				App.Events = new EventEmitter();
-				App.Dependencies = new DependencyController();
-				App.Init();
+				InitApp(args);
 				// The file manager entries start the program with a verb, which runs and ends.
 				int verb = ShellVerbs.Run(args);
 				if (verb != -1)
 					return verb;
-				// [server] log=Y writes what the program logs to the log file that OpenLog shows.
-				if (App.Config.GetValue("server", "log", "N") == "Y")
-					Node.Events.Listen(App.Events, "log", delegate (object e) { App.LogToFile(((LogArgs)e).Text); });
-				new NativeApp();
-				App._Server = new Server();
+				CreateServer();
 
 				// Run starts the server and then the WinForms message loop until Exit.
 				PriviTroTray tray = new PriviTroTray();
@@ -45,6 +34,33 @@ namespace PriviTro
 				Console.WriteLine(ex.ToString());
 				return 1;
 			}
+		}
+
+		/// <summary>
+		/// The app's state before anything runs: arguments, config, events and dependencies.
+		/// </summary>
+		public static void InitApp(string[] args)
+		{
+			// The event loop asserts that a UI system was chosen before it starts.
+			Node.InitWinForms();
+			App.Args = args;
+			App.Config = LoadConfig(args);
+			// NativeApp's base listens on App.Events, so it must exist first.
+			App.Events = new EventEmitter();
+			App.Dependencies = new DependencyController();
+			App.Init();
+		}
+
+		/// <summary>
+		/// The native side and the server, which Run (or a host) then starts.
+		/// </summary>
+		public static void CreateServer()
+		{
+			// [server] log=Y writes what the program logs to the log file that OpenLog shows.
+			if (App.Config.GetValue("server", "log", "N") == "Y")
+				Node.Events.Listen(App.Events, "log", delegate (object e) { App.LogToFile(((LogArgs)e).Text); });
+			new NativeApp();
+			App._Server = new Server();
 		}
 
 		/// <summary>

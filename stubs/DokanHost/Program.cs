@@ -29,16 +29,8 @@ namespace DokanHost
             try
             {
                 // PriviTro's Program.Main, without the tray.
-                Node.InitWinForms();
-                App.Args = args;
-                App.Config = LoadConfig(args);
-                App.Events = new EventEmitter();
-                App.Dependencies = new DependencyController();
-                App.Init();
-                if (App.Config.GetValue("server", "log", "N") == "Y")
-                    Node.Events.Listen(App.Events, "log", delegate (object e) { App.LogToFile(((LogArgs)e).Text); });
-                new NativeApp();
-                App._Server = new Server();
+                PriviTro.Program.InitApp(args);
+                PriviTro.Program.CreateServer();
 
                 // Mounted once signed in, on the event thread, as DokanModule mounts.
                 Mirror mirror = null;
@@ -91,26 +83,6 @@ namespace DokanHost
                 Console.WriteLine(ex.ToString());
                 return 1;
             }
-        }
-
-        /// <summary>
-        /// The ini file named by --config=FILE, or ~/.privitro/privitro.ini, as PriviTro loads it.
-        /// </summary>
-        static IniFile LoadConfig(string[] args)
-        {
-            string fileName = "~/.privitro/privitro.ini";
-            foreach (string arg in args)
-            {
-                if (arg.StartsWith("--config="))
-                    fileName = arg.Substring("--config=".Length);
-            }
-            fileName = Path.GetFullPath(App.ResolveFileName(fileName));
-            App.CreateFolder(Path.GetDirectoryName(fileName));
-
-            IniFile ini = new IniFile();
-            if (!ini.Load(fileName))
-                Console.WriteLine("No config at " + fileName + ", starting with an empty one.");
-            return ini;
         }
     }
 }
