@@ -47,6 +47,32 @@ static class DeviceClient
     }
 
     /// <summary>
+    /// Reads each reply on the channel up to its EOF, text and binary apart, and calls next after
+    /// each one.
+    /// </summary>
+    public static void ReadReplies(ApiChannel ch, List<Reply> replies, System.Action next)
+    {
+        var text = new StringBuilder();
+        var data = new MemoryStream();
+        ch.SetFullPacketMode();
+        ch.OnInput(input =>
+        {
+            if (input.IsEOF)
+            {
+                replies.Add(new Reply { Text = text.ToString(), Data = data.ToArray() });
+                text.Clear();
+                data.SetLength(0);
+                next();
+            }
+            else if (input.IsText)
+                text.Append(input.Text);
+            else if (input.IsBinary)
+                data.Write(input.Data, input.Offset, input.Length);
+            input.ConsumeAll();
+        });
+    }
+
+    /// <summary>
     /// One reply read off a channel up to its EOF: its text frames and its binary frames apart.
     /// </summary>
     public class Reply
@@ -89,8 +115,6 @@ static class DeviceClient
                 {
                     ApiChannel ch = e.Channel;
                     var queue = new Queue<object>(steps);
-                    var text = new StringBuilder();
-                    var data = new MemoryStream();
                     GCallbackNoArgs next = null;
                     next = () =>
                     {
@@ -123,22 +147,7 @@ static class DeviceClient
                         next();
                         return;
                     }
-                    ch.SetFullPacketMode();
-                    ch.OnInput(input =>
-                    {
-                        if (input.IsEOF)
-                        {
-                            replies.Add(new Reply { Text = text.ToString(), Data = data.ToArray() });
-                            text.Clear();
-                            data.SetLength(0);
-                            next();
-                        }
-                        else if (input.IsText)
-                            text.Append(input.Text);
-                        else if (input.IsBinary)
-                            data.Write(input.Data, input.Offset, input.Length);
-                        input.ConsumeAll();
-                    });
+                    ReadReplies(ch, replies, () => next());
                     next();
                 };
                 var login = new Queue<object>(steps);

@@ -121,20 +121,14 @@ public class DriveTests
         }
     }
 
-    class Reply
-    {
-        public string Text = "";
-        public byte[] Data = new byte[0];
-    }
-
     /// <summary>
     /// Sends command lines on one channel to the device, a byte[] step right after the command
     /// before it (as the drive sends a write's data), and reads each reply up to its EOF, text and
     /// binary apart; a null step reads one more reply part (an open's data follows its reply).
     /// </summary>
-    static List<Reply> RunDokan(int port, params object[] steps)
+    static List<DeviceClient.Reply> RunDokan(int port, params object[] steps)
     {
-        var replies = new List<Reply>();
+        var replies = new List<DeviceClient.Reply>();
         Loop.Run(() =>
         {
             var ws = new WebSocket("ws://127.0.0.1:" + port + "/mydrive/ws", 5000);
@@ -146,8 +140,6 @@ public class DriveTests
                 {
                     ApiChannel ch = e.Channel;
                     var queue = new Queue<object>(steps);
-                    var text = new StringBuilder();
-                    var data = new MemoryStream();
                     GCallbackNoArgs next = () =>
                     {
                         if (queue.Count == 0)
@@ -165,22 +157,7 @@ public class DriveTests
                             ch.Flush();
                         }
                     };
-                    ch.SetFullPacketMode();
-                    ch.OnInput(input =>
-                    {
-                        if (input.IsEOF)
-                        {
-                            replies.Add(new Reply { Text = text.ToString(), Data = data.ToArray() });
-                            text.Clear();
-                            data.SetLength(0);
-                            next();
-                        }
-                        else if (input.IsText)
-                            text.Append(input.Text);
-                        else if (input.IsBinary)
-                            data.Write(input.Data, input.Offset, input.Length);
-                        input.ConsumeAll();
-                    });
+                    DeviceClient.ReadReplies(ch, replies, () => next());
                     next();
                 });
             });
