@@ -17,11 +17,8 @@ static class DeviceClient
         var replies = new List<string>();
         Loop.Run(() =>
         {
-            var ws = new WebSocket("ws://127.0.0.1:" + port + "/mydrive/ws", 5000);
-            ws.ListenOnce(replies, "connect", o =>
+            Connect(port, "TESTER", (ws, con) =>
             {
-                var con = new Connection("TESTER", true);
-                con.SetOutgoingClientSocket(ws);
                 con.GetControlChannel(e =>
                 {
                     var steps = new Queue<string>(commands);
@@ -44,6 +41,20 @@ static class DeviceClient
             });
         }, 60000);
         return replies;
+    }
+
+    /// <summary>
+    /// Opens the program's own Connection on a device's WebSocket and runs body once it is up.
+    /// </summary>
+    public static void Connect(int port, string localDeviceName, System.Action<WebSocket, Connection> body)
+    {
+        var ws = new WebSocket("ws://127.0.0.1:" + port + "/mydrive/ws", 5000);
+        ws.ListenOnce(ws, "connect", o =>
+        {
+            var con = new Connection(localDeviceName, true);
+            con.SetOutgoingClientSocket(ws);
+            body(ws, con);
+        });
     }
 
     /// <summary>
@@ -106,11 +117,8 @@ static class DeviceClient
         var replies = new List<Reply>();
         Loop.Run(() =>
         {
-            var ws = new WebSocket("ws://127.0.0.1:" + port + "/mydrive/ws", 5000);
-            ws.ListenOnce(replies, "connect", o =>
+            Connect(port, "TESTER", (ws, con) =>
             {
-                var con = new Connection("TESTER", true);
-                con.SetOutgoingClientSocket(ws);
                 Connection_OnGetChannel run = e =>
                 {
                     ApiChannel ch = e.Channel;

@@ -131,11 +131,8 @@ public class DriveTests
         var replies = new List<DeviceClient.Reply>();
         Loop.Run(() =>
         {
-            var ws = new WebSocket("ws://127.0.0.1:" + port + "/mydrive/ws", 5000);
-            ws.ListenOnce(replies, "connect", o =>
+            DeviceClient.Connect(port, "TESTER", (ws, con) =>
             {
-                var con = new Connection("TESTER", true);
-                con.SetOutgoingClientSocket(ws);
                 con.GetControlChannel(e =>
                 {
                     ApiChannel ch = e.Channel;

@@ -83,11 +83,8 @@ public class MediaPlayerTests
         {
             Loop.Run(() =>
             {
-                var ws = new WebSocket("ws://127.0.0.1:" + port + "/mydrive/ws", 5000);
-                ws.ListenOnce(port, "connect", o =>
+                DeviceClient.Connect(port, "DeviceA", (ws, con) =>
                 {
-                    var con = new Connection("DeviceA", true);
-                    con.SetOutgoingClientSocket(ws);
                     con.GetControlChannel(e => e.Channel.ExecuteCommand(DeviceClient.AliceLogin).ThenOnEvent(p =>
                     {
                         con.RemoteDevice.Destination = new Destination("alice@example.com", "DeviceB");

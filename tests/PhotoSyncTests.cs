@@ -17,11 +17,8 @@ public class PhotoSyncTests
         var updates = new List<string>();
         Loop.Run(() =>
         {
-            var ws = new WebSocket("ws://127.0.0.1:" + port + "/mydrive/ws", 5000);
-            ws.ListenOnce(updates, "connect", o =>
+            DeviceClient.Connect(port, "TESTER", (ws, con) =>
             {
-                var con = new Connection("TESTER", true);
-                con.SetOutgoingClientSocket(ws);
                 con.GetControlChannel(e => e.Channel.ExecuteCommand(DeviceClient.AliceLogin).ThenOnEvent(p =>
                 {
                     e.Channel.SetBufferedMode();

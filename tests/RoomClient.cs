@@ -44,11 +44,8 @@ class RoomClient
         var rc = new RoomClient();
         Loop.Run(() =>
         {
-            var ws = new WebSocket("ws://127.0.0.1:" + port + "/mydrive/ws", 5000);
-            ws.ListenOnce(rc, "connect", o =>
+            DeviceClient.Connect(port, "TESTER", (ws, con) =>
             {
-                var con = new Connection("TESTER", true);
-                con.SetOutgoingClientSocket(ws);
                 con.GetControlChannel(e =>
                 {
                     ApiChannel ch = e.Channel;
