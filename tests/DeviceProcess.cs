@@ -71,6 +71,14 @@ class StartedProgram : IDisposable
             return r.ReadToEnd();
     }
 
+    /// <summary>
+    /// The exit code once the program has ended by itself (waiting up to 20 s), or null.
+    /// </summary>
+    public int? WaitForExit()
+    {
+        return process.WaitForExit(20000) ? process.ExitCode : (int?)null;
+    }
+
     public void Dispose()
     {
         try
@@ -142,10 +150,21 @@ class DeviceProcess : StartedProgram
 /// </summary>
 class RelayProcess : StartedProgram
 {
+    readonly string ini;
+
     public RelayProcess()
     {
         string accounts = Path.Combine(Folder, "accounts.txt");
         File.WriteAllText(accounts, "alice@example.com secret\nbob@example.com bobpw\n");
-        Start("CloudRelay.exe", "[relay]\nport=" + Port + "\naccounts=" + accounts + "\nfiles=" + Path.Combine(Folder, "files") + "\n", null);
+        ini = "[relay]\nport=" + Port + "\naccounts=" + accounts + "\nfiles=" + Path.Combine(Folder, "files") + "\n";
+        Start();
+    }
+
+    /// <summary>
+    /// Starts the relay, again after Dispose, on the same port.
+    /// </summary>
+    public void Start()
+    {
+        Start("CloudRelay.exe", ini, null);
     }
 }

@@ -270,6 +270,16 @@ public class FileCommandsTests : IClassFixture<FileCommandsTests.Devices>
         Assert.EndsWith("\nOK", OnA("copy {\"files\":[{\"name\":\"one.bin\"}],\"sourceFolder\":\"" + DA + "/copysrc\",\"to\":\"/bob@example.com/DeviceC/docs\",\"reportProgress\":\"true\"}")[0].Text);
         Assert.Equal(one, File.ReadAllBytes(Path.Combine(d.C.Docs, "one.bin")));
 
+        // Into a folder that is not there yet, which is made; a folder of A into the cloud.
+        var n = OnA(
+            "copy {\"files\":[{\"name\":\"one.bin\"}],\"sourceFolder\":\"" + DA + "/copysrc\",\"to\":\"" + DB + "/copynew\"}",
+            "copy {\"files\":[{\"name\":\"copyback\"}],\"sourceFolder\":\"/DeviceA/docs\",\"to\":\"/cloud/x\",\"reportProgress\":\"true\"}");
+        Assert.Equal("OK", n[0].Text);
+        Assert.Equal(one, File.ReadAllBytes(Path.Combine(d.B.Docs, "copynew", "one.bin")));
+        Assert.Contains("+ADD {\"name\":\"/ALICE@EXAMPLE.COM/DeviceA/docs/copyback/tree/inner/deep.txt\",\"size\":9}\n", n[1].Text);
+        Assert.EndsWith("\nOK", n[1].Text);
+        Assert.Equal("deep on B", File.ReadAllText(Path.Combine(d.Relay.Folder, "files", "alice@example.com", "x", "copyback", "tree", "inner", "deep.txt")));
+
         Assert.Equal("OK {}", r[3].Text);
         Assert.Equal("theirs", File.ReadAllText(Path.Combine(d.A.Docs, "sync", "x.txt")));
         Assert.False(File.Exists(Path.Combine(d.B.Docs, "sync", "x (conflict - deleted on DeviceA).txt")));
@@ -311,17 +321,56 @@ public class FileCommandsTests : IClassFixture<FileCommandsTests.Devices>
     public void IniGetSetAndSubscribeHereAndOnTheOtherDevice()
     {
         string set = "ini.set {\"ini\":\"test.ini\",\"section\":\"colors\",\"key\":\"sky\",\"value\":\"{0}\"}";
-        var a = OnA(set.Replace("{0}", "blue"), "ini.get {\"ini\":\"test.ini\"}", "ini.get {\"ini\":\"none.ini\"}", "ini.subscribe {}");
+        var a = OnA(set.Replace("{0}", "blue"), "ini.get {\"ini\":\"test.ini\"}", "ini.get {\"ini\":\"none.ini\"}", "ini.subscribe {\"ini\":\"none.ini\"}");
         var b = OnBThroughTheRelay(set.Replace("{0}", "grey"), "ini.get {\"ini\":\"test.ini\"}");
 
         Assert.Equal("OK {}", a[0].Text);
         Assert.Contains("\"lines\":[\"[colors]\",\"sky=blue\"]", a[1].Text);
         Assert.StartsWith("errNotFound", a[2].Text);
-        Assert.Equal("OK {}", a[3].Text);
+        Assert.Equal(a[2].Text, a[3].Text);
         Assert.Contains("sky=blue", File.ReadAllText(Path.Combine(d.A.Folder, "test.ini")));
         Assert.Equal("OK {}", b[0].Text);
         Assert.Contains("\"lines\":[\"[colors]\",\"sky=grey\"]", b[1].Text);
         Assert.Contains("sky=grey", File.ReadAllText(Path.Combine(d.B.Folder, "test.ini")));
+    }
+
+    [Fact]
+    public void IniSubscriberIsToldOfEachSetAndDeleteOfItsOwnIniFromAnotherChannel()
+    {
+        File.WriteAllText(Path.Combine(d.A.Folder, "watched.ini"), "");
+        // other.ini is set first: a post of it would come before those of watched.ini.
+        string set = "ini.set {\"ini\":\"{0}\",\"section\":\"s\",\"key\":\"k\"{1}}";
+        var sets = new Queue<string>(new[] { DeviceClient.AliceLogin, set.Replace("{0}", "other.ini").Replace("{1}", ",\"value\":\"1\""),
+            set.Replace("{0}", "watched.ini").Replace("{1}", ",\"value\":\"1\""), set.Replace("{0}", "watched.ini").Replace("{1}", "") });
+        var told = new List<string>();
+        Loop.Run(() => DeviceClient.Connect(d.A.Port, "TESTER", (ws, con) => con.GetControlChannel(sub =>
+            sub.Channel.ExecuteCommand(DeviceClient.AliceLogin).ThenOnEvent(p =>
+            {
+                sub.Channel.SetBufferedMode();
+                sub.Channel.OnInput(input =>
+                {
+                    if (!input.IsText)
+                        return;
+                    told.Add(input.Text);
+                    if (told.Count == 1)
+                        con.GetControlChannel(other =>
+                        {
+                            NodeNet.PromiseResolvedCallback next = null;
+                            next = q => sets.Count == 0 ? null : other.Channel.ExecuteCommand(sets.Dequeue()).ThenOnEvent(next);
+                            next(null);
+                        });
+                    if (told.Count == 3)
+                    {
+                        ws.Close();
+                        Loop.Done();
+                    }
+                });
+                sub.Channel.Execute("ini.subscribe {\"ini\":\"watched.ini\"}");
+                return null;
+            }))), 30000);
+
+        Assert.Equal("OK {}", told[0]);
+        Assert.All(told.Skip(1), t => Assert.Contains("\"name\":\"modify\",\"content\":\"watched.ini\"", t));
     }
 
     [Fact]

@@ -5,8 +5,8 @@ using Assert = Xunit.Assert;
 
 public class FolderSyncTests
 {
-    const string DA = "/alice@example.com/DeviceA/docs";
-    const string DB = "/alice@example.com/DeviceB/docs";
+    const string DA = "/DeviceA/docs";
+    const string DB = "/DeviceB/docs";
 
     /// <summary>
     /// A sync as the device keeps it in {app.private}/sync, copying new, modified and deleted

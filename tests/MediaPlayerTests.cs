@@ -8,8 +8,8 @@ using Assert = Xunit.Assert;
 
 public class MediaPlayerTests
 {
-    const string A = "/alice@example.com/DeviceA/docs/";
-    const string B = "/alice@example.com/DeviceB/docs/";
+    const string A = "/DeviceA/docs/";
+    const string B = "/DeviceB/docs/";
 
     const string Log = "[server]\nlog=Y\n";
 

@@ -115,18 +115,28 @@ public class NodeNetSqliteTests
         Assert.Equal(1, q.Delete());
         q.Release();
 
+        foreach (var (id, title) in new[] { (3L, "THREE"), (4L, "four") })
+        {
+            q = db.GetUpsertQuery();
+            q.BaseTable = "songs";
+            q.KeyFields.SetInt64("id", id);
+            q.Fields.SetText("title", title);
+            Assert.Equal(1, q.Upsert());
+            q.Release();
+        }
+
         q = db.GetSelectQuery();
         q.BaseTable = "songs";
         q.BatchSize = 10;
         q.AddWhere("id", FilterOperation.IsGreaterThanOrEqualTo, 2L);
         q.AddOrderBy("id");
         Assert.Equal("OK", q.Select());
-        Assert.Equal(new[] { "TWO", "three" }, new[] { q.GetString(0, 1), q.GetString(1, 1) });
+        Assert.Equal(new[] { "TWO", "THREE", "four" }, new[] { q.GetString(0, 1), q.GetString(1, 1), q.GetString(2, 1) });
         q.Release();
 
         q = db.GetSelectQuery();
         q.BaseTable = "songs";
-        Assert.Equal(2, q.Count());
+        Assert.Equal(3, q.Count());
         q.Release();
         db.Close();
     }

@@ -16,6 +16,7 @@ public class NodeNetWebSocketTests
             server.AddRoute("GET", "/ws", e =>
             {
                 var ws = new WebSocket(e);
+                ws.Write("hi");
                 ws.Listen(server, "data", o =>
                 {
                     var d = (WebSocketDataArgs)o;
@@ -47,7 +48,7 @@ public class NodeNetWebSocketTests
                 var d = (WebSocketDataArgs)o;
                 got.Add(d.OpCode == 1 ? d.Text : d.OpCode + ":" + d.Length + ":" + d.Data[0] + d.Data[299]);
                 d.ConsumeAll();
-                if (got.Count == 3)
+                if (got.Count == 4)
                 {
                     client.Close();
                     server.Close();
@@ -55,6 +56,6 @@ public class NodeNetWebSocketTests
                 }
             });
         });
-        Assert.Equal(new[] { "connect 0", "echo h\u00e9llo", "2:300:21" }, got);
+        Assert.Equal(new[] { "connect 0", "hi", "echo h\u00e9llo", "2:300:21" }, got);
     }
 }

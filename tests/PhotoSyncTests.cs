@@ -10,9 +10,10 @@ public class PhotoSyncTests
 {
     /// <summary>
     /// As the device's own UI: joins its room DEVICEA-CLIENT, runs the native commands on another
-    /// channel and collects the photo.update posts until one contains the text.
+    /// channel and collects the photo.update posts until one contains the text; sends a pause
+    /// once one contains pauseWhen.
     /// </summary>
-    static List<string> Updates(int port, string until, params string[] commands)
+    static List<string> Updates(int port, string until, string pauseWhen, params string[] commands)
     {
         var updates = new List<string>();
         Loop.Run(() =>
@@ -32,6 +33,11 @@ public class PhotoSyncTests
                                 (done, command) => done.ThenOnEvent(x => c.Channel.ExecuteCommand(command))));
                         else if (post.Name == "photo.update")
                             updates.Add(post.Content);
+                        if (post != null && pauseWhen != null && post.Content.Contains(pauseWhen))
+                        {
+                            pauseWhen = null;
+                            con.GetControlChannel(c => c.Channel.ExecuteCommand(Pause));
+                        }
                         if (post != null && post.Content.Contains(until))
                         {
                             ws.Close();
@@ -45,6 +51,9 @@ public class PhotoSyncTests
         }, 60000);
         return updates;
     }
+
+    const string Start = "native {\"command\":\"photosync.start\",\"p1\":\"userinitiated\"}";
+    const string Pause = "native {\"command\":\"photosync.pause\"}";
 
     [Fact]
     public void PhotosOfTheCameraFolderGoToTheTargetInDevicesIniOnceAndPauseStopsIt()
@@ -63,13 +72,11 @@ public class PhotoSyncTests
                 string camera = Path.Combine(a.Docs, "Camera");
                 string photos = Path.Combine(b.Docs, "photos");
                 Directory.CreateDirectory(camera);
-                Directory.CreateDirectory(photos);
                 File.WriteAllText(Path.Combine(camera, "p1.jpg"), "photo one");
                 File.WriteAllText(Path.Combine(camera, "p2.jpg"), "photo two");
                 File.SetLastWriteTimeUtc(Path.Combine(camera, "p1.jpg"), new System.DateTime(2024, 5, 1, 10, 0, 0));
-                const string Start = "native {\"command\":\"photosync.start\",\"p1\":\"userinitiated\"}";
-
-                var first = Updates(a.Port, " - Updated", Start);
+                // The target folder is made by the copy.
+                var first = Updates(a.Port, " - Updated", null, Start);
                 Assert.Contains(first, u => u.Contains("\"syncstate\":\"active.copy\""));
                 Assert.Equal("photo one", File.ReadAllText(Path.Combine(photos, "p1.jpg")));
                 Assert.Equal("photo two", File.ReadAllText(Path.Combine(photos, "p2.jpg")));
@@ -77,14 +84,42 @@ public class PhotoSyncTests
                 Assert.True(DeviceProcess.Until(() => File.ReadAllText(ini).Contains("photosynclastsynctimestamp=" + newest + "\n")));
 
                 File.Delete(Path.Combine(photos, "p1.jpg"));
-                Updates(a.Port, " - Nothing to update", Start);
+                Updates(a.Port, " - Nothing to update", null, Start);
                 Assert.False(File.Exists(Path.Combine(photos, "p1.jpg")));
 
-                File.WriteAllBytes(Path.Combine(camera, "p3.jpg"), new byte[30000000]);
-                Updates(a.Port, "\"syncstate\":\"paused\"", Start, "native {\"command\":\"photosync.pause\"}");
-                System.Threading.Thread.Sleep(3000);
+                // A pause right after the start, before the copy is sent and in the middle of the
+                // file: no file arrives after it, and both devices go on.
+                File.WriteAllBytes(Path.Combine(camera, "p3.jpg"), new byte[60000000]);
                 string p3 = Path.Combine(photos, "p3.jpg");
-                Assert.True(!File.Exists(p3) || new FileInfo(p3).Length < 30000000);
+                foreach (string when in new[] { null, "active.precopy", "active.copy" })
+                {
+                    Updates(a.Port, "\"syncstate\":\"paused\"", when, when == null ? new[] { Start, Pause } : new[] { Start });
+                    System.Threading.Thread.Sleep(3000);
+                    Assert.False(File.Exists(p3), "a file after a pause at " + when);
+                    Assert.Contains("DeviceB", b.Get("/mydrive/ver"));
+                    Assert.Contains("DeviceA", a.Get("/mydrive/ver"));
+                }
+            }
+        }
+    }
+
+    [Fact]
+    public void PhotosGoToTheUsersCloudFilesByDefault()
+    {
+        using (var relay = new RelayProcess())
+        {
+            string camera = Loop.TempDir();
+            using (var a = new DeviceProcess("DeviceA", relay, "Camera=" + camera + "\n"))
+            {
+                // A, signed in, writes its own defaults: from /DeviceA/Camera to /cloud/photo.
+                string ini = Path.Combine(relay.Folder, "files", "alice@example.com", ".private", "devices.ini");
+                Assert.True(DeviceProcess.Until(() => File.Exists(ini) && File.ReadAllText(ini).Contains("photosynctofolder=/cloud/photo")));
+                byte[] photo = Enumerable.Range(0, 300000).Select(i => (byte)(i * 3)).ToArray();
+                File.WriteAllBytes(Path.Combine(camera, "p1.jpg"), photo);
+
+                Updates(a.Port, " - Updated", null, Start);
+                Assert.Equal(photo, File.ReadAllBytes(Path.Combine(relay.Folder, "files", "alice@example.com", "photo", "p1.jpg")));
+                Updates(a.Port, " - Nothing to update", null, Start);
             }
         }
     }

@@ -11,7 +11,7 @@ using Assert = Xunit.Assert;
 public class TrayTests
 {
     const string Stats = "native {\"command\":\"stats\"}";
-    const int MenuItems = 10; // PriviTroTray's menu; Connect is item 1, Disconnect item 2
+    const int MenuItems = 10; // PriviTroTray's menu; Connect is item 1, Disconnect item 2, Exit item 9
 
     static string Xdotool(string args)
     {
@@ -48,7 +48,7 @@ public class TrayTests
     }
 
     [Fact]
-    public void TheTrayMenuDisconnectsAndConnectsTheDevice()
+    public void TheTrayMenuDisconnectsConnectsAndExits()
     {
         var trayer = Process.Start(new ProcessStartInfo("trayer", "--edge top --align left --widthtype request --height 24") { UseShellExecute = false });
         try
@@ -61,6 +61,8 @@ public class TrayTests
                 NativeCommandTests.Until(a.Port, Stats, "Cloud is not connected");
                 ClickMenuItem(1);
                 NativeCommandTests.Until(a.Port, Stats, "/CLOUD Online");
+                ClickMenuItem(9);
+                Assert.Equal(0, a.WaitForExit());
             }
         }
         finally

@@ -11,6 +11,7 @@ namespace PriviTro {
 		public long TotalBytesCopied;
 		public long TotalBytesSkipped;
 		string fileError;
+		bool aborted;
 
 		protected override void Start() {
 			NodeNet.Node.AssertIsEventThread();
@@ -19,6 +20,10 @@ namespace PriviTro {
 		protected override void OnGotChannel() {
 			NodeNet.Node.AssertIsEventThread();
 			if (RemoteChannel == null) return;
+			if (aborted) {
+				Finish("errAbort");		// Aborted before the copy was sent: it is not sent.
+				return;
+			}
 			CopyQueue = new List<ActionCopyItem>();
 			CurrentIndex = -1;
 			RemoteChannel.SetLineMode();
@@ -26,6 +31,7 @@ namespace PriviTro {
 			RemoteChannel.Execute("copy", Request);
 		}
 		public void Abort() {
+			aborted = true;
 			if (RemoteChannel == null) return;
 			NodeNet.Node.OnEventThread(delegate() {
 				RemoteChannel.Write("cancel");

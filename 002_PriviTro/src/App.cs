@@ -331,12 +331,13 @@ namespace PriviTro
 			return (b[0] & 0xFE) == 0xFC; // fc00::/7
 		}
 
-		/// <summary>True if the destination is this user on this device; a null user or device counts as local.</summary>
+		/// <summary>True if the destination is this user (until a sign-in, the [client] user; none after a sign-out) on this device; a null user or device counts as local.</summary>
 		public static bool IsLocal(Destination d)
 		{
 			if (d == null)
 				return true;
-			if (d.User != null && d.User.ToUpper() != UpperUserName)
+			string user = UpperUserName ?? (Client == null || Client.SignedOut ? null : GetLocalOption("client", "user", "").ToUpper());
+			if (d.User != null && d.User.ToUpper() != user)
 				return false;
 			if (d.Service != null && d.Service.ToUpper() != DeviceNameUpper && d.Service.ToUpper() != EffectiveDeviceNameUpper)
 				return false;

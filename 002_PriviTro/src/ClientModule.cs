@@ -24,6 +24,8 @@ namespace PriviTro
         public UdpClientServer UdpServer;
         public Connection Cloud;
         public bool IsLoggedIn;
+        /// <summary>Set by a sign-out: the device has no user until it signs in again.</summary>
+        public bool SignedOut;
         public string CloudHttpUrl;
         public string CloudHttpsUrl;
         bool disconnectedByUser;
@@ -148,13 +150,12 @@ namespace PriviTro
             }
             else if (con.IsDisconnected)
             {
-                bool wasLoggedIn = IsLoggedIn;
                 IsLoggedIn = false;
                 con.RemoveListener(this);
                 Cloud = null;
                 ConnectionManager.SetCloudConnection(null);
                 callConnected();
-                if (wasLoggedIn && !disconnectedByUser)
+                if (!disconnectedByUser)
                     Node.SetTimeout(5000, delegate () { if (Cloud == null && !disconnectedByUser) Connect(); });
             }
         }
@@ -292,6 +293,7 @@ namespace PriviTro
         public void SignOut()
         {
             DisconnectByUser();
+            SignedOut = true;
             App.UserName = null;
             App.LocalAccount = null;
             App.Events.Emit("UserOrPasswordChanged");

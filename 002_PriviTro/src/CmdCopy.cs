@@ -219,11 +219,9 @@ public class CmdCopy : MyDriveCmd {
 
 		Log("fsToPath=" + fsToPath + ", isOffsite=" + isOffsite ); 
 
+		// fsToPath is the target folder itself ("to" is always a folder), made when it isn't there.
 		if(!isOffsite) {
-			string d = Path.GetDirectoryName(fsToPath);
-			if(d!=null) {
-				App.CreateFolder(d);
-			}
+			App.CreateFolder(fsToPath);
 		}
 
 		if(queue.Count==0) {
@@ -947,6 +945,9 @@ public class CmdCopy : MyDriveCmd {
 		Node.AssertIsEventThread();
 		
 		string overwrite = (string)_overwrite;
+		// A cancel while the target was looked at has ended the command.
+		if(isCancelled)
+			return;
 
 		Node.Log("BeginFileCopy_EventThread name=" + currentItem.FsTo + ", fileExists=" + this.fileExists + ", overwrite=" + overwrite);
 
@@ -1036,6 +1037,9 @@ public class CmdCopy : MyDriveCmd {
 
 	Object onFileWriterOpened(Promise p) {
 		string result = (string) p.Result;
+		// A cancel while the file opened has closed the writer and deleted the file already.
+		if(fw == null)
+			return null;
 		lock(fw) {
 			if(result=="OK") {
 				if(isResumingPartial)

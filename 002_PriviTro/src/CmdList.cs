@@ -638,6 +638,12 @@ namespace PriviTro
 
 		void TryLock(string path)
 		{
+			// The asker has closed the channel, e.g. a cancelled copy: nobody is left to answer.
+			if(Channel==null)
+			{
+				FinishNoOutput();
+				return;
+			}
 			if(arg.Lock=="lock")
 			{
 				fl=LocalAccount.Locks.Find(path);

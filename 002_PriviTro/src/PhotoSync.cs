@@ -105,13 +105,16 @@ namespace PriviTro
         {
             Log("PhotoSync.SetState to " + state);
             this.state = state;
-            if (IsCurrent)
+            lock (PhotoSyncModule.syncLock)
             {
-                Log("  PhotoSyncModule.SetState to " + state);
-                PhotoSyncModule.SetState(state, result);
+                if (IsCurrent)
+                {
+                    Log("  PhotoSyncModule.SetState to " + state);
+                    PhotoSyncModule.SetState(state, result);
+                }
+                else
+                    Log("  PhotoSyncModule.cur != this");
             }
-            else
-                Log("  PhotoSyncModule.cur != this");
         }
 
         /// <summary>
@@ -550,7 +553,13 @@ namespace PriviTro
 
             Log("Start copy");
 
-            copier.Go(onCopyProgress);
+            // Started on the event thread, where a pause aborts: a run paused since the check
+            // above is not started.
+            ActionCopy c = copier;
+            Node.OnEventThread(delegate () {
+                if (IsCurrent)
+                    c.Go(onCopyProgress);
+            });
         }
 
         void onCopyProgress(Action _copier)

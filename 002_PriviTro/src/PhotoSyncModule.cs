@@ -26,7 +26,7 @@ namespace PriviTro
 		{
 		}
 
-		static object syncLock = new object();
+		internal static object syncLock = new object();
 		public static PhotoSync cur;
 		private static bool listeningForOptionChange = false;
 
@@ -215,9 +215,13 @@ namespace PriviTro
 				Node.Log("Set Paused to " + value + " from " + GetUpdateInfo().syncstate, "Paused");
 				if (value == true)
 				{
-					// Pausing
-					SetState("paused");
-					AbortActive();
+					// Pausing, in the lock, so that a run on a background thread can't set its
+					// state after this one.
+					lock (syncLock)
+					{
+						SetState("paused");
+						AbortActive();
+					}
 				}
 				else
 				{

@@ -27,6 +27,8 @@ namespace PriviTro
 				App.Tray = tray;
 				int result = tray.Run();
 				App.SaveConfig();
+				// The event loop and its threads still run; returning would abort them.
+				Environment.Exit(result);
 				return result;
 			}
 			catch (Exception ex)

@@ -77,6 +77,9 @@ public class CmdIniSet : MyDriveCmd
                     return;
                 }
             }
+            Room room = Rooms.FindRoom(LocalUserNameUpper + "/" + Connection.LocalDeviceName + "/ini/" + req.Ini);
+            if (room != null)
+                room.Post(null, "modify", req.Ini);
         }
 
         Finish("OK", res);

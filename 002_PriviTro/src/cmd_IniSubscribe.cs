@@ -1,10 +1,14 @@
 using System;
+using System.IO;
 
+using Newtonsoft.Json;
 using NodeNet;
 
 namespace PriviTro {
 public class CmdIniSubscribeRequest
 {
+    [JsonProperty("ini")]
+    public string Ini;
 }
 
 public class CmdIniSubscribeResponse
@@ -42,13 +46,18 @@ public class CmdIniSubscribe : MyDriveCmd
             return;
         }
 
-        res = new CmdIniSubscribeResponse();
+        if (!File.Exists(CmdIniGet.GetFileName(account, req.Ini))) {
+            Error("errNotFound", "Ini '" + req.Ini + "' does not exist.");
+            return;
+        }
 
-        Finish("OK", res);
+        // The channel joins the ini's room, where ini.set posts "modify" with the ini's name; the
+        // room answers OK {} and drops the channel when it closes.
+        IsLongRunning = true;
+        Rooms.OnJoin(Channel, new RoomJoinRequest { Room = "ini/" + req.Ini });
     }
 
     private CmdIniSubscribeRequest req;
-    private CmdIniSubscribeResponse res;
     private Account account;
 }
 

@@ -31,19 +31,13 @@ namespace PriviTro
             if (destination == null)
                 return;
             string[] parts = destination.Trim('/').Split('/');
-            if (parts.Length == 1)
-            {
-                // One part is a user only when it looks like one, as in PriviTroPath.
-                if (parts[0].Contains("@"))
-                    User = parts[0];
-                else if (parts[0].Length > 0)
-                    Service = parts[0];
-            }
-            else
-            {
+            // The first part is a user only when it holds '@', as in PriviTroPath; otherwise it is
+            // the service.
+            int pos = parts[0].Contains("@") ? 1 : 0;
+            if (pos == 1)
                 User = parts[0];
-                Service = parts[1].Length > 0 ? parts[1] : null;
-            }
+            if (pos < parts.Length && parts[pos].Length > 0)
+                Service = parts[pos];
         }
 
         public bool IsEmpty

@@ -187,11 +187,14 @@ namespace NodeNet
             {
                 string text = info.Buffer.GetUtf8(info.Buffer.Length);
                 if (text == null) return;
-                if (text.IndexOf("\r\n\r\n") == -1)
+                int headerEnd = text.IndexOf("\r\n\r\n");
+                if (headerEnd == -1)
                 {
                     return;
                 }
-                info.ConsumeAll();
+                // Only the header is consumed: frames that came in the same read stay in the
+                // buffer, and the socket passes them on to onData.
+                info.Consume(Encoding.UTF8.GetByteCount(text.Substring(0, headerEnd + 4)));
                 isUpgraded = true;
                 isOpen = true;
                 HttpHeaders headers = new HttpHeaders();

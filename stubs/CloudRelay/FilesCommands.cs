@@ -1,4 +1,4 @@
-// Part of the cloud relay stand-in (see Relay.cs): list and put on the relay. /cloud/... files
+// Part of the cloud relay stand-in (see Relay.cs): list, put and copy on the relay. /cloud/... files
 // of each user are kept in the [relay] files folder (files/<user>/...), with a lock for
 // read-modify-write, and a put is announced in the user's MYDRIVE.FILECHANGES room. A list of
 // / or /USER shows the user's devices; a list of /USER/DEVICE/... goes on to that device.
@@ -22,6 +22,7 @@ namespace CloudRelay
         {
             AddCommand("list", typeof(CmdRelayList));
             AddCommand("put", typeof(CmdRelayPut));
+            AddCommand("copy", typeof(CmdRelayCopy));
         }
     }
 
@@ -168,6 +169,19 @@ namespace CloudRelay
             Room room = Rooms.FindRoom(owner + "/CLOUD/MYDRIVE.FILECHANGES");
             if (room != null && room.State == RoomState.Connected)
                 room.Post(null, "modify", name);
+        }
+
+        /// <summary>
+        /// A channel to a device of a user, as from the one who asked.
+        /// </summary>
+        protected void GetChannelTo(OnlineDevice target, Connection_OnGetChannel cb)
+        {
+            GetChannelRequest req = new GetChannelRequest();
+            req.FromDestination = RemoteDestination;
+            req.ToDestination = new Destination(target.User, target.Name);
+            req.HopCount = ((Channel.GetHopCount() & 255) + 1) | 256;
+            req.cb = cb;
+            target.Connection.GetChannel(req);
         }
     }
 
@@ -322,11 +336,7 @@ namespace CloudRelay
                 Error("errOffline", "'" + p.Device + "' is not online.");
                 return;
             }
-            GetChannelRequest req = new GetChannelRequest();
-            req.FromDestination = RemoteDestination;
-            req.ToDestination = new Destination(target.User, target.Name);
-            req.HopCount = ((Channel.GetHopCount() & 255) + 1) | 256;
-            req.cb = delegate (ConnectionNewChannelArgs e)
+            GetChannelTo(target, delegate (ConnectionNewChannelArgs e)
             {
                 if (e.Channel == null)
                 {
@@ -348,8 +358,7 @@ namespace CloudRelay
                     remote = null;
                 });
                 remote.Execute("list " + Parameters);
-            };
-            target.Connection.GetChannel(req);
+            });
         }
 
         void onRemoteInput(ConnectionInputArgs e)
@@ -435,6 +444,261 @@ namespace CloudRelay
             res.modified = Node.GetTimeStamp(File.GetLastWriteTimeUtc(file));
             Finish("OK", res);
             PostModify(LocalUserNameUpper, req.name);
+        }
+    }
+    /// <summary>
+    /// copy {sourceFolder, files, to, overwrite, token, reportProgress} into a /cloud/ folder, run
+    /// as a device runs it (CmdCopy): each name is listed on its device (a folder with all it
+    /// holds), then each file is read there with list and stored here. The caller gets CmdCopy's
+    /// lines: "+ADD" for each file, "+" progress (size -2: skipped), "- " for a file that failed,
+    /// then "OK". A file that is there already is replaced with "replace", with "replaceold"
+    /// unless it is newer, and with "skipsamesize" when the sizes differ; otherwise it is
+    /// skipped. "cancel" from the caller stops the copy and drops the file being written.
+    /// </summary>
+    class CmdRelayCopy : RelayFileCmd
+    {
+        CmdCopyRequest arg;
+        ApiChannel remote;
+        List<CmdCopyItem> toList = new List<CmdCopyItem>();
+        List<CmdCopyItem> queue = new List<CmdCopyItem>();
+        int index = -1;
+        FileStream file;
+        long received;
+        long nextProgress;
+        bool reportProgress;
+
+        protected override void x_Run()
+        {
+            arg = Json.TryParse<CmdCopyRequest>(Parameters);
+            RelayPath to = arg == null || arg.to == null || arg.files == null || arg.files.Count == 0 ? null : RelayPath.Parse(arg.to, LocalUserNameUpper);
+            if (to == null || !to.IsCloud)
+            {
+                DenyInvalid();
+                return;
+            }
+            if (to.User.ToUpper() != RemoteUserNameUpper)
+            {
+                Deny();
+                return;
+            }
+            reportProgress = arg.reportProgress == "true";
+            string folder = string.IsNullOrEmpty(arg.sourceFolder) ? "" : arg.sourceFolder.TrimEnd('/') + "/";
+            foreach (CmdCopyFile f in arg.files)
+            {
+                // A single file keeps its last segment; a file of a source folder its path there.
+                string name = f.name == null ? null : folder == "" ? f.name.Substring(f.name.LastIndexOf('/') + 1) : f.name;
+                if (name == null || name == "" || name.Contains("\\") || name.Contains(":") || RelayPath.Parse(name, "") == null)
+                {
+                    DenyInvalid();
+                    return;
+                }
+                CmdCopyItem item = new CmdCopyItem();
+                item.MdFrom = new PriviTroPath(folder + f.name, LocalUserNameUpper).GetFullPath();
+                item.FsTo = Path.Combine(to.LocalFileName, name);
+                toList.Add(item);
+            }
+            RelayPath source = RelayPath.Parse(toList[0].MdFrom, LocalUserNameUpper);
+            OnlineDevice target = source == null ? null : Relay.FindDevice(source.User, source.Device);
+            if (target == null || target.Connection == null)
+            {
+                Error("errOffline", "'" + (source == null ? arg.sourceFolder : source.Device) + "' is not online.");
+                return;
+            }
+            Channel.OnInput(onCallerInput);
+            Channel.Listen(this, "close", delegate (object a) { Cancel(); });
+            GetChannelTo(target, delegate (ConnectionNewChannelArgs e)
+            {
+                if (e.Channel == null || Channel == null)
+                {
+                    if (e.Channel != null)
+                        e.Channel.Close();
+                    Error("errOffline", "'" + source.Device + "' is not online.");
+                    return;
+                }
+                remote = e.Channel;
+                remote.SetLineMode();
+                remote.OnInput(onInfo);
+                ListNext();
+            });
+        }
+
+        void onCallerInput(ConnectionInputArgs e)
+        {
+            if (e.IsText && e.Text == "cancel")
+            {
+                e.ConsumeAll();
+                Cancel();
+                Finish("errAbort");
+            }
+        }
+
+        void Cancel()
+        {
+            if (remote != null)
+                remote.Close();
+            remote = null;
+            CloseFile(false);
+        }
+
+        /// <summary>
+        /// Asks the device what the next name is: a file (its size) or a folder (its items).
+        /// </summary>
+        void ListNext()
+        {
+            if (toList.Count == 0)
+            {
+                StartCopy();
+                return;
+            }
+            CmdListRequest r = new CmdListRequest();
+            r.name = toList[0].MdFrom;
+            r.content = false;
+            r.token = arg.token;
+            remote.Execute("list", r);
+        }
+
+        void onInfo(ConnectionInputArgs e)
+        {
+            // The next name is asked for once this reply has ended.
+            if (e.IsEOF)
+                ListNext();
+            if (!e.IsText)
+                return;
+            CmdCopyItem item = toList[0];
+            toList.RemoveAt(0);
+            if (e.Text.StartsWith("OK file"))
+            {
+                CmdListFileResponse r = Json.TryParse<CmdListFileResponse>(e.Text.Substring(7));
+                item.Size = r.Size;
+                item.ModifiedUtc = r.ModifiedUtc;
+                queue.Add(item);
+            }
+            else if (e.Text.StartsWith("OK {"))
+            {
+                CmdListResult r = Json.TryParse<CmdListResult>(e.Text.Substring(3));
+                foreach (JListFile f in r.items ?? new List<JListFile>())
+                {
+                    CmdCopyItem q = new CmdCopyItem();
+                    q.MdFrom = item.MdFrom + "/" + f.name;
+                    q.FsTo = Path.Combine(item.FsTo, f.name);
+                    q.Size = f.size;
+                    q.ModifiedUtc = f.modified;
+                    queue.Add(q);
+                }
+                foreach (JListFolder f in r.folders ?? new List<JListFolder>())
+                {
+                    CmdCopyItem q = new CmdCopyItem();
+                    q.MdFrom = item.MdFrom + "/" + f.name;
+                    q.FsTo = Path.Combine(item.FsTo, f.name);
+                    toList.Add(q);
+                }
+            }
+            else
+            {
+                Cancel();
+                Finish(e.Text);
+            }
+        }
+
+        void StartCopy()
+        {
+            foreach (CmdCopyItem item in queue)
+            {
+                if (reportProgress)
+                    Write("+ADD " + Helper.ToJson(new CmdCopyProgress { name = item.MdFrom, size = item.Size }) + "\n");
+            }
+            Flush();
+            remote.OnInput(onFile);
+            CopyNext();
+        }
+
+        void CopyNext()
+        {
+            if (++index >= queue.Count)
+            {
+                remote.Release();
+                remote = null;
+                Finish("OK");
+                return;
+            }
+            CmdCopyItem item = queue[index];
+            FileInfo fi = new FileInfo(item.FsTo);
+            bool replace = !fi.Exists || arg.overwrite == "replace"
+                || (arg.overwrite == "skipsamesize" && fi.Length != item.Size)
+                || (arg.overwrite == "replaceold" && string.Compare(item.ModifiedUtc, Node.GetTimeStamp(fi.LastWriteTimeUtc)) >= 0);
+            if (!replace)
+            {
+                Write("+ " + Helper.ToJson(new CmdCopyProgress { name = item.MdFrom, size = -2 }) + "\n");
+                Flush();
+                CopyNext();
+                return;
+            }
+            CmdListRequest r = new CmdListRequest();
+            r.name = item.MdFrom;
+            r.token = arg.token;
+            remote.SetLineMode();
+            remote.Execute("list", r);
+        }
+
+        /// <summary>
+        /// The reply to a list of the current file: "OK file{...}", its bytes, then EOF.
+        /// </summary>
+        void onFile(ConnectionInputArgs e)
+        {
+            CmdCopyItem item = queue[index];
+            if (e.IsText && file == null)
+            {
+                if (!e.Text.StartsWith("OK file"))
+                {
+                    Write("- " + Helper.ToJson(new CmdCopyError { name = item.MdFrom, error = e.Text.Split(' ')[0] }) + "\n");
+                    Flush();
+                    return;
+                }
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(item.FsTo));
+                    file = new FileStream(item.FsTo, FileMode.Create, FileAccess.Write);
+                }
+                catch (IOException)
+                {
+                    Cancel();
+                    Error("errError", "An error occurred writing the file.");
+                    return;
+                }
+                received = 0;
+                remote.SetPacketMode();
+            }
+            else if (e.IsBinary && file != null)
+            {
+                byte[] data = e.Buffer.GetBytes();
+                file.Write(data, 0, data.Length);
+                received += data.Length;
+                if (reportProgress && Node.TickCount >= nextProgress)
+                {
+                    nextProgress = Node.TickCount + Node.MsToTicks(1000);
+                    Write("+ " + Helper.ToJson(new CmdCopyProgress { name = item.MdFrom, size = received }) + "\n");
+                    Flush();
+                }
+            }
+            else if (e.IsEOF)
+            {
+                CloseFile(true);
+                CopyNext();
+            }
+            e.ConsumeAll();
+        }
+
+        /// <summary>
+        /// Closes the file being written: kept when it is whole, dropped otherwise.
+        /// </summary>
+        void CloseFile(bool whole)
+        {
+            if (file == null)
+                return;
+            file.Close();
+            file = null;
+            if (!whole)
+                File.Delete(queue[index].FsTo);
         }
     }
 }

@@ -45,6 +45,7 @@ namespace DokanHost
                 if (!signedIn.WaitOne(60000))
                 {
                     Console.WriteLine("ERR the device did not sign in");
+                    Environment.Exit(1);
                     return 1;
                 }
 

@@ -28,6 +28,7 @@ namespace NodeNet.Database
             if (query.QueryType == "COUNT") return (BuildSelect());
             if (query.QueryType == "INSERT") return (BuildInsert());
             if (query.QueryType == "UPDATE") return (BuildUpdate());
+            if (query.QueryType == "UPSERT") return (BuildUpsert());
             if (query.QueryType == "DELETE") return (BuildDelete());
             Assert.Fail(query.QueryType + " was not handled");
             return (1);
@@ -158,6 +159,24 @@ namespace NodeNet.Database
                 this.parameters = null;
             }
 
+            return 0;
+        }
+        public int BuildUpsert()
+        {
+            // KeyFields and Fields are inserted together; when the KeyFields clash with a unique
+            // key the row is kept and only Fields are set, to the values the insert carried.
+            List<NodeDatabaseQueryField> all = query.KeyFields.Concat(query.Fields).ToList();
+            foreach (NodeDatabaseQueryField f in all) AddParameter(f.Value);
+            query.Sql = "INSERT INTO [" + GetTableName(query.BaseTable) + "] ("
+                + string.Join(",", all.Select(f => "[" + f.Name + "]")) + ") VALUES ("
+                + string.Join(",", all.Select(f => "?")) + ") ON CONFLICT("
+                + string.Join(",", query.KeyFields.Select(f => "[" + f.Name + "]")) + ") DO UPDATE SET "
+                + string.Join(",", query.Fields.Select(f => "[" + f.Name + "]=excluded.[" + f.Name + "]"));
+            if (parameters != null)
+            {
+                query.Param = this.parameters.ToArray();
+                this.parameters = null;
+            }
             return 0;
         }
         public int BuildDelete()
