@@ -11,6 +11,8 @@ using PriviTro;
 static class DeviceClient
 {
     public const string AliceLogin = "login {\"username\":\"alice@example.com\",\"password\":\"secret\",\"deviceName\":\"Tester\"}";
+    /// <summary>A sign-in without a device name, as the shell's verbs sign in.</summary>
+    public const string AliceLoginWithoutDevice = "login {\"username\":\"alice@example.com\",\"password\":\"secret\"}";
 
     public static List<string> Run(int port, params string[] commands)
     {

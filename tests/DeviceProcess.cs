@@ -53,13 +53,30 @@ class StartedProgram : IDisposable
         throw new TimeoutException(exeName + " did not answer on port " + Port);
     }
 
+    static int lastPort;
+
+    /// <summary>
+    /// A free port below the ephemeral range, each one once: no outgoing socket (such as the probe
+    /// in Start) can take it as its own end and so connect to itself.
+    /// </summary>
     public static int FreePort()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
+        int low = int.Parse(File.ReadAllText("/proc/sys/net/ipv4/ip_local_port_range").Split()[0]);
+        Interlocked.CompareExchange(ref lastPort, low / 2 + new Random().Next(low / 4), 0);
+        while (true)
+        {
+            int port = Interlocked.Increment(ref lastPort);
+            try
+            {
+                var l = new TcpListener(IPAddress.Loopback, port);
+                l.Start();
+                l.Stop();
+                return port;
+            }
+            catch (SocketException)
+            {
+            }
+        }
     }
 
     public string Get(string path)

@@ -344,7 +344,7 @@ public class FileCommandsTests : IClassFixture<FileCommandsTests.Devices>
             set.Replace("{0}", "watched.ini").Replace("{1}", ",\"value\":\"1\""), set.Replace("{0}", "watched.ini").Replace("{1}", "") });
         var told = new List<string>();
         Loop.Run(() => DeviceClient.Connect(d.A.Port, "TESTER", (ws, con) => con.GetControlChannel(sub =>
-            sub.Channel.ExecuteCommand(DeviceClient.AliceLogin).ThenOnEvent(p =>
+            sub.Channel.ExecuteCommand(DeviceClient.AliceLoginWithoutDevice).ThenOnEvent(p =>
             {
                 sub.Channel.SetBufferedMode();
                 sub.Channel.OnInput(input =>

@@ -87,11 +87,13 @@ public class PhotoSyncTests
                 Updates(a.Port, " - Nothing to update", null, Start);
                 Assert.False(File.Exists(Path.Combine(photos, "p1.jpg")));
 
-                // A pause right after the start, before the copy is sent and in the middle of the
-                // file: no file arrives after it, and both devices go on.
-                File.WriteAllBytes(Path.Combine(camera, "p3.jpg"), new byte[60000000]);
+                // A pause in the middle of the file, right after the start (while B still ends the
+                // first copy) and before the copy is sent: no file arrives after it, both devices
+                // go on, and the next start copies the file.
+                byte[] big = Enumerable.Range(0, 60000000).Select(i => (byte)i).ToArray();
+                File.WriteAllBytes(Path.Combine(camera, "p3.jpg"), big);
                 string p3 = Path.Combine(photos, "p3.jpg");
-                foreach (string when in new[] { null, "active.precopy", "active.copy" })
+                foreach (string when in new[] { "active.copy", null, "active.precopy" })
                 {
                     Updates(a.Port, "\"syncstate\":\"paused\"", when, when == null ? new[] { Start, Pause } : new[] { Start });
                     System.Threading.Thread.Sleep(3000);
@@ -99,6 +101,8 @@ public class PhotoSyncTests
                     Assert.Contains("DeviceB", b.Get("/mydrive/ver"));
                     Assert.Contains("DeviceA", a.Get("/mydrive/ver"));
                 }
+                Updates(a.Port, " - Updated", null, Start);
+                Assert.Equal(big, File.ReadAllBytes(p3));
             }
         }
     }

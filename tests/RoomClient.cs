@@ -4,7 +4,7 @@ using NodeNet;
 using PriviTro;
 
 /// <summary>
-/// A client in alice's account in one of a device's rooms: it signs in on a channel of the
+/// A client in alice's account in one of a device's rooms: it signs in (without a device name) on a channel of the
 /// program's own Connection class and joins with room.join. Then each step posts to the room and
 /// collects the posts the room sends until the step's condition holds on them (a step without
 /// one goes on after WaitMs).
@@ -68,7 +68,7 @@ class RoomClient
                         if (step.Until == null)
                             Node.SetTimeout(step.WaitMs, next);
                     };
-                    ch.ExecuteCommand(DeviceClient.AliceLogin).ThenOnEvent(p =>
+                    ch.ExecuteCommand(DeviceClient.AliceLoginWithoutDevice).ThenOnEvent(p =>
                     {
                         ch.SetBufferedMode();
                         ch.OnInput(input =>

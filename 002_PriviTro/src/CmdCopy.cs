@@ -17,6 +17,7 @@ public class CmdCopy : MyDriveCmd {
 	bool remoteIsAlive; // Set once the remote channel has shown it is alive
 
 	ChunkyFile fw;    // File we are writing
+	Promise fwOpened; // The open of fw
 	string fsToPath;
 	string path;
 	ProcessTimer timer;
@@ -377,7 +378,7 @@ public class CmdCopy : MyDriveCmd {
 		if(fw != null) {
 			Node.Log("chRemote_onClose - f != null");
 			
-			fw.Close().ThenOnEvent((Promise _p)=>{
+			CloseWriter(fw).ThenOnEvent((Promise _p)=>{
 				if(closedByRemote && !isOffsite) {
 					try {
 						// After a remote disconnect, a fresh download is renamed to ".partial" so
@@ -426,6 +427,21 @@ public class CmdCopy : MyDriveCmd {
 		else {
 			if(closedByRemote) Finish("errDisconnected");
 		}
+	}
+
+	// A writer that is still opening is closed once its open has answered; one that failed to open has nothing to close.
+	Promise CloseWriter(ChunkyFile w) {
+		if(w.State == ChunkyFileState.Open)
+			return w.Close();
+		Promise closed = new Promise();
+		fwOpened.ThenOnEvent((Promise p)=>{
+			if((string) p.Result == "OK")
+				w.Close().ThenOnEvent((Promise q)=>{ closed.Resolve(); return null; });
+			else
+				closed.Resolve();
+			return null;
+		});
+		return closed;
 	}
 
 	void onChannelInput(object a) {
@@ -1027,17 +1043,18 @@ public class CmdCopy : MyDriveCmd {
 
 		if(isResumingPartial) {
 			fw = ChunkyFile.Create(localAccount, currentItem.FsTo + ".partial");
-			fw.OpenForUpdate(System.IO.FileShare.Read).ThenOnEvent(onFileWriterOpened);
+			fwOpened = fw.OpenForUpdate(System.IO.FileShare.Read);
 		}
 		else {
 			fw = ChunkyFile.Create(localAccount, currentItem.FsTo);
-			fw.CreateForUpdate(System.IO.FileShare.Read).ThenOnEvent(onFileWriterOpened);
+			fwOpened = fw.CreateForUpdate(System.IO.FileShare.Read);
 		}
+		fwOpened.ThenOnEvent(onFileWriterOpened);
 	}
 
 	Object onFileWriterOpened(Promise p) {
 		string result = (string) p.Result;
-		// A cancel while the file opened has closed the writer and deleted the file already.
+		// A cancel while the file opened has handed the writer to CloseWriter.
 		if(fw == null)
 			return null;
 		lock(fw) {

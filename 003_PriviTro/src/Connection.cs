@@ -480,10 +480,10 @@ namespace PriviTro
             ch.SetHopCount(hopCount);
             ch.NetworkID = pkt.TheirNetworkID;
             ch.LocalDestination = to;
-            // An empty sender is the peer itself, known by its login.
-            Destination peer = RemoteDevice.Destination;
+            // An empty sender is the peer itself, known by its login (a client may sign in without a device).
+            Destination peer = RemoteDevice.Destination ?? new Destination(RemoteUserName, null);
             if (from.IsEmpty)
-                from = peer == null || RemoteUserName == null ? null : new Destination(peer.User, peer.Service);
+                from = RemoteUserName == null ? null : new Destination(peer.User, peer.Service);
             ch.RemoteDestination = from;
             channels[ch.ChannelID] = ch;
             if (takeCommands)
@@ -628,9 +628,9 @@ namespace PriviTro
             {
                 RemoteDevice.Destination = new Destination(user, device);
                 ConnectionManager.AddConnection(user, this);
-                if (ch.RemoteDestination == null)
-                    ch.RemoteDestination = new Destination(user, device);
             }
+            if (ch.RemoteDestination == null)
+                ch.RemoteDestination = new Destination(user, device);
             CmdLoginResponse res = new CmdLoginResponse();
             res.UserName = user;
             res.DeviceName = App.DeviceName;
