@@ -136,6 +136,7 @@ namespace PriviTro
 				foreach (FileInfo f in files)
 				{
 					bool retry = true;
+					int tries = 0;
 					while (retry)
 					{
 						retry = false;
@@ -145,7 +146,7 @@ namespace PriviTro
 							// Existing files are overwritten.
 							File.Copy(Path.Combine(fromFolder, f.Name), Path.Combine(toFolder, f.Name), true);
 						}
-						catch (IOException)
+						catch (IOException) when (++tries < 500)
 						{
 							// If they use wget, it lags behind a little bit, and we get a "file is in use" exception here
 							retry = true;
