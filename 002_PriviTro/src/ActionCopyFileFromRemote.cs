@@ -58,7 +58,7 @@ namespace PriviTro {
 				NodeNet.Assert.Fail();
 				return;
 			}
-			string str = e.Text;
+			string str = e.IsClosed ? "errDisconnected" : e.Text;
 			if (str.StartsWith("OK file")) {
 				CmdListFileResponse r = NodeNet.Json.TryParse<CmdListFileResponse>(str.Substring(7));
 				if (r == null) {

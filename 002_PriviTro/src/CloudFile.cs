@@ -49,6 +49,11 @@ namespace PriviTro {
       channel.Execute(s);
     }
     private void onInput_Load(ConnectionInputArgs e) {
+      if (e.IsClosed) {
+        ch = null;
+        loadCompleted("err");
+        return;
+      }
       if (e.IsText) {
         string r = e.Text;
         ch.Release();
@@ -151,7 +156,7 @@ namespace PriviTro {
       channel.OnInput(onInput_Save, 0);
       Node.Log("onGotChannel_Save " + FileName + ", " + putid);
       Assert.AreEqual(0, (decimal)timerID, "timerID is not 0");
-      // The put must finish within 5 seconds. Otherwise onTimeout asserts.
+      // The put must finish within 5 seconds. Otherwise onTimeout fails the save.
       timerID = Node.SetTimeout(5000, onTimeout);
       Node.Log("SetTimeout " + FileName + ", " + putid + ", timerID=" + timerID);
     }
@@ -196,8 +201,10 @@ namespace PriviTro {
     string putid;
     long timerID;
     void onTimeout() {
-      Assert.Fail("Timeout putting " + FileName + ", " + putid + ", timerID=" + timerID);
+      Node.Log("Timeout putting " + FileName + ", " + putid + ", timerID=" + timerID);
       timerID = 0;
+      if (ch != null) ch.Close();
+      saveCompleted("err");
     }
   }
 }
