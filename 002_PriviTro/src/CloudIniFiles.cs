@@ -142,6 +142,7 @@ namespace PriviTro
 				if (lastContent == Content)
 				{
 					// Nothing to do because this was just the echo back of our own change
+					refreshQueued = false;
 					return;
 				}
 				lastContent = Content;
@@ -236,6 +237,7 @@ namespace PriviTro
 			else
 			{
 				Node.Log("doRefresh2b " + FileName);
+				refreshQueued = false;
 			}
 		}
 	}
