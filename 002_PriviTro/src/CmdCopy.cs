@@ -163,7 +163,7 @@ public class CmdCopy : MyDriveCmd {
 			string separator = Path.DirectorySeparatorChar.ToString();
 			// The separator is prepended so a leading ".." segment is caught too, e.g. "..\x"
 			// becomes "\..\x". Doubled separators are rejected as well.
-			if((separator + path).Contains(separator + ".." + separator) ||
+			if((separator + path + separator).Contains(separator + ".." + separator) ||
 				(path.Contains(separator + separator))) {
 				// You cannot use .. anymore
 				// Also no // anymore
@@ -1092,6 +1092,7 @@ public class CmdCopy : MyDriveCmd {
 		CreateToken(new MyDrivePath(mdPath, this.LocalUserNameUpper), cb);
 	}
 
+	int tokenCheckIndex = 0;
 	void CreateToken(MyDrivePath path, OnTokenCreated cb) {
 		Promise p = ShareModule.CheckPermission(this.Channel, path);
 		p.Then((Promise pp)=> {
@@ -1109,6 +1110,17 @@ public class CmdCopy : MyDriveCmd {
 			
 			if(!hasAccess) {
 				cb(null);
+				return null;
+			}
+
+			// Every listed file is checked in turn before the token is created.
+			if(tokenCheckIndex < arg.files.Count) {
+				string name = arg.files[tokenCheckIndex++].name;
+				if(name != null && ("/" + name.Replace('\\', '/') + "/").Contains("/../")) {
+					cb(null);
+					return null;
+				}
+				CreateToken(new MyDrivePath(arg.sourceFolder + name, LocalUserNameUpper), cb);
 				return null;
 			}
 
