@@ -56,7 +56,7 @@ public class CmdCreateFolder : MyDriveCmd
             return;
         }
 
-        if ((sep + arg.Name).Contains(sep + ".." + sep)) {
+        if (("/" + arg.Name + "/").Contains("/../")) {
             Error("errInvalid", "Path is invalid.");
             return;
         }
