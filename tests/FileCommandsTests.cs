@@ -188,6 +188,16 @@ public class FileCommandsTests : IClassFixture<FileCommandsTests.Devices>
         Assert.Empty(r[7].Data);
         Assert.Equal("a colon is a name's part on Linux", Encoding.UTF8.GetString(r[8].Data));
 
+        // A byte range, and a download resumed with the eTag of the first list.
+        string eTag = r[1].Text.Substring(r[1].Text.IndexOf("\"eTag\":\"") + 8);
+        eTag = eTag.Substring(0, eTag.IndexOf('"'));
+        var part = OnA(
+            "list {\"name\":\"" + DA + "/list/big.bin\",\"fromByte\":1000,\"toByte\":1999}",
+            "list {\"name\":\"" + DA + "/list/big.bin\",\"resumeFrom\":2000000,\"eTag\":\"" + eTag + "\"}");
+        Assert.Equal(big.Skip(1000).Take(1000).ToArray(), part[0].Data);
+        Assert.Contains("\"resuming\":\"resume\"", part[1].Text);
+        Assert.Equal(big.Skip(2000000).ToArray(), part[1].Data);
+
         // Bob, from his device C, sees of A only what Alice shares with him.
         File.WriteAllText(Path.Combine(Folder(d.A, "forbob"), "s.txt"), "shared with Bob");
         Assert.Equal("OK {}", DeviceClient.RunRaw(d.Relay.Port, DeviceClient.AliceLogin,

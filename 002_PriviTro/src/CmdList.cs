@@ -676,8 +676,7 @@ namespace PriviTro
 			}
 			else
 			{
-				fl=LocalAccount.Locks.Find(path);
-				if(fl!=null)
+				if(LocalAccount.Locks.Find(path)!=null)
 				{
 					myError("errLocked","File is locked");
 					return;
@@ -778,6 +777,7 @@ namespace PriviTro
 
 			if(arg.content)
 			{
+				if((res.Resuming=="resume")&&(arg.resumeFrom!=0)) fr.SeekFromStart(arg.resumeFrom);
 				this.Write("OK file"+Helper.ToJson(res)+"\n");
 				this.Flush();
 
@@ -894,7 +894,9 @@ namespace PriviTro
 
             inFlight++;
             this.isReading=true;
-            fr.Read(chunkSize).ThenOnEvent(
+            int n=chunkSize;
+            if((length>0)&&(length-bytesSent<n)) n=(int)(length-bytesSent);
+            fr.Read(n).ThenOnEvent(
                 delegate(Promise p)
                 {
                     if(this.Channel==null)
@@ -912,7 +914,14 @@ namespace PriviTro
 
                     Node.Log("write chunk "+article.Length+" bytes "+this.bytesSent,"sendNextChunk");
 
-                    if(article.Length==0)
+                    if(article.Length!=0)
+                    {
+				        this.Write(article.GetData(),article.GetDataOffset(),(int)article.Length);
+                        if(arg.textMode) this.Channel.IsWritingBinaryPayload=false;
+                        this.Flush();
+                        this.Ping();
+                    }
+                    if((article.Length==0)||((length>0)&&(this.bytesSent>=length)))
                     {
                         fr.Close();
                         fr=null;
@@ -922,13 +931,6 @@ namespace PriviTro
                         this.Channel.RemoveListener(this);
 
                         this.CommandFinished();
-                    }
-                    else
-                    {
-				        this.Write(article.GetData(),article.GetDataOffset(),(int)article.Length);
-                        if(arg.textMode) this.Channel.IsWritingBinaryPayload=false;
-                        this.Flush();
-                        this.Ping();
                     }
 
                     return null;
