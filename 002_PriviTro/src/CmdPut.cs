@@ -114,9 +114,9 @@ namespace PriviTro
                 Error("errInvalid", "Path is invalid."); return;
             }
 
-            // This is a fresh path built without the local user name, so the permission check is
-            // on the name exactly as the client sent it.
-            ShareModule.CheckPermission(this.Channel, new MyDrivePath(arg.name))
+            // This is the same path, built with the local user name, that the file is written to,
+            // so the permission check is on the actual target.
+            ShareModule.CheckPermission(this.Channel, p)
                 .ThenOnBackground(onCheckPermission);
         }
 
@@ -388,6 +388,14 @@ namespace PriviTro
 
         void remote_receiveDataFromClient(ConnectionInputArgs e)
         {
+            // A close from the client before EOF ends the relay and closes the server channel.
+            if (e.IsClosed)
+            {
+                chServer.Close();
+                CommandFinished();
+                return;
+            }
+
             // EOF is forwarded to the target and input is detached, so no further client data gets
             // relayed.
             if (e.IsEOF)
