@@ -91,6 +91,11 @@ namespace PriviTro {
 		private void OnTimeout() {
 			if (proc.HasExited) {
 				Node.Log("ffmpeg returned " + proc.ExitCode, "OnTimeout", 129);
+				if (proc.ExitCode != 0) {
+					try { File.Delete(dest); } catch (Exception ex) { Node.Log("Convert: " + ex.ToString(), "OnTimeout", 131); }
+					Error("errError", "An error occurred.");
+					return;
+				}
 				SendOK();
 			} else
 				Node.SetTimeout(500, OnTimeout);
