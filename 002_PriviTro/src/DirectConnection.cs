@@ -610,6 +610,12 @@ namespace PriviTro
         {
 			ConnectionInputArgs e = _e;
 
+			if (e.IsClosed)
+			{
+                OnConnectionUnreachable();
+                return;
+			}
+
 			// The login channel is single-use, so it is closed whatever the reply.
 			e.Channel.Close();
 
