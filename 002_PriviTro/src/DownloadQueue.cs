@@ -192,7 +192,7 @@ namespace PriviTro {
 		}
 
 		// Update this.Status, and also Error, BytesExpected, BytesReceived if they are not -1
-		void UpdateItemStatusAndError (DownloadItem qi, int status, string error = null, int bytesExpected = -1, int bytesReceived = -1) {
+		void UpdateItemStatusAndError (DownloadItem qi, int status, string error = null, long bytesExpected = -1, long bytesReceived = -1) {
 			// Checks if anything has really changed before sending a status update
 			string json1 = qi.ToJson ();
 			qi.Status = status;
@@ -327,9 +327,7 @@ namespace PriviTro {
 					int progressNow = NodeNet.Node.ScaleNumber (copy.BytesReceived, copy.BytesExpected, 200);
 					if (progress != progressNow) {
 						progress = progressNow;
-						// The counts are cast to int, so the values sent with the notification
-						// cannot follow files past int range.
-						UpdateItemStatusAndError (qi, (int)DownloadSessionState.RUNNING, null, (int)copy.BytesExpected, (int)copy.BytesReceived);
+						UpdateItemStatusAndError (qi, (int)DownloadSessionState.RUNNING, null, copy.BytesExpected, copy.BytesReceived);
 						UpdateLockScreen ();
 					}
 					return;
@@ -346,6 +344,9 @@ namespace PriviTro {
 							System.IO.File.Move (qi.To + ".partial", qi.To);
 						} catch (Exception x) {
 							Node.Log ("Error renaming file " + qi.To + ".partial to " + qi.To + ": " + x.ToString (), "DownloadNext");
+							UpdateItemStatusAndError (qi, (int)DownloadSessionState.ABORTED, x.Message);
+							DownloadComplete ();
+							return;
 						}
 					}
 					App.Native.Toast (s);
