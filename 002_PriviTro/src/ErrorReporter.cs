@@ -440,9 +440,14 @@ namespace PriviTro
                 int index = fiIndex;
                 fiIndex++;
                 string data = File.ReadAllText(fi[index].FullName);
-                // An unreadable or unparsable file goes to the catch, which skips to the next
-                // file.
+                // An unreadable file goes to the catch and an unparsable one to the null check;
+                // both skip to the next file.
                 ErrorEvent ev = Json.TryParse<ErrorEvent>(data);
+                if (ev == null)
+                {
+                    SendNextStoredEvent();
+                    return;
+                }
                 Promise p = PostEventToFrontend(ev);
                 if (p == null)
                 {
