@@ -469,6 +469,7 @@ namespace PriviTro
 		public void Stop()
 		{
 			App.PreventAccess("stop");
+			bDownloadingNextTrack = false;
 			realMediaPlayer.QueueStop();
 			App.AllowAccess("stop");
 		}
@@ -752,6 +753,7 @@ namespace PriviTro
 							// playback moves on, so one missing file does not stall the list.
 							if (pi == CurrentItem)
 							{
+								bDownloadingNextTrack = false;
 								if (room != null)
 									room.Post(null, "track.completed", pi.ID);
 								playNext();
