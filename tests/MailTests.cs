@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
@@ -45,5 +46,30 @@ public class MailTests
         {
             sink.Kill();
         }
+    }
+
+    [Fact]
+    public void EveryQueuedMailToAnotherDomainGoesOutThroughTheMailService()
+    {
+        var posted = new List<string>();
+        var first = new Email { From = "device@example.com", To = "ann@example.com", Subject = "Disk full", TextBody = "Drive D is full." };
+        var second = new Email { From = "device@example.com", To = "bob@example.com", Subject = "Disk full", TextBody = "Drive E is full." };
+        using (var sink = new HttpSink((path, body) => { lock (posted) posted.Add(path + " " + body); return (200, new byte[0]); }))
+        {
+            InProcessApp.Run("[server]\nhome=" + Loop.TempDir() + "\nmailgunurl=http://127.0.0.1:" + sink.Port + "/v3/messages\n", () =>
+            {
+                var mailgun = new Mailgun();
+                mailgun.QueueEmail(first);
+                mailgun.QueueEmail(second);
+                Loop.Run(() =>
+                {
+                    mailgun.Send();
+                    InProcessApp.WaitFor(() => first.Sent && second.Sent, Loop.Done);
+                });
+            });
+        }
+        Assert.Equal(2, posted.Count);
+        Assert.Contains(posted, p => p.StartsWith("/v3/messages ") && p.Contains("Drive D is full."));
+        Assert.Contains(posted, p => p.StartsWith("/v3/messages ") && p.Contains("Drive E is full."));
     }
 }

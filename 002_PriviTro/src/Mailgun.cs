@@ -40,8 +40,12 @@ public class Mailgun {
 
 		if (queue [0].To.ToUpper ().Contains ("@GALVAVO.COM"))
 			Node.OnBackgroundThread (SendWithSmtp);
-		else
-			SendWithMailGun ();
+		else {
+			while (queue.Count > 0) {
+				SendWithMailGun ();
+				queue.RemoveAt (0);
+			}
+		}
 	}
 	void SendWithMailGun () {
 		Email email = queue [0];
@@ -72,7 +76,9 @@ public class Mailgun {
 				Node.Log ("Couldn't connect to mailgun");
 				return;
 			}
-			email.Sent = true;
+			int status = Node.StringToInt32 (e.Response.StatusCode, 0);
+			if (status >= 200 && status < 300)
+				email.Sent = true;
 			Node.Log ("mailgun returned " + e.Response.StatusCode + " " + e.Response.StatusMessage);
 			Node.Log ("mailgun returned body: " + e.Data.GetUtf8 ());
 		};
@@ -199,8 +205,8 @@ public class Mailgun {
 				
 				//send message
 				try {
-					e.Sent = true;
 					client.Send (msg);
+					e.Sent = true;
 				} catch (FormatException) {
 					Node.Log ("Error sending - invalid email address");
 					e.Error = "Invalid email address";
