@@ -74,7 +74,7 @@ public static class MyDrivePathExtension {
 			}
 		}
 		
-		if ((sep + localName).Contains (sep + ".." + sep))
+		if ((sep + localName + sep).Contains (sep + ".." + sep))
 			return null;
 		if (localName.Contains(sep + sep))
 			return null;
