@@ -442,6 +442,8 @@ public class PortForwarderConnection
 							}
 						}
 				}
+			if(localSocket!=null)
+				localSocket.Close();
 			Assert.Fail("TODO: port " + server.RemoteService + " not found");
 			};
 		cmd.Go(null);
