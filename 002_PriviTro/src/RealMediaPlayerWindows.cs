@@ -86,8 +86,11 @@ namespace PriviTro
 			catch (Exception ex)
 			{
 				Node.Log("RealMediaPlayerWindows.Load failed: " + ex.ToString());
-				// If Open throws, no failure path runs and the load command stays at the head of
-				// the queue.
+				// If Open throws, the media is released and the load is reported as failed so the
+				// load command still completes.
+				media.Close();
+				media = null;
+				OnLoadFailed();
 				return;
 			}
 
