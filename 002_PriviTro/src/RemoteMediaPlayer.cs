@@ -105,7 +105,7 @@ namespace PriviTro
 						op = null; // drop it, we've already edited playlist
 				}
 
-				if (op!=null)
+				if (op!=null && playlist!=null)
 					playlist.EditList(op);
 			}
 		}
