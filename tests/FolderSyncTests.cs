@@ -47,6 +47,8 @@ public class FolderSyncTests
             File.WriteAllText(Path.Combine(fa, "a.txt"), "from A");
             File.WriteAllText(Path.Combine(fa, "sub", "d.txt"), "deep on A");
             File.WriteAllText(Path.Combine(fb, "b.txt"), "from B");
+            File.WriteAllText(Path.Combine(fa, "c.txt"), "on both");
+            File.WriteAllText(Path.Combine(fb, "c.txt"), "on both");
             KeepSync(a, "ab", DA + "/fs", DB + "/fs");
             KeepSync(a, "gone", DA + "/fs", DB + "/nothere");
 
@@ -55,6 +57,7 @@ public class FolderSyncTests
             Assert.Equal("from A", Read(fb, "a.txt"));
             Assert.Equal("deep on A", Read(fb, "sub", "d.txt"));
             Assert.Equal("from B", Read(fa, "b.txt"));
+            Assert.Empty(Directory.GetFiles(fa, "c (conflict*"));
             Assert.True(DeviceProcess.Until(() => a.Log.Contains("Folder sync 'gone': errNotFound Folder '" + DB + "/nothere' does not exist.")));
             Assert.False(Directory.Exists(Path.Combine(b.Docs, "nothere")));
             Assert.Equal("from A", Read(fa, "a.txt"));

@@ -321,7 +321,7 @@ namespace PriviTro
         string RemoteMachineName
         {
             get {
-                return remoteMachineName;
+                return remoteMachineName ?? LocalMachineName;
             }
         }
 
@@ -426,9 +426,9 @@ namespace PriviTro
                         if (opt.copyNewPrimeToAlpha){
                             copier.CreateFolder(subFolder.AlphaPath);
                         } else {
-                            // When the new folder is not to be copied, its contents are not synced
-                            // either.
-                            skip = true;
+                            // When the new folder is not to be copied and Alpha lacks it, its
+                            // contents are not synced either.
+                            skip = !subFolder.AlphaExists;
                         }
                     }
                     else if (!subFolder.AlphaExisted && subFolder.AlphaExists)
@@ -513,6 +513,7 @@ namespace PriviTro
                 Node.Log("CompareFile " + file.Name + " at " + Environment.StackTrace, "CompareFile");
                 string hash1 = null;
                 string hash2 = null;
+                bool failed = false;
                 var ahf = new ActionHashFile();
                 ahf.AsUser = localAccount;
                 ahf.File = folder.AlphaPath + "/" + file.Name;
@@ -520,7 +521,7 @@ namespace PriviTro
                     Node.Log("1Hashing " + ((ActionHashFile)a).File + " returned " + a.Result, "CompareFile");
                     // On failure both hashes are cleared so the other callback cannot report a
                     // result as well.
-                    if (a.Result != "OK") { hash1 = hash2 = null; cb(a.Result); return; }
+                    if (a.Result != "OK") { hash1 = hash2 = null; if (!failed) { failed = true; cb(a.Result); } return; }
                     hash1 = ((ActionHashFile)a).Message;
                     if (hash2 != null) {
                         if (hash1 == hash2) cb("same"); else cb("different");
@@ -531,13 +532,36 @@ namespace PriviTro
                 ahf.File = folder.PrimePath + "/" + file.Name;
                 ahf.Go((Action a) => {
                     Node.Log("2Hashing " + ((ActionHashFile)a).File + " returned " + a.Result, "CompareFile");
-                    if (a.Result != "OK") { hash1 = hash2 = null; cb(a.Result); return; }
+                    if (a.Result != "OK") { hash1 = hash2 = null; if (!failed) { failed = true; cb(a.Result); } return; }
                     hash2 = ((ActionHashFile)a).Message;
                     if (hash1 != null) {
                         if (hash1 == hash2) cb("same"); else cb("different");
                     }
                 });
             }
+        }
+
+        /// <summary>
+        /// Compares a file found on both sides with no remembered state; equal contents become the
+        /// baseline, different ones get conflict copies.
+        /// </summary>
+        void CompareNewOnBoth(SyncFolder folder, SyncFile file)
+        {
+            Pause();
+            CompareFile(folder, file, (string result) => {
+                if (result == "same")
+                {
+                    file.Alpha.SetPreviousFrom(file.Alpha);
+                    file.Prime.SetCurrentFrom(file.Alpha);
+                    file.Prime.SetPreviousFrom(file.Alpha);
+                } else if (result == "different")
+                {
+                    DeleteRemoteConflicts(folder, file);
+                    CopyToAlpha(folder, file, "modified on " + RemoteMachineName.ToLower());
+                    CopyToPrime(folder, file, "modified on " + LocalMachineName.ToLower());
+                }
+                Resume();
+            });
         }
 
         /// <summary>
@@ -624,11 +648,11 @@ namespace PriviTro
                         if (file.Alpha.HasChanged != 0)
                         {
                             Tracking.Hit("wasn't on Prime but now is");
-                            Assert.Fail();
+                            CompareNewOnBoth(folder, file);
                         } else {
                             // hasn't changed
                             Tracking.Hit("wasn't on Prime but now is");
-                            Assert.Fail();
+                            CompareNewOnBoth(folder, file);
                         }
                     }
                     else if (file.Prime.DidExist && file.Prime.DoesExist)
