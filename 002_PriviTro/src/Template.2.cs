@@ -376,7 +376,7 @@ namespace PriviTro
                 // cannot contain a quote. A '=' with no quotes after it throws.
                 p = args.IndexOf("=", p1);
                 if (p == -1) return;
-                string name = args.Substring(p1, p - p1).Trim();
+                string name = args.Substring(p1, p - p1).Trim().TrimStart(',').Trim();
                 p1 = args.IndexOf("'", p);
                 p = args.IndexOf("'", p1 + 1);
                 string value = args.Substring(p1 + 1, p - p1 - 1);
