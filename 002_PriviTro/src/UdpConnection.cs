@@ -177,8 +177,8 @@ public class UdpConnection {
 		if( this.State!=UdpConnectionState.Opening )
 			return;
 
-		// Once the peer's "C" has arrived, "A" is sent a single time and the connection counts as
-		// Open without waiting for the peer's "A".
+		// Once the peer's "C" has arrived, "A" is sent (and sent again for each later "C" from the
+		// peer) and the connection counts as Open without waiting for the peer's "A".
 		if( this.receivedOpeningPacket ) {
 			this.WriteControlPacket("A",this.theirAuthToken);
 			this.EmitOnConnect(UdpConnectionState.Open);
@@ -201,6 +201,11 @@ public class UdpConnection {
 				if( token != this.ourAuthToken )
 					return;
 				this.receivedOpeningPacket=true;
+			}
+			else if( this.State == UdpConnectionState.Open ) {
+				string token=Encoding.UTF8.GetString(bytes,1,bytes.Length-1);
+				if( token == this.ourAuthToken )
+					this.WriteControlPacket("A",this.theirAuthToken);
 			}
 			return;
 		}
