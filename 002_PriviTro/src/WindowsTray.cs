@@ -135,7 +135,7 @@ public class NativeTrayIcon : BaseTrayIcon {
 	bool doClick;
 	bool clickTimeOut;
 	/// <summary>
-	/// A single click runs only after 100 ms, and only if no double-click has cleared doClick by
+	/// A single click runs only after the system double-click time, and only if no double-click has cleared doClick by
 	/// then.
 	/// </summary>
 	private void ClickTrayIcon(object sender, MouseEventArgs _e) {
@@ -148,7 +148,7 @@ public class NativeTrayIcon : BaseTrayIcon {
 		// Differentiate from double-click
 		this.doClick=true;
 		this.clickTimeOut=false;
-		Node.SetTimeout( 100, onClickTimeOut );
+		Node.SetTimeout( SystemInformation.DoubleClickTime, onClickTimeOut );
 	}
 	void onClickTimeOut() {
 		this.clickTimeOut=true;
