@@ -81,15 +81,15 @@ public class CmdDelete : MyDriveCmd
             return;
         }
 
-        var p = new MyDrivePath(arg.Files[0]);
+        var p = new MyDrivePath(arg.Files[checkIndex]);
         if (arg.Token != null) {
             var t = CopyToken.Find(arg.Token);
-            if (t != null && t.Op == "move" && t.HasFile(arg.Files[0])) {
+            if (t != null && t.Op == "move" && t.HasFile(arg.Files[checkIndex])) {
                 var channel = (Channel)Channel;
                 ShareModule.CheckPermission(channel, channel.LocalAccount, t.AsUser, p).ThenOnBackground(onCheckPermission);
                 return;
             }
-            Node.Log("token does not have file '" + arg.Files[0] + "'. It has:");
+            Node.Log("token does not have file '" + arg.Files[checkIndex] + "'. It has:");
             if (t != null) {
                 foreach (var n in t.files) {
                     Node.Log("  " + n);
@@ -102,6 +102,7 @@ public class CmdDelete : MyDriveCmd
     }
     private List<CmdDeleteItem> queue;
     private int index;
+    private int checkIndex;
 
     private object onCheckPermission(Promise p)
     {
@@ -115,11 +116,16 @@ public class CmdDelete : MyDriveCmd
             // continue
         }
         else if (access.CanRead) {
-            Error("errNotAllowed", "You only have read access to '" + arg.Files[0] + "'.");
+            Error("errNotAllowed", "You only have read access to '" + arg.Files[checkIndex] + "'.");
             return;
         }
         else {
-            Error("errNotFound", "Path '" + arg.Files[0] + "' does not exist.");
+            Error("errNotFound", "Path '" + arg.Files[checkIndex] + "' does not exist.");
+            return;
+        }
+
+        if (++checkIndex < arg.Files.Length) {
+            DoLocal();
             return;
         }
 
