@@ -305,7 +305,12 @@ namespace PriviTro
                         return;
                     }
 
-                    Assert.AreEqual(true, a.Text.StartsWith("OK "));
+                    if (!a.Text.StartsWith("OK "))
+                    {
+                        ReportError(a.Text.Split(' ')[0], "Could not write to '" + to + "'");
+                        Start();
+                        return;
+                    }
 
                     var res = Json.TryParse<JListFile>(a.Text.Substring(3));
 
