@@ -110,6 +110,8 @@ namespace PriviTro
             {
                 iniGlobal.SetValue(e.UserDevice, "url", e.Url);
                 iniGlobal.SetValue(e.UserDevice, "token", e.Token);
+                if (e.IsDefault)
+                    iniGlobal.SetValue(e.UserDevice, "default", "true");
             }
             try
             {
