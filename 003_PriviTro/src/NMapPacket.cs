@@ -52,9 +52,8 @@ namespace PriviTro
             // A null string serializes as length "00" and reads back as "", not null.
             if (t == null)
                 return "00";
-            // The prefix holds the char count while GetString reads that many bytes, so the two
-            // agree only for single-byte characters.
-            return Base62.ToString(t.Length, 2) + t;
+            // The prefix holds the UTF-8 byte count, which is what GetString reads.
+            return Base62.ToString(System.Text.Encoding.UTF8.GetByteCount(t), 2) + t;
         }
     }
 
