@@ -130,7 +130,7 @@ namespace PriviTro
                     return;
                 }
 
-                if (post.Content.StartsWith("allow ") || post.Content=="allow")
+                if (post.Content != null && (post.Content.StartsWith("allow ") || post.Content=="allow"))
                 {
                     // Only the room owner may change the allow list; others are ignored silently.
                     if (!string.Equals(sender.RemoteDestination.User, User, StringComparison.OrdinalIgnoreCase))
@@ -444,9 +444,11 @@ namespace PriviTro
             send.Content = content;
 
             string s = Json.Stringify(send);
-            // ch is read when the queued delegate runs, so it has to still be set by then.
+            // ch is read when the queued delegate runs; if it is not set by then the post is dropped.
             Node.OnEventThread(delegate()
             {
+                if (ch == null)
+                    return;
                 ch.Write(s);
                 ch.EOF();
             });
