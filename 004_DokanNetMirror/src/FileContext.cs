@@ -305,6 +305,9 @@ namespace DokanNetMirror {
 				e.Channel.OnInput(delegate(PriviTro.ConnectionInputArgs ia) {
 					if (ia.IsBinary) {
 						if (((StreamDataArgs)ia).Length != this.openData.Length) {
+							this.openData = null;
+							e.Channel.OnInput(null, 0);
+							w.Release();
 							Assert.Fail("TODO: this is possible if the connection dies");
 							return;
 						}
@@ -325,13 +328,13 @@ namespace DokanNetMirror {
 						}
 						this.Log("  "+ia.Text);
 						res = Json.TryParse<PriviTro.CmdDokanCreateFileResponse>(ia.Text.Substring(3));
-						// The open counts as failed only when the result is not Success and no
-						// file was opened; a non-Success result with FileOpened still keeps the
-						// channel.
-						if (res.Result != DokanNet.NtStatus.Success
-						 && res.FileOpened == false) {
+						// The open counts as failed when the reply does not parse, or when the result
+						// is not Success and no file was opened; a non-Success result with FileOpened
+						// still keeps the channel.
+						if (res == null || (res.Result != DokanNet.NtStatus.Success
+						 && res.FileOpened == false)) {
 							App.ReleaseChannel(e.Channel);
-							result = (DokanNet.NtStatus)res.Result;
+							result = res == null ? DokanNet.NtStatus.ObjectNameNotFound : (DokanNet.NtStatus)res.Result;
 							res = null;
 							w.Release();
 							return;
