@@ -149,7 +149,7 @@ namespace DokanNetMirror {
 					// Any cached failure status on a folder on the path is replaced with Success
 					// and the status is reset to New.
 					if (n.CacheResult != 0) {
-						if (n.Type != FileCacheEntry.EntryType.FOLDER) Assert.Fail(n.FullName+" is "+n.Type.ToString()+" instead of 1(folder)");
+						if (n.Type != FileCacheEntry.EntryType.FOLDER && n.Type != FileCacheEntry.EntryType.IDK) Assert.Fail(n.FullName+" is "+n.Type.ToString()+" instead of 1(folder)");
 						App.Log("Set "+n.FullName+" from "+n.CacheResult.ToString()+" to Success");
 						n.OpenForWrite();
 						if (n.Type == FileCacheEntry.EntryType.IDK) {
