@@ -69,6 +69,12 @@ namespace DokanNetMirror {
 					return;
 				}
 				PriviTro.CmdDokanGetFileInfoResponse res = Json.TryParse<PriviTro.CmdDokanGetFileInfoResponse>(ia.Text.Substring(3));
+				if (res == null) {
+					App.Log("Returning FileNotFound");
+					Result = NtStatus.ObjectNameNotFound;
+					w.Release();
+					return;
+				}
 				Result = (NtStatus)res.Result;
 				FileInfo = new FileInformation();
 				FileInfo.Attributes = (FileAttributes)res.Attributes;
