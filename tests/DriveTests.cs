@@ -55,6 +55,32 @@ public class DriveTests
     }
 
     [Fact]
+    public void AFileOfBRemovedAfterTheDriveListedItFailsToReadInsteadOfHanging()
+    {
+        using (var relay = new RelayProcess())
+        using (var b = new DeviceProcess("DeviceB", relay, ip: ""))
+        {
+            // A .zip the listing cached is opened on B only when its first block is read.
+            File.WriteAllBytes(Path.Combine(b.Docs, "a.zip"), new byte[1000]);
+            using (var p = StartHost(relay, Loop.TempDir(), new string[0]))
+            {
+                p.StandardInput.WriteLine(@"list \DeviceB\docs");
+                string line;
+                while ((line = p.StandardOutput.ReadLine()) != null && line != "OK")
+                {
+                }
+                File.Delete(Path.Combine(b.Docs, "a.zip"));
+                p.StandardInput.WriteLine(@"read \DeviceB\docs\a.zip");
+                p.StandardInput.Close();
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                // The open on B fails, so the read ends with no data instead of waiting for it.
+                Assert.EndsWith("ERR EndOfFile", output.Replace("\r", "").TrimEnd('\n'));
+            }
+        }
+    }
+
+    [Fact]
     public void DokanCommandsOpenReadWriteAndCloseFilesOfTheDevice()
     {
         using (var a = new DeviceProcess("DeviceA"))
@@ -91,21 +117,7 @@ public class DriveTests
     /// </summary>
     static string[] RunHost(RelayProcess relay, string folder, params string[] verbs)
     {
-        string config = Path.Combine(folder, "config.ini");
-        File.WriteAllText(config, "[server]\nhome=" + folder + "\n[http]\nport=" + StartedProgram.FreePort()
-            + "\n[client]\ndevice=DeviceA\nuser=alice@example.com\npassword=secret\nip=\ncloud=ws://127.0.0.1:" + relay.Port
-            + "/mydrive/ws\nhttp=http://127.0.0.1:" + relay.Port + "\n");
-        var args = new StringBuilder("\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DokanHost.exe") + "\" --config=\"" + config + "\"");
-        // A trailing backslash is doubled, so it does not take the closing quote as a character.
-        foreach (string verb in verbs)
-            args.Append(" \"" + (verb.EndsWith("\\") ? verb + "\\" : verb) + "\"");
-        var psi = new ProcessStartInfo("mono", args.ToString())
-        {
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            WorkingDirectory = folder,
-        };
-        using (var p = Process.Start(psi))
+        using (var p = StartHost(relay, folder, verbs))
         {
             string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
@@ -119,6 +131,27 @@ public class DriveTests
             }
             return results;
         }
+    }
+
+    /// <summary>Starts the driver stand-in as device A; without verbs it reads them from its input.</summary>
+    static Process StartHost(RelayProcess relay, string folder, string[] verbs)
+    {
+        string config = Path.Combine(folder, "config.ini");
+        File.WriteAllText(config, "[server]\nhome=" + folder + "\n[http]\nport=" + StartedProgram.FreePort()
+            + "\n[client]\ndevice=DeviceA\nuser=alice@example.com\npassword=secret\nip=\ncloud=ws://127.0.0.1:" + relay.Port
+            + "/mydrive/ws\nhttp=http://127.0.0.1:" + relay.Port + "\n");
+        var args = new StringBuilder("\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DokanHost.exe") + "\" --config=\"" + config + "\"");
+        // A trailing backslash is doubled, so it does not take the closing quote as a character.
+        foreach (string verb in verbs)
+            args.Append(" \"" + (verb.EndsWith("\\") ? verb + "\\" : verb) + "\"");
+        var psi = new ProcessStartInfo("mono", args.ToString())
+        {
+            UseShellExecute = false,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            WorkingDirectory = folder,
+        };
+        return Process.Start(psi);
     }
 
     /// <summary>

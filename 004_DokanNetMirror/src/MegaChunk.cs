@@ -184,7 +184,12 @@ namespace DokanNetMirror
                             App.AddStat("DelayOpen");
                             var res = fc.BlockingOpen(Offset,(int)Length);
                             if (res != DokanResult.Success)
+                            {
+                                nextLoaded = 0;
+                                SetStatus(-1, "StartGet0");
+                                this.GetComplete(fc);
                                 return;
+                            }
                             if (fc.openData != null)
                                 AddChunk(Offset, fc.openData, (int)fc.openData.Length);
                             fc.openData = null;
@@ -233,6 +238,9 @@ namespace DokanNetMirror
                     catch (Exception ex)
                     {
                         Log("UnhandledException:"+ex.ToString());
+                        nextLoaded = 0;
+                        SetStatus(-1, "StartGet5");
+                        this.GetComplete(fc);
                     }
                 });
             }
@@ -383,7 +391,7 @@ namespace DokanNetMirror
                 if (this.status == 2)
                 {
                     var p2 = new Promise();
-                    p2.ResolveObject(FindChunk(null, index));
+                    p2.ResolveObject(FindChunk(fc, index));
                     return p2;
                 }
 
