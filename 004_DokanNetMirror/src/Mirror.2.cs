@@ -550,6 +550,8 @@ namespace DokanNetMirror {
         }
 
         private void _BlockingFlushWrites(FileContext fc) {
+            bool fcLocked = false;
+            bool chLocked = false;
             try {
                 App.Log(">> BlockingFlushWrites " + FileName);
                 Mirror.EnterFunc("BlockingFlushWrites");
@@ -557,14 +559,17 @@ namespace DokanNetMirror {
                 // Context lock is taken after this file's lock; other paths taking them in the
                 // opposite order could deadlock.
                 fc.Lock();
+                fcLocked = true;
 
-                if (WriteBuffer == null) {
+                if (WriteBuffer == null || WriteBuffer.Offset == -1) {
                     App.Log("<< BlockingFlushWrites (WriteBuffer=null)");
                     Mirror.ExitFunc("BlockingFlushWrites", null);
+                    fcLocked = false;
                     fc.Unlock();
                     return;
                 }
                 ApiChannel ch = fc.LockChannel();
+                chLocked = true;
                 //
                 // Make sure BlockingReallyWriteFile behaves correctly!!!!
                 //
@@ -572,15 +577,25 @@ namespace DokanNetMirror {
                 bWriting = true;
                 BlockingReallyWriteFile(ch, WriteBuffer.Offset, WriteBuffer.Data, WriteBuffer.Length);
                 bWriting = false;
+                chLocked = false;
                 fc.UnlockChannel();
                 // Release happens after the reply, and it drops the read cache so later reads
                 // fetch the written data.
                 ReleaseWriteBuffer();
                 Mirror.ExitFunc("BlockingFlushWrites", null);
                 App.Log("<< BlockingFlushWrites");
+                fcLocked = false;
                 fc.Unlock();
             } catch (Exception e) {
                 Log("UnhandledException:" + e.ToString());
+                bWriting = false;
+                if (chLocked) {
+                    fc.UnlockChannel();
+                }
+                if (fcLocked) {
+                    fc.Unlock();
+                }
+                BufferedWriteResult = NtStatus.InternalError;
             }
         }
 
@@ -597,9 +612,11 @@ namespace DokanNetMirror {
         // HD sooner than the server wrote to it.
         public int BlockingReallyWriteFile(ApiChannel ch, long offset, byte[] buffer,int length) {
             Lock();
-            int rt = _BlockingReallyWriteFile(ch, offset, buffer, length);
-            Unlock();
-            return (rt);
+            try {
+                return (_BlockingReallyWriteFile(ch, offset, buffer, length));
+            } finally {
+                Unlock();
+            }
         }
 
         private int _BlockingReallyWriteFile(ApiChannel ch, long offset, byte[] buffer,int length) {
@@ -630,7 +647,7 @@ namespace DokanNetMirror {
                     // previous result and returns 0 bytes.
                     if (ia.Text.StartsWith("OK ")) {
                         CmdDokanWriteFileResponse r = NodeNet.Json.TryParse<CmdDokanWriteFileResponse>(ia.Text.Substring(3));
-                        BufferedWriteResult = r.Result;
+                        BufferedWriteResult = r == null ? NtStatus.InternalError : r.Result;
                         if (BufferedWriteResult == NtStatus.Success) {
                             nBytes = length;
                         }
