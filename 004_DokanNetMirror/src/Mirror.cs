@@ -110,19 +110,22 @@ namespace DokanNetMirror
             // the old list is simply lost.
             List<ProcessInfo> procs = processes;
             int pid = info.ProcessId;
-            for (int n=0; n < procs.Count; n++)
+            lock (procs)
             {
-                ProcessInfo proc = procs[n];
-                if (proc.ProcessId == pid)
-                    return proc.Name;
+                for (int n=0; n < procs.Count; n++)
+                {
+                    ProcessInfo proc = procs[n];
+                    if (proc.ProcessId == pid)
+                        return proc.Name;
+                }
+                ProcessInfo procInfo = new ProcessInfo();
+                procInfo.ProcessId = pid;
+                // Process.GetProcessById throws if the process has already exited.
+                Process p = Process.GetProcessById(info.ProcessId);
+                procInfo.Name = p.ProcessName.ToLower();
+                procs.Add(procInfo);
+                return procInfo.Name;
             }
-            ProcessInfo procInfo = new ProcessInfo();
-            procInfo.ProcessId = pid;
-            // Process.GetProcessById throws if the process has already exited.
-            Process p = Process.GetProcessById(info.ProcessId);
-            procInfo.Name = p.ProcessName.ToLower();
-            procs.Add(procInfo);
-            return procInfo.Name;
         }
 
         private void OnIdleTimeout()
@@ -1085,6 +1088,7 @@ namespace DokanNetMirror
                     file.Close();
                     return;
                 }
+                CacheStatus oldStatus = file.Status;
                 if (file.Status == CacheStatus.New || file.Status == CacheStatus.Invalid)
                 {
                     file.Status = CacheStatus.Getting;
@@ -1112,6 +1116,10 @@ namespace DokanNetMirror
                 {
                     App.Log("Not updating " + file.Debug());
                     App.Log("Reason: file.Locked=" + file.Locked + ", file.TickLastUpdated=" + file.TickLastUpdated + ", tc=" + now);
+                    if (file.Status == CacheStatus.Getting || file.Status == CacheStatus.Refreshing)
+                    {
+                        file.Status = oldStatus;
+                    }
                 }
                 else
                 {
@@ -1420,12 +1428,12 @@ namespace DokanNetMirror
                         if (ia.Text.StartsWith("OK "))
                         {
                             var r = Json.TryParse<PriviTro.CmdDokanSetAttrResponse>(ia.Text.Substring(3));
-                            if (cache != null)
+                            if (r != null && cache != null)
                             {
                                 cache.Attributes = (FileAttributes)r.Attributes;
                                 cache.TickLastUpdated = Node.TickCount;
                             }
-                            result = r.Result;
+                            result = r == null ? NtStatus.InternalError : r.Result;
                         }
                     }
                     else
@@ -1489,12 +1497,15 @@ namespace DokanNetMirror
 
                 fileName = App.FixFileName(fileName);
 
-                NtStatus open = fc.BlockingOpen(0, 0);
-                if (open != NtStatus.Success)
+                if (fc != null)
                 {
-                    return NtStatus.InternalError;
+                    NtStatus open = fc.BlockingOpen(0, 0);
+                    if (open != NtStatus.Success)
+                    {
+                        return NtStatus.InternalError;
+                    }
                 }
-                PriviTro.ApiChannel ch = fc.LockChannel();
+                PriviTro.ApiChannel ch = LockChannel(fc, fileName);
                 if (ch == null)
                 {
                     return NtStatus.InternalError;
@@ -1511,7 +1522,7 @@ namespace DokanNetMirror
                         if (ia.Text.StartsWith("OK "))
                         {
                             PriviTro.CmdDokanSetFileTimeResponse r = Json.TryParse<PriviTro.CmdDokanSetFileTimeResponse>(ia.Text.Substring(3));
-                            result = r.Result;
+                            result = r == null ? NtStatus.InternalError : r.Result;
                         }
                         // The cache is updated with the requested times whenever a text reply
                         // arrives, whether or not it was OK.
@@ -1543,7 +1554,7 @@ namespace DokanNetMirror
                 Execute(ch, "dokan.setfiletime", args);
 
                 w.Wait();
-                fc.UnlockChannel();
+                UnlockChannel(fc, ch);
                 return result;
             }
             catch (Exception ex)
@@ -1693,6 +1704,7 @@ namespace DokanNetMirror
                 Log("DeleteDirectory 2");
                 Waiter w = App.GetWaiter("dokan.deldir");
                 PriviTro.CmdDokanDelDirResponse res = null;
+                bool channelUnlocked = false;
                 
                 ch.OnInput(ia =>
                 {
@@ -1709,9 +1721,10 @@ namespace DokanNetMirror
                     else
                     {
                         Log("DeleteDirectory:[" + ia.Text + "]");
-                        // The channel is also released here, and released again after the wait.
+                        // The channel is released here, and after the wait only when this did not run.
                         res = Json.TryParse<PriviTro.CmdDokanDelDirResponse>(ia.Text.Substring(3));
                         fc.UnlockChannel();
+                        channelUnlocked = true;
                         w.Release();
                     }
                 }, 0);
@@ -1722,7 +1735,8 @@ namespace DokanNetMirror
                 Log("DeleteDirectory 4");
 
                 w.Wait();
-                fc.UnlockChannel();
+                if (!channelUnlocked)
+                    fc.UnlockChannel();
                 if (res != null)
                 {
                     result = res.Result;
@@ -1806,7 +1820,7 @@ namespace DokanNetMirror
                                 if (ia.Text.StartsWith("OK "))
                                 {
                                     res = Json.TryParse<PriviTro.CmdDokanMoveFileResponse>(ia.Text.Substring(3));
-                                    result = res.Result;
+                                    result = res == null ? NtStatus.InternalError : res.Result;
                                     if (result != NtStatus.Success)
                                     {
                                         res = null;
@@ -1953,7 +1967,7 @@ namespace DokanNetMirror
                     if (ia.Text.StartsWith("OK "))
                     {
                         PriviTro.CmdDokanSetFileLengthResponse r = Json.TryParse<PriviTro.CmdDokanSetFileLengthResponse>(ia.Text.Substring(3));
-                        result = r.Result;
+                        result = r == null ? NtStatus.InternalError : r.Result;
                         if (result == NtStatus.Success)
                         {
                             FileCacheEntry cache = null;
