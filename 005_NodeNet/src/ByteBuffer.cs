@@ -249,15 +249,15 @@ namespace NodeNet
         public byte GetByte(int offset)
         {
             // Short reads return a sentinel instead of throwing: 0 here, MaxValue for the wider
-            // getters. The check adds offset to Length rather than comparing against it.
-            if (Length + offset < 1) return 0;
+            // getters. The check compares offset against the live Length.
+            if (Length - offset < 1) return 0;
             return Data[Offset + offset];
         }
 
         public UInt16 GetUInt16(int offset)
         {
             Assert.AreEqual(true, storeSet);
-            if (Length + offset < 2) return UInt16.MaxValue;
+            if (Length - offset < 2) return UInt16.MaxValue;
             offset = offset + Offset;
             if (storeBackwards)
             {
@@ -272,7 +272,7 @@ namespace NodeNet
         public Int32 GetInt32(int offset)
         {
             Assert.AreEqual(true, storeSet);
-            if (Length + offset < 4) return Int32.MaxValue;
+            if (Length - offset < 4) return Int32.MaxValue;
             byte[] b = new byte[4];
             Array.Copy(Data, Offset + offset, b, 0, 4);
             if (storeBackwards) Array.Reverse(b);
@@ -282,7 +282,7 @@ namespace NodeNet
         public UInt32 GetUInt32(int offset)
         {
             Assert.AreEqual(true, storeSet);
-            if (Length + offset < 4) return UInt32.MaxValue;
+            if (Length - offset < 4) return UInt32.MaxValue;
             offset = offset + Offset;
             if (storeBackwards == true)
             {
@@ -337,12 +337,11 @@ namespace NodeNet
 
         public byte[] ReadBytes(int count)
         {
-            // These overloads compare Offset + count against Length rather than against Offset +
-            // Length, and advance Offset without reducing Length.
-            if (Offset + count > Length) count = Length - Offset;
+            // These overloads clip count to the live Length, advance Offset and reduce Length.
+            if (count > Length) count = Length;
             byte[] b = new byte[count];
             Array.Copy(Data, Offset, b, 0, count);
-            Offset += count;
+            Offset += count; Length -= count;
             return b;
         }
         public int ReadBytes(byte[] dest)
@@ -351,9 +350,9 @@ namespace NodeNet
         }
         public int ReadBytes(byte[] dest, int destOffset, int count)
         {
-            if (Offset + count > Length) count = Length - Offset;
+            if (count > Length) count = Length;
             Array.Copy(Data, Offset, dest, destOffset, count);
-            Offset += count;
+            Offset += count; Length -= count;
             return count;
         }
 
