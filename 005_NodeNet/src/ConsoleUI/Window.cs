@@ -770,8 +770,8 @@ namespace NodeNet.ConsoleUI
                 Parent.RemoveChild(this);
             }
 
-            // Throws if the window was never attached to a desktop.
-            if (d.Focus == this)
+            // Skipped if the window was never attached to a desktop.
+            if (d != null && d.Focus == this)
             {
                 d.Focus = null;
             }
