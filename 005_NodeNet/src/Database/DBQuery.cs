@@ -104,8 +104,8 @@ namespace NodeNet.Database
         public long GetInt64(int record, int column)
         {
             object v = Records[record].Values[column];
-            // Text goes through the same 32-bit parse as GetInt32, with the same -1 fallback.
-            if (v is System.String) return Node.StringToInt32((string)v, -1);
+            // Text is parsed as a 64-bit value, with the same -1 fallback as GetInt32.
+            if (v is System.String) return Node.StringToLong((string)v, -1);
             if (v is System.Int64) return (System.Int64)v;
             // Unboxing to int only succeeds when the boxed value is exactly Int32.
             if (v is System.Int32) return (int)v;
