@@ -356,10 +356,9 @@ namespace NodeNet.Database
                 Assert.AreEqual(this, query.Driver, "query.Driver was not for this driver");
                 if (query.StackTrace == null)
                     query.StackTrace = Environment.StackTrace;
-                // Reached when a query is issued from inside a result callback on a busy
-                // connection. This path queues the background step again on that connection and
-                // does not enqueue the new query.
-                if (Busy == DatabaseDriver_Busy.Executing)
+                // Reached when the current query is issued again from inside a result callback on
+                // a busy connection. This path queues the background step again on that connection.
+                if (Busy == DatabaseDriver_Busy.Executing && query == CurrentQuery)
                 {
                     // User called from within the query result event
                     Assert.IsNotNull(Parent);
@@ -429,10 +428,9 @@ namespace NodeNet.Database
             }
             catch (Exception e)
             {
-                // A failure is logged and reported as "no connection", so the caller queues the
-                // query.
+                // A failure is logged and passed on to the caller.
                 Node.Log(e.ToString());
-                return false;
+                throw;
             }
         }
 
