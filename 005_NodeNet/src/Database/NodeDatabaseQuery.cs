@@ -65,6 +65,7 @@ namespace NodeNet.Database
             Sql = null;
             Param = null;
             BaseTable = null;
+            WhereString = null;
             Filters = new FilterCollection();
             // Every AddWhere overload looks this filter up by the name "Default", so it must be
             // recreated on every reset. As an "All" group its conditions are combined together.
@@ -188,7 +189,7 @@ namespace NodeNet.Database
         public long GetInt64(int record, int column)
         {
             object obj = Records[record].Values[column];
-            if (obj is string) return Node.StringToInt32((string)obj, -1);
+            if (obj is string) return Node.StringToLong((string)obj, -1);
             else if (obj is long) return (long)obj;
             else if (obj is int) return (int)obj;
             else return 0;
