@@ -209,7 +209,17 @@ namespace NodeNet.Database
                     ResultsReady(false); // Done with query!
                     return;
                 }
-                catch(Exception e) { Node.Log("Error in SQLITE: " + e.ToString(), "ExecuteDBQueryInBackground"); }
+                catch(Exception e)
+                {
+                    Node.Log("Error in SQLITE: " + e.ToString(), "ExecuteDBQueryInBackground");
+                    if(trans != null) { trans.Rollback(); trans.Dispose(); }
+                    query.Status = "ERROR";
+                    query.Aborted = true;
+                    DbCmd.Dispose(); DbCmd = null;
+                    if(Reader != null) { Reader.Close(); Reader = null; }
+                    ResultsReady(false); // Done with query!
+                    return;
+                }
 
                 if(query.IsQuery && Reader != null)
                 {
