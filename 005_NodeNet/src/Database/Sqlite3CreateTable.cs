@@ -225,7 +225,7 @@ namespace NodeNet.Database
 
             // The index name is built from the position, for example ORDERS_index_2. Reordering
             // Keys in the dictionary changes which name belongs to which index.
-            sql = sql + table.Name + "_index_" + key + " ON " + table.Name + "(";
+            sql = sql + "[" + table.Name + "_index_" + key + "] ON [" + table.Name + "](";
             for(int i=0; i<k.Fields.Count; i++)
             {
                 if(i > 0) sql += ",";

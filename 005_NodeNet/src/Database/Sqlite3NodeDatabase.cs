@@ -167,6 +167,16 @@ namespace NodeNet.Database
                 catch (Exception ex)
                 {
                     Node.Log("Error in SQLITE: " + ex.ToString(), "x_executeQuery");
+                    if (transaction!=null) transaction.Rollback();
+                    q.Status = "ERROR";
+                    DbCmd.Dispose();
+                    DbCmd = null;
+                    if (Reader != null)
+                    {
+                        Reader.Close();
+                        Reader = null;
+                    }
+                    return;
                 }
                 if (q.IsQuery && Reader != null)
                 {
@@ -480,7 +490,7 @@ namespace NodeNet.Database
             }
             // Index n of a table is named Table_index_n. It is unique unless the key allows
             // duplicates.
-            SQLCommand += table.Name+ "_index_" + key.ToString()+" ON " + table.Name +"(";
+            SQLCommand += "[" + table.Name+ "_index_" + key.ToString()+"] ON [" + table.Name +"](";
             for (int n = 0; n < k.Fields.Count; n++)
             {
                 if (n > 0) SQLCommand += ",";
