@@ -66,7 +66,7 @@ namespace NodeNet.Database
 
             // SQLite accepts OFFSET only as part of a LIMIT clause, so an offset always brings the
             // limit with it.
-            if (query.Offset != 0)
+            if (query.Offset != 0 && query.QueryType != "COUNT")
             {
                 sql += " LIMIT " + query.Top.ToString() + " OFFSET " + query.Offset.ToString();
             }
@@ -252,11 +252,13 @@ namespace NodeNet.Database
             {
                 // None is NOT of the OR of the children, and NotAll is NOT of the AND. Other link
                 // types yield "", which GenerateWhere drops.
-                return ("NOT (" + _GenerateSqlWhereStatement(filter, "OR") + ")");
+                string inner = _GenerateSqlWhereStatement(filter, "OR");
+                return (inner.Length > 0 ? "NOT (" + inner + ")" : "");
             }
             else if (filter.LinkType==FilterLinkType.NotAll)
             {
-                return ("NOT (" + _GenerateSqlWhereStatement(filter, "AND") + ")");
+                string inner = _GenerateSqlWhereStatement(filter, "AND");
+                return (inner.Length > 0 ? "NOT (" + inner + ")" : "");
             }
             return ("");
         }
@@ -428,14 +430,10 @@ namespace NodeNet.Database
         string GetFrom()
         {
 		    string sql = "["+GetTableName(query.BaseTable)+"]";
-            // UseIndex -1 means no hint, 0 names PRIMARY, and any other n names BaseTable_KEY_n.
-            if (query.UseIndex == 0)
+            // UseIndex -1 and 0 (primary key) give no hint; any other n names BaseTable_index_n.
+            if (query.UseIndex > 0)
             {
-                sql += " use index (PRIMARY)";
-            }
-            else if (query.UseIndex != -1)
-            {
-                sql += " use index (" + query.BaseTable + "_KEY_" + query.UseIndex.ToString() + ")";
+                sql += " indexed by [" + query.BaseTable + "_index_" + query.UseIndex.ToString() + "]";
             }
 
             for (int i=0;i<query.Joins.Count;i++)
