@@ -19,6 +19,7 @@ public class NodeNetSqliteTests
             table.Fields.Add("id", DataType.Int32);
             table.Fields.Add("name", DataType.Text, 40);
             table.Keys.Add(false, false, "id");
+            table.Keys.Add(true, false, "name");
             db.CreateTable(table, created =>
             {
                 seen.Add("create " + created.Status);
@@ -68,8 +69,14 @@ public class NodeNetSqliteTests
                                             count.GetCount(c =>
                                             {
                                                 seen.Add("count " + c.RecordCount);
-                                                db.Close();
-                                                Node.Exit(0);
+                                                count.Offset = 1;
+                                                count.UseIndex = 1;
+                                                count.GetCount(c2 =>
+                                                {
+                                                    seen.Add("count " + c2.RecordCount);
+                                                    db.Close();
+                                                    Node.Exit(0);
+                                                });
                                             });
                                         });
                                     });
@@ -80,7 +87,7 @@ public class NodeNetSqliteTests
                 });
             });
         });
-        Assert.Equal(new[] { "create OK", "insert 11", "select 1 bob", "update OK 1", "upsert UPDATED INSERTED", "delete 1", "count 2" }, seen);
+        Assert.Equal(new[] { "create OK", "insert 11", "select 1 bob", "update OK 1", "upsert UPDATED INSERTED", "delete 1", "count 2", "count 2" }, seen);
     }
 
     [Fact]
@@ -136,6 +143,12 @@ public class NodeNetSqliteTests
 
         q = db.GetSelectQuery();
         q.BaseTable = "songs";
+        Assert.Equal(3, q.Count());
+        q.Release();
+
+        q = db.GetSelectQuery();
+        q.BaseTable = "songs";
+        q.Offset = 1;
         Assert.Equal(3, q.Count());
         q.Release();
         db.Close();

@@ -46,7 +46,7 @@ namespace NodeNet.Database
 			}
 			sSql+=" FROM "+GetFrom(query);
 			sSql+=GenerateWhere(query,sr)+GetOrderBy(query);
-			if(query.Offset!=0) {
+			if(query.Offset!=0 && query.OnSelect!=null) {
 				sSql+=" LIMIT "+(query.Top!=0?query.Top.ToString():"-1")+" OFFSET "+query.Offset.ToString();
 			} else if(query.Top!=0) {
 				sSql+=" LIMIT "+query.Top.ToString();
@@ -198,9 +198,11 @@ namespace NodeNet.Database
 			} else if(filter.LinkType == FilterLinkType.Any) {
 				return _GenerateSqlWhereStatement(query,q,filter,"OR");
 			} else if(filter.LinkType == FilterLinkType.None) {
-				return "NOT ("+_GenerateSqlWhereStatement(query,q,filter,"OR")+")";
+				var x=_GenerateSqlWhereStatement(query,q,filter,"OR");
+				return x.Length>0?"NOT ("+x+")":"";
 			} else if(filter.LinkType == FilterLinkType.NotAll) {
-				return "NOT ("+_GenerateSqlWhereStatement(query,q,filter,"AND")+")";
+				var x=_GenerateSqlWhereStatement(query,q,filter,"AND");
+				return x.Length>0?"NOT ("+x+")":"";
 			}
 			return "";
 		}
@@ -279,7 +281,7 @@ namespace NodeNet.Database
 							} else if(f.Operation==FilterOperation.IsInList || f.Operation==FilterOperation.IsNotInList) {		// value is a comma delimited string
 								var s=((string)value).Split(new char[]{','});
 								StringBuilder sb=new StringBuilder(10);
-								sb.Append(f.FieldName);
+								sb.Append(alias);
 								if(f.Operation==FilterOperation.IsNotInList) {
 									sb.Append(" not in (");
 								} else {
@@ -324,12 +326,11 @@ namespace NodeNet.Database
 		private string GetFrom(SelectQuery query) {
 			string sql="["+GetTableName(query.BaseTable)+"]";
 			if(query.UseIndex==0) {
-				// Force use of primary key
-				sql+=" use index (PRIMARY)";
+				// Primary key: SQLite has no hint for it, the planner chooses
 			} else if(query.UseIndex==-1) {
 				// No index specified
 			} else {
-				sql+=" use index ("+query.BaseTable+"_KEY_"+query.UseIndex.ToString()+")";
+				sql+=" indexed by ["+query.BaseTable+"_index_"+query.UseIndex.ToString()+"]";
 			}
 			for(int i=0; i<query.Joins.Count; i++) {
 				var dbj=query.Joins[i];
