@@ -27,4 +27,21 @@ public class NodeNetLoopTests
         });
         Assert.Equal(new[] { "chain 21", "interval x3", "timeout" }, seen);
     }
+
+    [Fact]
+    public void AListenerAfterOneThatAOnceOnlyHandlerRemovedStillFires()
+    {
+        var seen = new List<string>();
+        Loop.Run(() =>
+        {
+            var emitter = new EventEmitter();
+            var owner = new object();
+            emitter.Listen(owner, "ping", () => seen.Add("a"));
+            emitter.ListenOnce(this, "ping", () => { seen.Add("b"); emitter.RemoveListener(owner); });
+            emitter.Listen(this, "ping", () => seen.Add("c"));
+            emitter.Emit("ping");
+            Node.Exit(0);
+        });
+        Assert.Equal(new[] { "a", "b", "c" }, seen);
+    }
 }

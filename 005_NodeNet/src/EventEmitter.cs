@@ -395,12 +395,11 @@ namespace NodeNet
                             events.Remove(ecb);
                         }
                     }
-                    // If the slot at i no longer holds this listener (it was removed or the list
-                    // shifted), i is stepped back so the element now at i is examined.
-                    if (i < events.Count)
-                    {
-                        if (!(events[i] == ecb)) i--;
-                    }
+                    // The list stays ordered by EventID, so i is reset to just before the first
+                    // listener added after this one, wherever the callback's changes moved it.
+                    int next = 0;
+                    while (next < events.Count && events[next].EventID <= ecb.EventID) next++;
+                    i = next - 1;
                 }
             }
             return result;
