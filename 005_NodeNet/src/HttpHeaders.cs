@@ -4,9 +4,9 @@ namespace NodeNet
     {
         public void Parse(string headers)
         {
-            // Accepts CRLF, LF or CR line endings. The empty strings left between CR and LF are
-            // also added as keys with null values.
-            string[] array = headers.Replace("\n","\r").Split('\r');
+            // Accepts CRLF, LF or CR line endings. A CR followed by LF counts as a single
+            // line ending.
+            string[] array = headers.Replace("\r\n","\r").Replace("\n","\r").Split('\r');
 
             foreach ( string s in array )
             {
