@@ -270,7 +270,7 @@ namespace NodeNet
 						if (key == "range")
 						{
 							string v = val.ToLower ();
-							if (v.StartsWith ("bytes="))
+							if (v.StartsWith ("bytes=") && v.IndexOf ("-") != -1)
 							{
 								int nDash = v.IndexOf ("-");
 								if (!Int64.TryParse (v.Substring (6, nDash - 6), out FromByte))
