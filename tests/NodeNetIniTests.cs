@@ -29,5 +29,12 @@ public class NodeNetIniTests
         Assert.Equal("value", again.GetValue("new", "key"));
         Assert.Contains("port=8443 # local only", File.ReadAllText(file));
         Assert.StartsWith("# settings", File.ReadAllText(file));
+
+        System.Environment.SetEnvironmentVariable("nodenet_ini_dir", Path.GetDirectoryName(file));
+        var byName = new IniFile();
+        Assert.True(byName.Load("%nodenet_ini_dir%/app.ini"));
+        byName.SetValue("new", "key", "again");
+        Assert.True(byName.Save());
+        Assert.Contains("key=again", File.ReadAllText(file));
     }
 }

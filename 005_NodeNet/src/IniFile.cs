@@ -260,6 +260,7 @@ namespace NodeNet
 					Node.Log ("Can't save IniFile - fileName is null");
 					return false;
 				}
+				fileName = NodeFile.ResolveFileName(fileName);
 			}
 			string s = "";
 			Dirty = false;
