@@ -50,7 +50,15 @@ namespace NodeNet
 			{
 				if (threadLock != 0)
 					return false;
-				Lock();
+				if (objLock == null)
+				{
+					Lock();
+					return true;
+				}
+				if (!objLock.WaitOne (0))
+					return false;
+				threadLock = Thread.CurrentThread.ManagedThreadId;
+				nLock = 1;
 				return true;
 			}
 		}
