@@ -125,7 +125,7 @@ namespace NodeNet
         }
         public static string KeepAlives = "|";
         private static Object objKeepAlives = new object();
-        private static bool watcherRunning = false;
+        private static volatile bool watcherRunning = false;
 
 
         public static void InitWinForms()
@@ -530,9 +530,12 @@ namespace NodeNet
             {
                 Node.UnhandledException(ex);
             }
-            Microsoft.Win32.SystemEvents.PowerModeChanged -= OnPowerChange;
+            finally
+            {
+                Microsoft.Win32.SystemEvents.PowerModeChanged -= OnPowerChange;
 
-            Node.IsRunning = false;
+                Node.IsRunning = false;
+            }
         }
 
         /// <summary>
@@ -616,9 +619,14 @@ namespace NodeNet
             ExitCode = int.MinValue;
             Assert.IsFalse(IsRunning);
             IsRunning = true;
-            int code = _RunEventLoop(main);
-            IsRunning = false;
-            return code;
+            try
+            {
+                return _RunEventLoop(main);
+            }
+            finally
+            {
+                IsRunning = false;
+            }
         }
         private static void DebugCallback(string prefix, ProcessCallback p)
         {
@@ -709,11 +717,12 @@ namespace NodeNet
             eventLoopThreadID = System.Threading.Thread.CurrentThread.ManagedThreadId;
 
             int code = __RunEventLoop(main);
-            // Busy-waits until the watcher leaves its loop. It leaves only once ExitCode is no
+            // Waits until the watcher leaves its loop. It leaves only once ExitCode is no
             // longer Int32.MinValue, and both exit paths of __RunEventLoop guarantee that.
             while (watcherRunning)
             {
                 // Wait for the watcher thread to end
+                System.Threading.Thread.Sleep(10);
             }
 
             CurrentCallback = "Terminated";
