@@ -67,6 +67,11 @@ namespace NodeNet
 				{
 					lock (this)
 					{
+						if (this.ReferenceCount != 1)
+						{
+							this.Release();
+							return;
+						}
 						this.ReferenceCount = 0;
 					}
 					NodeByteArray.InUse--;
@@ -81,7 +86,7 @@ namespace NodeNet
 			{
 				lock (this)
 				{
-					if (this.ReferenceCount > 0)
+					if (this.ReferenceCount > 1)
 					{
 						this.ReferenceCount--;
 						// Reaching zero here would mean another thread raced the count to zero,
@@ -93,8 +98,8 @@ namespace NodeNet
 						return;
 					}
 				}
-				// The count dropped to zero between the check and the lock; retrying sends this
-				// call to the zero-count failure path.
+				// The count dropped to one or zero between the check and the lock; retrying sends
+				// this call to the last-release or zero-count failure path.
 				this.Release();
 			}
 		}
