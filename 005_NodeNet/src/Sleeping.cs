@@ -161,7 +161,7 @@ namespace NodeNet
 				System.Security.Cryptography.X509Certificates.X509Certificate2 c2 = (c as System.Security.Cryptography.X509Certificates.X509Certificate2);
 				if(c2 != null)
 					return c2.NotBefore.ToString();
-				return c.GetEffectiveDateString();
+				return c != null ? c.GetEffectiveDateString() : DateTime.MinValue.ToString();
 			}
 		}
 		public DateTime ToDate
@@ -184,7 +184,7 @@ namespace NodeNet
 				System.Security.Cryptography.X509Certificates.X509Certificate2 c2 = (c as System.Security.Cryptography.X509Certificates.X509Certificate2);
 				if(c2 != null)
 					return c2.NotAfter.ToString();
-				return c.GetExpirationDateString();
+				return c != null ? c.GetExpirationDateString() : DateTime.MinValue.ToString();
 			}
 		}
 	}
