@@ -208,7 +208,7 @@ namespace NodeNet
 				EmitIdle(); // still idle since the last 'idle' event
 				// A handler may already have set IdleTimeAllowed, which arms its own timer; that
 				// timer is kept.
-				if(timerID == 0)
+				if(timerID == 0 && idleTimeAllowed != 0)
 					timerID = Node.SetTimeout((int)idleTimeAllowed + 1000, new GCallbackNoArgs(OnTimeout));
 			}
 			else
@@ -225,7 +225,7 @@ namespace NodeNet
 					lastActivitySinceInMs = 0;
 				}
 
-				if(timerID == 0) // if not restarted in the callback
+				if(timerID == 0 && idleTimeAllowed != 0) // if not restarted in the callback
 					timerID = Node.SetTimeout(idleTimeAllowed - lastActivitySinceInMs + 1000, new GCallbackNoArgs(OnTimeout));
 			}
 		}
@@ -698,6 +698,7 @@ namespace NodeNet
 				// through 'error'.
 				args.ErrNo = 113; // host unreachable
 				args.Socket = this;
+				Node.Sockets.RemoveSocket(this);
 				EmitConnect(args);
 				return;
 			}
