@@ -20,6 +20,7 @@ namespace NodeNet
 		int errno = 0;
 		ByteBuffer recvBuffer = null;
 		volatile ByteBuffer data = null;
+		readonly object dataLocker = new object();
 
 		int nConsumed = 0;
 		bool logReads = false;
@@ -42,6 +43,7 @@ namespace NodeNet
 				recvBuffer = null;
 			}
 
+			lock( dataLocker )
 			if( data != null )
 			{
 				data.Release();
@@ -396,13 +398,16 @@ namespace NodeNet
 						}
 						else
 						{
-							if( data == null )
+							lock( dataLocker )
 							{
-								data = ByteBuffer.FromNodeByteArray( Math.Max( e.Buffer.Length, 10000 ) );
-								data.LittleEndian = false;
+								if( data == null )
+								{
+									data = ByteBuffer.FromNodeByteArray( Math.Max( e.Buffer.Length, 10000 ) );
+									data.LittleEndian = false;
+								}
+								data.Add( e.Buffer );
+								e.Consume( e.Buffer.Length );
 							}
-							data.Add( e.Buffer );
-							e.Consume( e.Buffer.Length );
 
 							ProcessAsyncRead();
 
@@ -411,6 +416,7 @@ namespace NodeNet
 								ProcessData();
 							}
 						}
+						lock( dataLocker )
 						if( data != null )
 						{
 							if( data.Length == 0 || !Socket.IsOpen )
@@ -456,6 +462,7 @@ namespace NodeNet
 				if( ar.IsCompleted ) return;
 			}
 
+			lock( dataLocker )
 			if( data.Length >= ar.Count )
 			{
 				Array.Copy( data.Data, data.Offset, ar.Buffer, ar.Offset, ar.Count );
@@ -620,8 +627,9 @@ namespace NodeNet
 
 		int DataLength()
 		{
-			if( data == null ) return -1;
-			return data.Length;
+			ByteBuffer d = data;
+			if( d == null ) return -1;
+			return d.Length;
 		}
 
 
@@ -699,8 +707,9 @@ namespace NodeNet
 				Node.AssertIsNotEventThread();
 				Interlocked.Increment(ref SslSocket.StuckInRead);
 				int inc = 0;
-				while( data == null || data.Length < count )
+				while( DataLength() <= 0 )
 				{
+					if( Socket == null || !Socket.IsOpen ) break;
 					if( !first || inc != DataLength() )
 					{
 						inc = DataLength();
@@ -712,15 +721,18 @@ namespace NodeNet
 				nSleeping--;
 			}
 
-			if( data == null ) return 0;
+			lock( dataLocker )
+			{
+				if( data == null ) return 0;
 
-			int n = count;
-			if( data.Length < n ) n = data.Length;
-			Array.Copy( data.Data, data.Offset, buffer, offset, n );
-			data.Move( n );
-			nConsumed += n;
+				int n = count;
+				if( data.Length < n ) n = data.Length;
+				Array.Copy( data.Data, data.Offset, buffer, offset, n );
+				data.Move( n );
+				nConsumed += n;
 
-			return n;
+				return n;
+			}
 		}
 
 
