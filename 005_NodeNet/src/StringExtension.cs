@@ -36,7 +36,7 @@ namespace NodeNet
 					if( quote )
 					{
 						quote = false;
-						cmds.Add( t.SubstringTo( l, n ) );
+						cmds.Add( t.SubstringTo( l + 1, n ) );
 						l = n + 1;
 					}
 					else
@@ -48,7 +48,7 @@ namespace NodeNet
 				{
 					if( !quote )
 					{
-						cmds.Add( t.SubstringTo( l, n ) );
+						if( l != n ) cmds.Add( t.SubstringTo( l, n ) );
 						l = n + 1;
 					}
 				}
