@@ -51,9 +51,9 @@ namespace NodeNet {
     public int Consumed { get { return consumed; } }
 
     /// <summary>
-    /// The whole Data array is decoded, whatever Offset and Length are.
+    /// The bytes of Data from Offset for Length are decoded.
     /// </summary>
-    public string Text { get { return System.Text.Encoding.UTF8.GetString(Data); } }
+    public string Text { get { return System.Text.Encoding.UTF8.GetString(Data, Offset, Length); } }
 
   }
 
