@@ -21,7 +21,7 @@ namespace PriviTro
 		public string AsUser;
 
 		[JsonProperty("deviceReal")]
-		public string Device2;
+		public string DeviceReal;
 	}
 
 	/// <summary>
@@ -68,7 +68,7 @@ namespace PriviTro
 			}
 
 			res = new CmdWhoResponse();
-			res.Device2 = App.DeviceName;
+			res.DeviceReal = App.DeviceName;
 			res.Device = LocalUserNameUpper + "/" + App.EffectiveDeviceName;
 			res.AsUser = RemoteUserNameUpper;
 			Finish("OK", res);
