@@ -329,27 +329,27 @@ namespace PriviTro
                 d.User = App.UserName;
 
 
-            UserConnections obj = ConnectionManager.FindUser(d.User);
+            UserConnections userConnections = ConnectionManager.FindUser(d.User);
 
-            if (obj == null) {
+            if (userConnections == null) {
                 return;
             }
 
 
-            Connection obj2 = obj.FindConnectionToService(d.Service);
+            Connection connection = userConnections.FindConnectionToService(d.Service);
 
-            if (obj2 == null) {
+            if (connection == null) {
                 return;
             }
 
 
 
-            if (obj2.IsConnecting == false) { 
+            if (connection.IsConnecting == false) { 
                
                 return;
             }
 
-            obj2.EndSocket.AbortConnect();
+            connection.EndSocket.AbortConnect();
         }
 
 
