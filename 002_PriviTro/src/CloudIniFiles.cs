@@ -218,17 +218,17 @@ namespace PriviTro
 		private void doRefresh()
 		{
 			Node.Log("doRefresh " + FileName);
-			App.Client.ConnectToCloud(doRefresh2);
+			App.Client.ConnectToCloud(onCloudConnected);
 		}
 
-		private void doRefresh2()
+		private void onCloudConnected()
 		{
 			if (App.Client.IsLoggedIn)
 			{
 				// A load is refused while a save is pending, so the refresh waits until the save ends.
 				if (PendingSave != null)
 				{
-					PendingSave.Then(delegate (Promise p) { Node.NextTick(doRefresh2); return null; });
+					PendingSave.Then(delegate (Promise p) { Node.NextTick(onCloudConnected); return null; });
 					return;
 				}
 				Node.Log("doRefresh2a " + FileName);
