@@ -114,10 +114,10 @@ public class CmdGetLink : MyDriveCmd
     {
         if (p.User == null)
             p.User = account.UserName;
-        _DoLocal2();
+        AnswerWithToken();
     }
 
-    private void _DoLocal2()
+    private void AnswerWithToken()
     {
         var t = new HttpUserToken();
 
