@@ -267,146 +267,146 @@ namespace NodeNet.Database
         {
             string criteria="";
             string s;
-            // connx stays empty until the first term is written, so skipped children never leave a
-            // dangling AND or OR.
-            string connx = "";
+            // pendingConnector stays empty until the first term is written, so skipped children never
+            // leave a dangling AND or OR.
+            string pendingConnector = "";
 
 		    for (int i=0;i<filter.Children.Count;i++)
 		    {
-			    Filter arg2 = (Filter) filter.Children[i];
+			    Filter child = (Filter) filter.Children[i];
 			    // A group whose link type matches none of these adds nothing.
-			    if (arg2.IsGroup)
+			    if (child.IsGroup)
 			    {
-				    if (arg2.LinkType == FilterLinkType.All)
+				    if (child.LinkType == FilterLinkType.All)
 				    {
-					    s = _GenerateSqlWhereStatement(arg2, "AND");
+					    s = _GenerateSqlWhereStatement(child, "AND");
 					    if (s.Length>0)
 					    {
-						    criteria += connx+" ("+s+") ";
-						    connx = connector;
+						    criteria += pendingConnector+" ("+s+") ";
+						    pendingConnector = connector;
 					    }
 					    continue;
 				    }
-				    else if (arg2.LinkType == FilterLinkType.Any)
+				    else if (child.LinkType == FilterLinkType.Any)
 				    {
-					    s = _GenerateSqlWhereStatement(arg2, "OR");
+					    s = _GenerateSqlWhereStatement(child, "OR");
 					    if (s.Length>0)
 					    {
-						    criteria += connx+" ("+s+") ";
-						    connx = connector;
+						    criteria += pendingConnector+" ("+s+") ";
+						    pendingConnector = connector;
 					    }
 					    continue;
 				    }
-				    else if (arg2.LinkType==FilterLinkType.None)
+				    else if (child.LinkType==FilterLinkType.None)
 				    {
-					    s = _GenerateSqlWhereStatement(arg2, "OR");
+					    s = _GenerateSqlWhereStatement(child, "OR");
 					    if (s.Length>0)
 					    {
-						    criteria += connx+" NOT ("+s+") ";
-						    connx = connector;
+						    criteria += pendingConnector+" NOT ("+s+") ";
+						    pendingConnector = connector;
 					    }
 					    continue;
 				    }
-				    else if (arg2.LinkType==FilterLinkType.NotAll)
+				    else if (child.LinkType==FilterLinkType.NotAll)
 				    {
-					    s = _GenerateSqlWhereStatement(arg2, "AND");
+					    s = _GenerateSqlWhereStatement(child, "AND");
 					    if (s.Length>0)
 					    {
-						    criteria += connx+" NOT ("+s+") ";
-						    connx = connector;
+						    criteria += pendingConnector+" NOT ("+s+") ";
+						    pendingConnector = connector;
 					    }
 					    continue;
 				    }
 			    }
 			    else
 			    {
-                    object v = arg2.Value;
+                    object v = child.Value;
 				    // Only null and "" count as blank; 0 or whitespace still filter.
-				    if (arg2.DisableIfValueIsBlank && IsNullOrEmpty(v)) continue;
+				    if (child.DisableIfValueIsBlank && IsNullOrEmpty(v)) continue;
                             
                     string filterField;
-                    if (arg2.TableAlias != null)
+                    if (child.TableAlias != null)
                     {
-                        filterField = "[" + arg2.TableAlias + "].[" + (string)arg2.FieldName + "]";
+                        filterField = "[" + child.TableAlias + "].[" + (string)child.FieldName + "]";
                     }
                     else
                     {
-                        filterField = "[" + (string)arg2.FieldName + "]";
+                        filterField = "[" + (string)child.FieldName + "]";
                     }
 
 				    // Native puts FieldName into the SQL as written, without brackets or a
 				    // parameter.
-				    if (arg2.Operation == FilterOperation.Native)
+				    if (child.Operation == FilterOperation.Native)
 				    {
-					    criteria += connx+" "+(string) arg2.FieldName+" ";
-                        connx = connector;
+					    criteria += pendingConnector+" "+(string) child.FieldName+" ";
+                        pendingConnector = connector;
 					    continue;
 				    }
-				    if (arg2.Operation == FilterOperation.IsNull)
+				    if (child.Operation == FilterOperation.IsNull)
 				    {
-					    criteria += connx+" ("+filterField+" is null) ";
-                        connx = connector;
+					    criteria += pendingConnector+" ("+filterField+" is null) ";
+                        pendingConnector = connector;
                         continue;
 				    }
-				    else if (arg2.Operation == FilterOperation.IsNotNull)
+				    else if (child.Operation == FilterOperation.IsNotNull)
 				    {
-					    criteria += connx+" ("+filterField+" is not null) ";
-                        connx = connector;
+					    criteria += pendingConnector+" ("+filterField+" is not null) ";
+                        pendingConnector = connector;
                         continue;
 				    }
                     else if (v == null)
                     {
-				        if (arg2.Operation == FilterOperation.IsEqualTo)
+				        if (child.Operation == FilterOperation.IsEqualTo)
 				        {
-					        criteria += connx+" ("+filterField+" is null) ";
-                            connx = connector;
+					        criteria += pendingConnector+" ("+filterField+" is null) ";
+                            pendingConnector = connector;
                         }
-				        else if (arg2.Operation == FilterOperation.IsNotEqualTo)
+				        else if (child.Operation == FilterOperation.IsNotEqualTo)
 				        {
-					        criteria += connx+" ("+filterField+" is not null) ";
-                            connx = connector;
+					        criteria += pendingConnector+" ("+filterField+" is not null) ";
+                            pendingConnector = connector;
                         }
                         continue;
                     }
-				    else if (arg2.Operation == FilterOperation.IsEqualTo)
+				    else if (child.Operation == FilterOperation.IsEqualTo)
 				    {
 					    // AddParameter returns "?", and the value goes into the list in the order
 					    // the placeholders are written.
-					    criteria += connx+" ("+filterField+"="+AddParameter(DataType.Text,v)+") ";
+					    criteria += pendingConnector+" ("+filterField+"="+AddParameter(DataType.Text,v)+") ";
 				    }
-				    else if (arg2.Operation == FilterOperation.IsNotEqualTo)
+				    else if (child.Operation == FilterOperation.IsNotEqualTo)
 				    {
-					    criteria += connx+" ("+filterField+"<>"+AddParameter(DataType.Text, v)+") ";
+					    criteria += pendingConnector+" ("+filterField+"<>"+AddParameter(DataType.Text, v)+") ";
 				    }
-				    else if (arg2.Operation== FilterOperation.IsLessThan)
+				    else if (child.Operation== FilterOperation.IsLessThan)
 				    {
-					    criteria += connx+" ("+filterField+"<"+AddParameter(DataType.Text, v)+") ";
+					    criteria += pendingConnector+" ("+filterField+"<"+AddParameter(DataType.Text, v)+") ";
 				    }
-				    else if (arg2.Operation== FilterOperation.IsLessThanOrEqualTo)
+				    else if (child.Operation== FilterOperation.IsLessThanOrEqualTo)
 				    {
-					    criteria += connx+" ("+filterField+"<="+AddParameter(DataType.Text, v)+") ";
+					    criteria += pendingConnector+" ("+filterField+"<="+AddParameter(DataType.Text, v)+") ";
 				    }
-				    else if (arg2.Operation== FilterOperation.IsGreaterThan)
+				    else if (child.Operation== FilterOperation.IsGreaterThan)
 				    {
-					    criteria += connx+" ("+filterField+">"+AddParameter(DataType.Text, v)+") ";
+					    criteria += pendingConnector+" ("+filterField+">"+AddParameter(DataType.Text, v)+") ";
 				    }
-				    else if (arg2.Operation== FilterOperation.IsGreaterThanOrEqualTo)
+				    else if (child.Operation== FilterOperation.IsGreaterThanOrEqualTo)
 				    {
-					    criteria += connx+" ("+filterField+">="+AddParameter(DataType.Text, v)+") ";
+					    criteria += pendingConnector+" ("+filterField+">="+AddParameter(DataType.Text, v)+") ";
 				    }
-				    else if (arg2.Operation== FilterOperation.StartsWith)
+				    else if (child.Operation== FilterOperation.StartsWith)
 				    {
                         Assert.AreEqual(@"a""""\\\%\_""""", EscapeLike(@"a""\%_"""));
 					    // The value is cast to string and inlined as a double-quoted LIKE pattern
 					    // with backslash as the escape, so no parameter is added. "50%" becomes
 					    // LIKE "50\%%".
-					    criteria += connx+" ("+filterField+" LIKE \""+EscapeLike((string)v)+"%\" ESCAPE \"\\\")";
+					    criteria += pendingConnector+" ("+filterField+" LIKE \""+EscapeLike((string)v)+"%\" ESCAPE \"\\\")";
 				    }
 				    else
 				    {
-					    Assert.Fail("FilterOperation "+arg2.Operation.ToString()+" was not handled.");
+					    Assert.Fail("FilterOperation "+child.Operation.ToString()+" was not handled.");
 				    }
-				    connx = connector;
+				    pendingConnector = connector;
 				    continue;
 			    }
 		    }
