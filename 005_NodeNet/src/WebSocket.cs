@@ -536,7 +536,7 @@ namespace NodeNet
                 if (length != payloadRemaining)
                     return;
             }
-            byte[] datax = DecodeBuffer(data, offset, length);
+            byte[] decoded = DecodeBuffer(data, offset, length);
             int consumed = 0;
 
             switch (opcode)
@@ -548,7 +548,7 @@ namespace NodeNet
                         ee.Length = length;
                         ee.PayloadLength = payloadLength;
                         ee.OpCode = opcode;
-                        ee.Data = datax;
+                        ee.Data = decoded;
                         Emit("data", ee);
                         if (ee.Consumed != 0 && ee.Consumed != length)
                         {
@@ -572,7 +572,7 @@ namespace NodeNet
                         ee.Length = length;
                         ee.PayloadLength = payloadLength;
                         ee.OpCode = opcode;
-                        ee.Data = datax;
+                        ee.Data = decoded;
                         Emit("data", ee);
                         if (ee.Consumed != 0 && ee.Consumed != length)
                         {
@@ -597,7 +597,7 @@ namespace NodeNet
                         ee.Length = length;
                         ee.PayloadLength = payloadLength;
                         ee.OpCode = opcode;
-                        ee.Data = datax;
+                        ee.Data = decoded;
                         Emit("data", ee);
                         consumed = ee.Consumed;
                         if (ee.Consumed != 0 && ee.Consumed != length)
