@@ -123,15 +123,15 @@ namespace NodeNet
 			// when Close ran.
 			if (this.pending.Count != 0)
 			{
-				int num = 0;
+				int index = 0;
 				IEnumerator<CallbackUser> enumerator = this.pending.GetEnumerator();
 				try
 				{
 					while (enumerator.MoveNext())
 					{
 						GCallback callback = (GCallback)enumerator.Current.Callback;
-						Node.Log(string.Concat("  doClose has pending:", num.ToString(), ": ", callback.Method.DeclaringType.Name, "::", callback.Method.Name), "doClose", 301);
-						num++;
+						Node.Log(string.Concat("  doClose has pending:", index.ToString(), ": ", callback.Method.DeclaringType.Name, "::", callback.Method.Name), "doClose", 301);
+						index++;
 					}
 				}
 				finally
