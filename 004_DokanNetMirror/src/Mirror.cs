@@ -1216,8 +1216,8 @@ namespace DokanNetMirror
 
                 if (cache == null)
                 {
-                    string fn3 = App.FixFileName(fileName);
-                    cache = Cache.GetFile(fn3);
+                    string fixedFileName = App.FixFileName(fileName);
+                    cache = Cache.GetFile(fixedFileName);
                 }
                 // The read lock is held across the status check and the copy of fields below,
                 // except while a fetch is waited on.
@@ -2321,37 +2321,37 @@ namespace DokanNetMirror
                 else
                     Execute(ch, "list", req);
             });
-            string info2 = "1";
+            string reached = "1";
             try
             {
-                info2 = "2";
+                reached = "2";
                 w.Wait();
-                info2 = "3";
+                reached = "3";
                 folder.OpenForWrite();
-                info2 = "4";
+                reached = "4";
                 if (r != null)
                 {
-                    info2 = "5";
+                    reached = "5";
                     // tc is the tick at which the request was sent; it is passed with the results
                     // so ProcessListResult can compare against it.
                     folder.ProcessListResult(r, tc);
-                    info2 = "6";
+                    reached = "6";
                 }
                 Log("Refreshed folder " + folder.Debug());
                 folder.TickLastUpdated = Node.TickCount;
                 folder.FilesTick = Node.TickCount;
                 folder.FilesStatus = CacheStatus.Fresh;
-                info2 = "7";
+                reached = "7";
                 folder.StatusChanged();
-                info2 = "8";
+                reached = "8";
                 folder.Close();
-                info2 = "9";
+                reached = "9";
                 folder.Release();
-                info2 = "10";
+                reached = "10";
             }
             catch(Exception ex)
             {
-                Log(info2 + " Exception in FolderGet2: " + ex.ToString());
+                Log(reached + " Exception in FolderGet2: " + ex.ToString());
                 Assert.Fail();
             }
         }
