@@ -6,11 +6,11 @@ namespace NodeNet
 		public long TimerID = 0;
 		public long FireAfter = 0;
 		public int TimerInterval = 0;
-		public int State = 0;
+		public int State = CallbackState.Available;
 
 		public void ClearTimer()
 		{
-			State = 2;
+			State = CallbackState.Closed;
 			TimerID = 0;
 			TimerInterval = 0;
 			FireAfter = long.MaxValue;
@@ -19,7 +19,7 @@ namespace NodeNet
 
 		protected override void InvokeOnCurrentThread()
 		{
-			if( State == 1 )
+			if( State == CallbackState.Waiting )
 			{
 				Node.Env.ResetCrumbs();
 				Node.CurrentCallback = GetDebugString();
@@ -41,7 +41,7 @@ namespace NodeNet
 				Node.CurrentCallback = null;
 				Node.Env.ResetCrumbs();
 
-				if( State == 1 )
+				if( State == CallbackState.Waiting )
 				{
 					if( TimerInterval == 0 )
 					{
@@ -49,7 +49,7 @@ namespace NodeNet
 					}
 					else
 					{
-						State = 0;
+						State = CallbackState.Available;
 					}
 				}
 			}
