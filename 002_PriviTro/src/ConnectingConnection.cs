@@ -86,7 +86,7 @@ namespace PriviTro
 
             NodeNet.Node.Log("ConnectingConnection.wsConnect " + Uri + " errNo=" + wa.ErrNo.ToString(), "wsConnect");
 
-            if (wa.ErrNo == 111)
+            if (wa.ErrNo == ERRNO.ECONNREFUSED)
             {
                 EmitConnection("errTimeout");
                 return;

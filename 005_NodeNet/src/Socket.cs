@@ -349,7 +349,7 @@ namespace NodeNet
 					}
 					else if(p.BufferLength < 0)
 					{
-						if(p.ErrNo == 111) // Connection Refused during async connect on Linux
+						if(p.ErrNo == ERRNO.ECONNREFUSED) // Connection Refused during async connect on Linux
 						{
 							Assert.Fail("Shouldn't get this");
 							Assert.AreEqual(true, HasFlag(p.Flags, PollArgs.EPOLLERR));
@@ -696,7 +696,7 @@ namespace NodeNet
 				SocketConnectArgs args = new SocketConnectArgs();
 				// A failed resolution is reported through 'connect' with ErrNo 113 instead of
 				// through 'error'.
-				args.ErrNo = 113; // host unreachable
+				args.ErrNo = ERRNO.EHOSTUNREACH; // host unreachable
 				args.Socket = this;
 				Node.Sockets.RemoveSocket(this);
 				EmitConnect(args);

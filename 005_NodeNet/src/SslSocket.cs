@@ -126,7 +126,7 @@ namespace NodeNet
 			{
 				emittedConnect = true;
 				var a = new SocketConnectArgs();
-				a.ErrNo = 103;
+				a.ErrNo = ERRNO.ECONNABORTED;
 				a.Socket = this;
 				base.EmitConnect( a );
 			}

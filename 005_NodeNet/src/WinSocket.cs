@@ -91,7 +91,7 @@ public class WinSocket
         canRead = false;
         canWrite = false;
         Native.AddEvent(this, Handle,
-                                4, 113, null, 0);
+                                4, ERRNO.EHOSTUNREACH, null, 0);
         // Dropping tcp makes any later onConnected for this attempt see otcp != tcp and discard
         // the connection.
         tcp = null;
@@ -165,7 +165,7 @@ public class WinSocket
             canRead = false;
             canWrite = false;
             Native.AddEvent(this, Handle,
-                                  4, 111, null, 0);
+                                  4, ERRNO.ECONNREFUSED, null, 0);
             return;
         } catch (Exception e) {
             Node.UnhandledException(e);
@@ -243,7 +243,7 @@ public class WinSocket
                     p.Socket = Socket;
                     p.SocketHandle = Handle;
                     p.Flags = 4;
-                    p.ErrNo = 111;
+                    p.ErrNo = ERRNO.ECONNREFUSED;
                     return true;
                 }
             } else if (Status == SocketStatus.Connected && (canRead || isDrained)) {
