@@ -91,7 +91,7 @@ public class WinSocket
         canRead = false;
         canWrite = false;
         Native.AddEvent(this, Handle,
-                                4, ERRNO.EHOSTUNREACH, null, 0);
+                                PollArgs.EPOLLOUT, ERRNO.EHOSTUNREACH, null, 0);
         // Dropping tcp makes any later onConnected for this attempt see otcp != tcp and discard
         // the connection.
         tcp = null;
@@ -149,7 +149,7 @@ public class WinSocket
             closeTime = long.MaxValue;
             Status = SocketStatus.Connected;
 
-            Native.AddEvent(this, Handle, 4, 0, null, 0);
+            Native.AddEvent(this, Handle, PollArgs.EPOLLOUT, 0, null, 0);
         } catch (SocketException e) {
             Node.Log("WinSocket.onConnected SocketException(Handle=" + Handle + ") Status=" + Status);
             Node.Log(e.ToString());
@@ -165,7 +165,7 @@ public class WinSocket
             canRead = false;
             canWrite = false;
             Native.AddEvent(this, Handle,
-                                  4, ERRNO.ECONNREFUSED, null, 0);
+                                  PollArgs.EPOLLOUT, ERRNO.ECONNREFUSED, null, 0);
             return;
         } catch (Exception e) {
             Node.UnhandledException(e);
@@ -242,7 +242,7 @@ public class WinSocket
                     canWrite = false;
                     p.Socket = Socket;
                     p.SocketHandle = Handle;
-                    p.Flags = 4;
+                    p.Flags = PollArgs.EPOLLOUT;
                     p.ErrNo = ERRNO.ECONNREFUSED;
                     return true;
                 }
@@ -252,7 +252,7 @@ public class WinSocket
                     isDrained = false;
                     p.Socket = Socket;
                     p.SocketHandle = Handle;
-                    p.Flags = 4;
+                    p.Flags = PollArgs.EPOLLOUT;
                     return true;
                 }
                 state = StateWaiting;
@@ -281,7 +281,7 @@ public class WinSocket
                 isDrained = false;
                 p.Socket = Socket;
                 p.SocketHandle = Handle;
-                p.Flags = 4;
+                p.Flags = PollArgs.EPOLLOUT;
                 return true;
 
             }
@@ -291,7 +291,7 @@ public class WinSocket
                 if (Node.TickCount >= closeTime) {
                     // Kill the socket
                     Node.Log("Killing zombie socket handle=" + Handle);
-                    p.Flags = 1;
+                    p.Flags = PollArgs.EPOLLIN;
                     p.Socket = Socket;
                     p.SocketHandle = Handle;
                     p.BufferLength = 0;
@@ -322,7 +322,7 @@ public class WinSocket
                 Node.Log("  saea.SocketError=" + saea.SocketError);
                 Assert.Fail("State should be StateClosed");
             } else if (saea.BytesTransferred > 0) {
-                p.Flags = 1;
+                p.Flags = PollArgs.EPOLLIN;
                 p.Socket = Socket;
                 p.SocketHandle = Handle;
                 p.Buffer = readBuffer;
@@ -334,7 +334,7 @@ public class WinSocket
                 p.Socket = Socket;
                 p.SocketHandle = Handle;
                 // Flags are additive here: 1 for data plus 4 for drained gives 5 in one event.
-                p.Flags += 4;
+                p.Flags += PollArgs.EPOLLOUT;
                 hasEvent = true;
             }
             return hasEvent;
@@ -349,7 +349,7 @@ public class WinSocket
 
             closeTime = 0;
             isDrained = false;
-            p.Flags = 1;
+            p.Flags = PollArgs.EPOLLIN;
             p.Socket = Socket;
             p.SocketHandle = Handle;
             p.BufferLength = 0;
@@ -371,7 +371,7 @@ public class WinSocket
 
             closeTime = 0;
             isDrained = false;
-            p.Flags = 1;
+            p.Flags = PollArgs.EPOLLIN;
             p.Socket = Socket;
             p.SocketHandle = Handle;
             p.BufferLength = 0;
