@@ -14,7 +14,7 @@ namespace DokanNetMirror
 	{
 		public FileCacheEntry Parent;
 
-		int _Type = 0; // 0 = unknown, 1 = folder, 2 = file
+		int _Type = EntryType.IDK; // 0 = unknown, 1 = folder, 2 = file
 		string _Name;
 
 		public FileAttributes Attributes;
@@ -73,7 +73,7 @@ namespace DokanNetMirror
 		{
 			get
 			{
-				if (_Type == 2)
+				if (_Type == EntryType.FILE)
 					return true;
 				return false;
 			}
@@ -83,7 +83,7 @@ namespace DokanNetMirror
 		{
 			get
 			{
-				if (_Type == 1)
+				if (_Type == EntryType.FOLDER)
 					return true;
 				return false;
 			}
@@ -98,14 +98,14 @@ namespace DokanNetMirror
 			{
 				if (value == _Type)
 					return;
-				if (_Type != 0)
+				if (_Type != EntryType.IDK)
 				{
 					App.Log("Setting Type to " + value + " but it is " + _Type);
 					App.Log(Debug());
-					Assert.AreEqual(0, _Type);
+					Assert.AreEqual(EntryType.IDK, _Type);
 				}
 				_Type = value;
-				if (_Type == 1)
+				if (_Type == EntryType.FOLDER)
 				{
 					if (Files == null)
 						Files = new List<FileCacheEntry>();
@@ -242,11 +242,11 @@ namespace DokanNetMirror
 			string ret = "FCE" + ID + " '" + FullName + "', ";
 			if (Parent != null) ret += ", Parent=" + Parent.ID;
 			ret += "', RefCount=" + RefCount + ", Length=" + Length + ", Result=" + CacheResult + ", Status=" + Status + ", nReaders=" + nReaders + ", nWriters=" + nWriters;
-			if (Type == 0)
+			if (Type == EntryType.IDK)
 				ret += ", Type=0(unknown)";
-			else if (Type == 1)
+			else if (Type == EntryType.FOLDER)
 				ret += ", Type=1(directory)";
-			else if (Type == 2)
+			else if (Type == EntryType.FILE)
 				ret += ", Type=2(file)";
 			else ret += ", Type=" + Type;
 			ret += ", FilesStatus=" + FilesStatus + ", Attributes=" + Attributes + ", Tick=" + TickLastUpdated + ", CreatedAtTick=" + CreatedAtTick + ", CurrentTick=" + Node.TickCount + ", Exists=" + Exists;
@@ -349,7 +349,7 @@ namespace DokanNetMirror
 					nUpdated++;
 				}
 				file.OpenForWrite();
-				file.Type = 1;
+				file.Type = EntryType.FOLDER;
 				file.Attributes = FileAttributes.Directory;
 				file.CacheResult = NtStatus.Success;
 				// Folder times are reset to now on every listing.
@@ -403,7 +403,7 @@ namespace DokanNetMirror
 						file = new FileCacheEntry();
 						file.Name = item.name;
 						file.Exists = true;
-						file.Type = 2;
+						file.Type = EntryType.FILE;
 						AddFile(file);
 					}
 					else
