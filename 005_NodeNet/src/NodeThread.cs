@@ -329,7 +329,6 @@ namespace NodeNet
                 }
             }
 
-            long ticks = Node.TickCount;
             Monitor.Enter(objSleep);
             if (WakeUp)
             {
@@ -344,7 +343,6 @@ namespace NodeNet
             Monitor.Wait(objSleep, ms);
             isSleeping = false;
 
-            int ticksAfter = Node.TicksToMs(Node.TickCount - ticks);
             Monitor.Exit(objSleep);
             return true;
         }

@@ -500,9 +500,7 @@ namespace NodeNet
 					return nConsumed;
 				}
 
-				int content_type = data.GetByte( 0 );
 				int major = data.GetByte( 1 );
-				int minor = data.GetByte( 2 );
 				int packet_length = data.GetUInt16( 3 );
 				if( major > 3 )
 				{

@@ -473,10 +473,6 @@ namespace NodeNet
                             Log("got opcode 8 (close)");
                             hasReceivedCloseFrame = true;
                             byte[] buffer = DecodeBuffer(data, headerLength + offset, payloadLength);
-                            if (payloadLength >= 2)
-                            {
-                                int closeCode = BitConverter.ToUInt16(new byte[2] { buffer[1], buffer[0] }, 0);
-                            }
                             if (!hasSentCloseFrame)
                             {
                                 hasSentCloseFrame = true;
@@ -765,7 +761,6 @@ namespace NodeNet
                 return buffer;
             }catch(Exception e)
             {
-                string s = e.ToString();
                 return null;
             }
         }
