@@ -282,7 +282,6 @@ public class PortForwarderModule : Module
 		// StartPortForwarderServers.
 		if(ini.GetValue("portforwarding", "available", null)==null)
 		{	GalvavoDataSource ds = new GalvavoDataSource();
-			ds = new GalvavoDataSource();
 			ds.AddColumn("name");
 			ds.AddColumn("active");
 			ds.AddColumn("desc");

@@ -67,7 +67,6 @@ namespace PriviTro {
 				App.Log("Server.Start returning "+n.ToString(), "Start", 83);
 				return n;
 			} catch(Exception e) {
-				string s= e.ToString();
 				App.Log("Server.Start threw exception:", "Start", 89);
 				App.Log(e.ToString(), "Start", 90);
 				Destroy();

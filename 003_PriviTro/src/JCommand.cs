@@ -28,7 +28,7 @@ namespace PriviTro
             // Moves past the leading '&', the option name and '='; the value is cut from the
             // original string, so its case is kept.
             i += option.Length + 2;
-            return x = options.Substring(i - 1, x.IndexOf("&", i) - i);
+            return options.Substring(i - 1, x.IndexOf("&", i) - i);
         }
         /// <summary>
         /// Values are added as they stand, with no escaping of '&amp;' or '='.
