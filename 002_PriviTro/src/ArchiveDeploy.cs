@@ -34,8 +34,7 @@ namespace PriviTro
 				return null;
 
 			string fold = Path.Combine(App.ResolveFileName(ArchiveRoot), project.ToLower());
-			string folder = Path.Combine(fold, rev);
-			return folder;
+			return Path.Combine(fold, rev);
 		}
 
 		private string GetRev(string name)

@@ -53,8 +53,7 @@ namespace PriviTro
 		/// <returns></returns>
 		private static string GetPath()
 		{
-			var result = App.ResolveFileName("{app.private}/sync");
-			return result;
+			return App.ResolveFileName("{app.private}/sync");
 		}
 
 		/// <summary>

@@ -32,8 +32,7 @@ namespace PriviTro
 			// Interpolates between timer ticks: with msTrackPosition 10000 and 750 ms since
 			// tcTrackStart, the estimate is 10750.
 			int elapsed = Node.TicksToMs(Node.TickCount - tcTrackStart);
-			int pos = msTrackPosition + elapsed;
-			return pos;
+			return msTrackPosition + elapsed;
 		}
 
 		public RealMediaPlayer(LocalMediaPlayer owner)

@@ -129,8 +129,7 @@ namespace PriviTro
 
 		public GalvavoDataSourceColumn AddDateColumn(string id, string caption = null)
 		{
-			var col = AddColumn(id, "date", caption);
-			return col;
+			return AddColumn(id, "date", caption);
 		}
 
 		/// <summary>

@@ -178,8 +178,7 @@ namespace PriviTro
         {
             // Channel id 0 is refused when encoding a close.
             Assert.AreNotEqual(0, ChannelID);
-            string s = "C" + Base62.ToString(ChannelID, 4);
-            return s;
+            return "C" + Base62.ToString(ChannelID, 4);
         }
     }
 
