@@ -1609,8 +1609,7 @@ namespace NodeNet
                 return defaultValue;
             try
             {
-                double i = Convert.ToDouble(s);
-                return i;
+                return Convert.ToDouble(s);
             }
             catch
             {
@@ -1647,8 +1646,7 @@ namespace NodeNet
                 s = s.Substring(0, i);
             try
             {
-                Int64 i64 = Convert.ToInt64(s);
-                return i64;
+                return Convert.ToInt64(s);
             }
             catch
             {

@@ -69,8 +69,7 @@ namespace NodeNet
             if (crumbs == null)
                 return null;
 
-            string s = crumbs.ToString() + "Time=" + Node.GetLocalLogTimeStamp() + "\r\n";
-            return s;
+            return crumbs.ToString() + "Time=" + Node.GetLocalLogTimeStamp() + "\r\n";
         }
     }
 }

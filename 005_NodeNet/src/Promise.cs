@@ -267,8 +267,7 @@ namespace NodeNet
 
         public Object GetObjectValue(string key)
         {
-            Object result = Values.Get(key);
-            return result;
+            return Values.Get(key);
         }
 
         public static void WaitAll(System.Collections.Generic.List<Promise> promises)

@@ -303,8 +303,7 @@ namespace NodeNet
             byte[] hash  = sha1Crypto.ComputeHash(Encoding.ASCII.GetBytes(concat));
 
 
-           string secWebSocketAccept = Convert.ToBase64String(hash);
-            return secWebSocketAccept;
+            return Convert.ToBase64String(hash);
         }
 
         private void UpgradeIncomingConnection(string secWebSocketKey)

@@ -102,8 +102,7 @@ namespace NodeNet.ConsoleUI
         /// </summary>
         public TableRow CreateRow()
         {
-            TableRow row = new TableRow(this);
-            return row;
+            return new TableRow(this);
         }
 
         /// <summary>
