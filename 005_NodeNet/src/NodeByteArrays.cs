@@ -93,13 +93,10 @@ namespace NodeNet
 				int count = NodeByteArrays.arrays.Count;
 				for (int i = 0; i < count; i++)
 				{
-					string[] str = new string[] { "  ", i.ToString(), " ref=", NodeByteArrays.arrays[i].ReferenceCount.ToString(), " Size=", NodeByteArrays.arrays[i].Size.ToString("#,##0") };
-					Node.Log(string.Concat(str), "Dump", 187);
+					Node.Log(string.Concat("  ", i.ToString(), " ref=", NodeByteArrays.arrays[i].ReferenceCount.ToString(), " Size=", NodeByteArrays.arrays[i].Size.ToString("#,##0")), "Dump", 187);
 				}
-				string[] inUse = new string[] { "InUse = ", NodeByteArray.InUse.ToString(), "blocks with ", NodeByteArray.InUseBytes.ToString("#,##0"), " total bytes" };
-				Node.Log(string.Concat(inUse), "Dump", 189);
-				string[] allocated = new string[] { "Allocated = ", NodeByteArray.Allocated.ToString(), "blocks with ", NodeByteArray.AllocatedBytes.ToString("#,##0"), " total bytes" };
-				Node.Log(string.Concat(allocated), "Dump", 190);
+				Node.Log(string.Concat("InUse = ", NodeByteArray.InUse.ToString(), "blocks with ", NodeByteArray.InUseBytes.ToString("#,##0"), " total bytes"), "Dump", 189);
+				Node.Log(string.Concat("Allocated = ", NodeByteArray.Allocated.ToString(), "blocks with ", NodeByteArray.AllocatedBytes.ToString("#,##0"), " total bytes"), "Dump", 190);
 			}
 		}
 	}

@@ -407,8 +407,7 @@ namespace NodeNet
 
 		public void Log(string t)
 		{
-			object[] objArray = new object[] { "NodeFile(", this.fileID, "|", NodeFile.nFiles, "): ", t };
-			Node.Log(string.Concat(objArray), "Log", 652);
+			Node.Log(string.Concat("NodeFile(", this.fileID, "|", NodeFile.nFiles, "): ", t), "Log", 652);
 		}
 
 		private void onTimeout()
