@@ -744,8 +744,7 @@ namespace NodeNet
             int availableworkerThreads;
             int availableportThreads;
             ThreadPool.GetAvailableThreads(out availableworkerThreads, out availableportThreads);
-            string s = "";
-            s = "  workerThreads=" + workerThreads + "(" + availableworkerThreads + " available)";
+            string s = "  workerThreads=" + workerThreads + "(" + availableworkerThreads + " available)";
             s += ", portThreads=" + portThreads + "(" + availableportThreads + " available)";
             s += ", SslSocket.StuckInRead=" + SslSocket.StuckInRead.ToString();
             s += ", SslSocket.StuckInWrite=" + SslSocket.StuckInWrite.ToString();
