@@ -94,7 +94,7 @@ namespace NodeNet.Database
             if (v is System.String) return Node.StringToInt32((string)v, -1);
             // The narrowing is unchecked, so Int64 values outside the int range wrap.
             if (v is System.Int64) return (int)((System.Int64)v);
-            if (v is System.Int32) return (int)((System.Int32)v);
+            if (v is System.Int32) return (System.Int32)v;
             return 0;
         }
         public long GetInt64(int column)

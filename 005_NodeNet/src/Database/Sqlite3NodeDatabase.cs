@@ -270,32 +270,32 @@ namespace NodeNet.Database
                     if (o is string)
                     {
                         par.DbType = System.Data.DbType.String;
-                        par.Value = (object) o;
+                        par.Value = o;
                     }
                     else if (o is int)
                     {
                         par.DbType = System.Data.DbType.Int32;
-                        par.Value = (object) o;
+                        par.Value = o;
                     }
                     else if (o is Int16)
                     {
                         par.DbType = System.Data.DbType.Int16;
-                        par.Value = (object) o;
+                        par.Value = o;
                     }
                     else if (o is Int64)
                     {
                         par.DbType = System.Data.DbType.Int64;
-                        par.Value = (object) o;
+                        par.Value = o;
                     }
                     else if (o==null)
                     {
                         // A null is sent as DBNull with no DbType set.
-                        par.Value = (object) DBNull.Value;
+                        par.Value = DBNull.Value;
                     }
                     else if (o is decimal)
                     {
                         par.DbType = System.Data.DbType.Decimal;
-                        par.Value = (object) o;
+                        par.Value = o;
                     }
                     else
                     {
@@ -444,8 +444,8 @@ namespace NodeNet.Database
             for (n = 0; n < table.Fields.Count; n++)
             {
                 if (n > 0) sql += ",";
-                DataDictionaryField field = (DataDictionaryField)table.Fields[n];
-                sql += "[" + (string)field.Name + "] " + GetFieldSql(field, false);
+                DataDictionaryField field = table.Fields[n];
+                sql += "[" + field.Name + "] " + GetFieldSql(field, false);
             }
             sql += ")";
             NodeDatabaseQuery q = GetQuery(true);
@@ -475,7 +475,7 @@ namespace NodeNet.Database
         string getCreateKeyStatement(DataDictionaryTable table, int key)
         {
 
-            DataDictionaryKey k = (DataDictionaryKey) table.Keys[key];
+            DataDictionaryKey k = table.Keys[key];
             string SQLCommand;
 
             DataDictionaryField f;

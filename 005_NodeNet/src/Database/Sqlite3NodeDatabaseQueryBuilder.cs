@@ -144,7 +144,7 @@ namespace NodeNet.Database
 		    for (int i=0;i<query.Fields.Count;i++)
 		    {
 			    NodeDatabaseQueryField f = query.Fields[i];
-			    sql += s + "[" + (string) f.Name +"]=?";
+			    sql += s + "[" + f.Name +"]=?";
 			    s = ",";
 			    // SET values are added before GenerateWhere adds filter values. This keeps them in
 			    // the order of their '?' in the text.
@@ -203,10 +203,10 @@ namespace NodeNet.Database
 
             for (int i=0;i<query.OrderBy.Count;i++)
             {
-                SelectOrderBy o = (SelectOrderBy) query.OrderBy[i];
+                SelectOrderBy o = query.OrderBy[i];
 			    if (i!=0) sql+= ",";
                 if (o.TableAlias != null) sql += "[" + o.TableAlias + "].";
-			    sql += "[" + (string) o.FieldName +"]";
+			    sql += "[" + o.FieldName +"]";
 			    if (!o.Ascending) sql += " DESC";
             }
             if (sql.Length != 0) sql = " ORDER BY " + sql;
@@ -273,7 +273,7 @@ namespace NodeNet.Database
 
 		    for (int i=0;i<filter.Children.Count;i++)
 		    {
-			    Filter child = (Filter) filter.Children[i];
+			    Filter child = filter.Children[i];
 			    // A group whose link type matches none of these adds nothing.
 			    if (child.IsGroup)
 			    {
@@ -327,18 +327,18 @@ namespace NodeNet.Database
                     string filterField;
                     if (child.TableAlias != null)
                     {
-                        filterField = "[" + child.TableAlias + "].[" + (string)child.FieldName + "]";
+                        filterField = "[" + child.TableAlias + "].[" + child.FieldName + "]";
                     }
                     else
                     {
-                        filterField = "[" + (string)child.FieldName + "]";
+                        filterField = "[" + child.FieldName + "]";
                     }
 
 				    // Native puts FieldName into the SQL as written, without brackets or a
 				    // parameter.
 				    if (child.Operation == FilterOperation.Native)
 				    {
-					    criteria += pendingConnector+" "+(string) child.FieldName+" ";
+					    criteria += pendingConnector+" "+child.FieldName+" ";
                         pendingConnector = connector;
 					    continue;
 				    }
