@@ -371,7 +371,7 @@ namespace NodeNet
         /// </summary>
         public int FindEOL(int from = 0)
         {
-            return FindMarker((byte)13, (byte)10, from);
+            return FindMarker(13, 10, from);
         }
 
         public int FindMarker(byte b1, int from)

@@ -106,8 +106,8 @@ namespace NodeNet
         public object Target { get
             {
                 if (Owner != null) return Owner;
-                if (cb0 != null) return (object)cb0.Target;
-                if (cb1 != null) return (object)cb1.Target;
+                if (cb0 != null) return cb0.Target;
+                if (cb1 != null) return cb1.Target;
                 return null;
             }
         }

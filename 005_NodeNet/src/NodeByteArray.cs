@@ -8,10 +8,10 @@ namespace NodeNet
 	/// </summary>
 	public class NodeByteArray
 	{
-		public static long Allocated = (long)0;
-		public static long AllocatedBytes = (long)0;
-		public static long InUse = (long)0;
-		public static long InUseBytes = (long)0;
+		public static long Allocated = 0;
+		public static long AllocatedBytes = 0;
+		public static long InUse = 0;
+		public static long InUseBytes = 0;
 		public byte[] Buffer;
 		public int ReferenceCount;
 		public int Position;
@@ -75,7 +75,7 @@ namespace NodeNet
 						this.ReferenceCount = 0;
 					}
 					NodeByteArray.InUse--;
-					if (NodeByteArray.InUse < (long)0)
+					if (NodeByteArray.InUse < 0)
 					{
 						NodeNet.Assert.Fail();
 					}

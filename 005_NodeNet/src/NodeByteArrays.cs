@@ -78,7 +78,7 @@ namespace NodeNet
 				nodeByteArray = new NodeByteArray();
 				nodeByteArray.Buffer = new byte[size];
 				NodeByteArray.Allocated++;
-				NodeByteArray.AllocatedBytes = NodeByteArray.AllocatedBytes + (long)size;
+				NodeByteArray.AllocatedBytes = NodeByteArray.AllocatedBytes + size;
 				nodeByteArray.AddRefFromZero();
 				NodeByteArrays.arrays.Add(nodeByteArray);
 				return nodeByteArray;

@@ -105,7 +105,7 @@ namespace NodeNet
 
 		private void DisableTimer()
 		{
-			if (this.timerID <= (long)0)
+			if (this.timerID <= 0)
 			{
 				return;
 			}
@@ -113,7 +113,7 @@ namespace NodeNet
 			// armed.
 			NodeFile.nFiles--;
 			Node.ClearTimeout(this.timerID);
-			this.timerID = (long)0;
+			this.timerID = 0;
 		}
 
 		private void doClose(object _e)
@@ -196,7 +196,7 @@ namespace NodeNet
 			if (!this.open())
 			{
 				// -1 tells the callback the file could not be opened.
-				nodeFileGetSizeArg.Size = (long)-1;
+				nodeFileGetSizeArg.Size = -1;
 			}
 			else
 			{
@@ -362,7 +362,7 @@ namespace NodeNet
 		{
 			NodeFileGetSizeArgs nodeFileGetSizeArg = new NodeFileGetSizeArgs()
 			{
-				Size = (long)-1,
+				Size = -1,
 				Callback = cb
 			};
 			this.AddOp(new GCallback(this.doGetSize), nodeFileGetSizeArg);
@@ -447,7 +447,7 @@ namespace NodeNet
 			this.EnableTimer();
 			NodeFileWriteBytesArgs nodeFileWriteBytesArg = new NodeFileWriteBytesArgs()
 			{
-				Position = (long)0,
+				Position = 0,
 				Chunk = null,
 				Count = 0,
 				Written = -1
@@ -567,7 +567,7 @@ namespace NodeNet
 			};
 			// The offset moves forward at queue time, so back-to-back ReadBytes calls read
 			// consecutive ranges without waiting for each other.
-			this.Offset += (long)count;
+			this.Offset += count;
 			this.AddOp(new GCallback(this.doRead), nodeFileReadBytesArg);
 		}
 
@@ -680,7 +680,7 @@ namespace NodeNet
 		{
 			if (count == -1)
 			{
-				count = (int)buffer.Length;
+				count = buffer.Length;
 			}
 			NodeFileWriteBytesArgs nodeFileWriteBytesArg = new NodeFileWriteBytesArgs()
 			{
@@ -690,7 +690,7 @@ namespace NodeNet
 				Written = -1,
 				Callback = cb
 			};
-			this.Offset += (long)count;
+			this.Offset += count;
 			this.AddOp(new GCallback(this.doWrite), nodeFileWriteBytesArg);
 		}
 
@@ -708,7 +708,7 @@ namespace NodeNet
 			nodeFileWriteBytesArg.Count = byteCount;
 			nodeFileWriteBytesArg.Written = -1;
 			nodeFileWriteBytesArg.Callback = cb;
-			this.Offset += (long)byteCount;
+			this.Offset += byteCount;
 			this.AddOp(new GCallback(this.doWrite), nodeFileWriteBytesArg);
 		}
 

@@ -120,7 +120,7 @@ namespace NodeNet
         /// </summary>
         public void Begin()
         {
-            ResumeAt = (long)0;
+            ResumeAt = 0;
             // Node.CurrentThread must point here before pumping, because the sleeper calls Sleep
             // through it.
             Node.CurrentThread = this;
@@ -519,7 +519,7 @@ namespace NodeNet
         public long GetResumeAt()
         {
             if (callbacks.Count != 0)
-                return (long)0;
+                return 0;
             return System.Int64.MaxValue;
         }
 

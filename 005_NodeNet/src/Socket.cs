@@ -166,7 +166,7 @@ namespace NodeNet
 				timerID = 0;
 
 				if(idleTimeAllowed != 0)
-					timerID = Node.SetTimeout((int)idleTimeAllowed + 1000, new GCallbackNoArgs(OnTimeout));
+					timerID = Node.SetTimeout(idleTimeAllowed + 1000, new GCallbackNoArgs(OnTimeout));
 			}
 		}
 		public int IdleTimeMs// Since we read or wrote to this socket
@@ -209,7 +209,7 @@ namespace NodeNet
 				// A handler may already have set IdleTimeAllowed, which arms its own timer; that
 				// timer is kept.
 				if(timerID == 0 && idleTimeAllowed != 0)
-					timerID = Node.SetTimeout((int)idleTimeAllowed + 1000, new GCallbackNoArgs(OnTimeout));
+					timerID = Node.SetTimeout(idleTimeAllowed + 1000, new GCallbackNoArgs(OnTimeout));
 			}
 			else
 			{
@@ -810,7 +810,7 @@ namespace NodeNet
 				{
 					// Sends only the unread part of the buffer; the buffer is then dropped and a
 					// new one is allocated on the next write.
-					Native.socket_write(Handle, writeBuffer.GetData(), (int)writeBuffer.ReadPos, writeBuffer.Available);
+					Native.socket_write(Handle, writeBuffer.GetData(), writeBuffer.ReadPos, writeBuffer.Available);
 					writeBuffer = null;
 				}
 			}
@@ -819,7 +819,7 @@ namespace NodeNet
 		public virtual int Write(NodeMemoryStream b) // returns 0 on success
 		{
 			int available = b.Available;
-			int ret = Write(b.GetData(), (int)b.ReadPos, available);
+			int ret = Write(b.GetData(), b.ReadPos, available);
 			// The stream is advanced by the whole amount even when the write was refused.
 			b.Move(available);
 			return ret;
