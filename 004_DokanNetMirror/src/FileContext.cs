@@ -304,14 +304,14 @@ namespace DokanNetMirror {
 				// exactly res.BytesRead bytes, which is copied into openData.
 				e.Channel.OnInput(delegate(PriviTro.ConnectionInputArgs ia) {
 					if (ia.IsBinary) {
-						if (((StreamDataArgs)ia).Length != this.openData.Length) {
+						if (ia.Length != this.openData.Length) {
 							this.openData = null;
 							e.Channel.OnInput(null, 0);
 							w.Release();
 							Assert.Fail("TODO: this is possible if the connection dies");
 							return;
 						}
-						Array.Copy(((StreamDataArgs)ia).Data, ((StreamDataArgs)ia).Offset, this.openData, 0, ((StreamDataArgs)ia).Length);
+						Array.Copy(ia.Data, ia.Offset, this.openData, 0, ia.Length);
 						e.Channel.OnInput(null, 0);
 						w.Release();
 					} else if (ia.IsText == false) {
@@ -334,7 +334,7 @@ namespace DokanNetMirror {
 						if (res == null || (res.Result != DokanNet.NtStatus.Success
 						 && res.FileOpened == false)) {
 							App.ReleaseChannel(e.Channel);
-							result = res == null ? DokanNet.NtStatus.ObjectNameNotFound : (DokanNet.NtStatus)res.Result;
+							result = res == null ? DokanNet.NtStatus.ObjectNameNotFound : res.Result;
 							res = null;
 							w.Release();
 							return;
@@ -408,7 +408,7 @@ namespace DokanNetMirror {
 					return DokanNet.NtStatus.AccessDenied;
 				}
 				this.Cache.OpenForWrite();
-				this.Cache.CacheResult = (DokanNet.NtStatus)result;
+				this.Cache.CacheResult = result;
 				this.Cache.SetFresh();
 			} else {
 				if (res.IsDirectory) {
@@ -437,7 +437,7 @@ namespace DokanNetMirror {
 					this.Cache.SetFresh();
 				}
 				IsDirectory = res.IsDirectory;
-				result = (DokanNet.NtStatus) res.Result;
+				result = res.Result;
 			}
 			// Any write, append or delete access takes the entry's write lock for the handle's
 			// life; Close releases it.
@@ -450,7 +450,7 @@ namespace DokanNetMirror {
 			if (result != DokanNet.NtStatus.Success && result != DokanNet.NtStatus.ObjectNameCollision) {
 				// create nothing
 				if (this.Cache != null) {
-					this.Cache.CacheResult = (DokanNet.NtStatus)result;
+					this.Cache.CacheResult = result;
 					this.Cache.Release();
 					this.Cache.Close();
 					this.Cache = null;

@@ -75,7 +75,7 @@ namespace DokanNetMirror {
 					w.Release();
 					return;
 				}
-				Result = (NtStatus)res.Result;
+				Result = res.Result;
 				FileInfo = new FileInformation();
 				FileInfo.Attributes = (FileAttributes)res.Attributes;
 				if (res.CreationTime != null) FileInfo.CreationTime = Node.TimeStampToUtcDateTime(res.CreationTime);

@@ -191,7 +191,7 @@ namespace DokanNetMirror
                                 return;
                             }
                             if (fc.openData != null)
-                                AddChunk(Offset, fc.openData, (int)fc.openData.Length);
+                                AddChunk(Offset, fc.openData, fc.openData.Length);
                             fc.openData = null;
 
                             this.GetComplete(fc);

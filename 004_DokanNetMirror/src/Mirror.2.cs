@@ -33,7 +33,7 @@ namespace DokanNetMirror {
         }
 
         public static long GetChunkOffset(long index) {
-            return ((long)(index * ChunkSize));
+            return (index * ChunkSize);
         }
 
         public void Remove(string fileName) {

@@ -1816,7 +1816,7 @@ namespace DokanNetMirror
                             AssertNotIdle();
                             if (ia.IsText)
                             {
-                                Log("MoveFile Text ia.Length=" + ((StreamDataArgs)ia).Length);
+                                Log("MoveFile Text ia.Length=" + ia.Length);
                                 if (ia.Text.StartsWith("OK "))
                                 {
                                     res = Json.TryParse<PriviTro.CmdDokanMoveFileResponse>(ia.Text.Substring(3));
@@ -1963,7 +1963,7 @@ namespace DokanNetMirror
                 AssertNotIdle();
                 if (ia.IsText)
                 {
-                    Log("SetEndOfFile Text ia.Length=" + ((StreamDataArgs)ia).Length + ", bytes=" + length);
+                    Log("SetEndOfFile Text ia.Length=" + ia.Length + ", bytes=" + length);
                     if (ia.Text.StartsWith("OK "))
                     {
                         PriviTro.CmdDokanSetFileLengthResponse r = Json.TryParse<PriviTro.CmdDokanSetFileLengthResponse>(ia.Text.Substring(3));
