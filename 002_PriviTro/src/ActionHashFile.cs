@@ -66,7 +66,7 @@ namespace PriviTro {
 				int avail = size - got;
 				remaining = remaining - avail;
 				br.Read(buffer, got, avail);
-				got = (int) sha1.TransformBlock(buffer, 0, size, buffer, 0);
+				got = sha1.TransformBlock(buffer, 0, size, buffer, 0);
 				if (got == size) {
 					got = 0;
 				} else {

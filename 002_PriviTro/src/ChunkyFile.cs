@@ -367,7 +367,7 @@ namespace PriviTro
             Lock();
 
             chunk.Index = index;
-            chunk.Offset = (long)index * (long)SegmentSize;
+            chunk.Offset = (long)index * SegmentSize;
 
             chunk.State = ChunkyFileChunkState.Reading;
 

@@ -76,9 +76,9 @@ namespace PriviTro
 				roomFileChanges = r;
 
 				r.Join(new ClientConnectionManager());
-				((EventEmitter)r).Listen(App.Client, "connect", room_onConnect);
-				((EventEmitter)r).Listen(App.Client, "input", room_onInput);
-				((EventEmitter)r).Listen(App.Client, "closed", room_onClosed);
+				r.Listen(App.Client, "connect", room_onConnect);
+				r.Listen(App.Client, "input", room_onInput);
+				r.Listen(App.Client, "closed", room_onClosed);
 			}
 		}
 
@@ -115,7 +115,7 @@ namespace PriviTro
 			RoomClosedArgs e = (RoomClosedArgs)_e;
 			// Cleared so the next Listen joins the room again.
 			roomFileChanges = null;
-			((EventEmitter)e.Room).RemoveListener(App.Client);
+			e.Room.RemoveListener(App.Client);
 		}
 	}
 

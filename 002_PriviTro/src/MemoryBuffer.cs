@@ -56,7 +56,7 @@ public class MemoryBuffer : AbstractBuffer {
 			count = dataLength - (int) _Position;
 		Array.Copy (Data, dataOffset + _Position, dest, destOffset, count);
 		_Position += count;
-		return (int) count;
+		return count;
 	}
 }
 }

@@ -54,7 +54,7 @@ namespace PriviTro
 	
 		// Find the service in the portforwarding table
 		
-		CmdPortForwardRequest r = (CmdPortForwardRequest)NodeNet.Json.TryParse<CmdPortForwardRequest>(Parameters);
+		CmdPortForwardRequest r = NodeNet.Json.TryParse<CmdPortForwardRequest>(Parameters);
 
 		GalvavoDataSource ds = PortForwarderModule.AvailablePorts;
 		if(ds!=null)

@@ -189,7 +189,7 @@ namespace PriviTro
 		// This is old
 		public static void CheckPermission(Channel channel, MyDrivePath path, CheckPermissionCallback cb)
 		{
-			Promise p = CheckPermission((ApiChannel)channel, path);
+			Promise p = CheckPermission(channel, path);
 			p.ThenOnEvent(delegate (Promise rp)
 			{
 				SharePermission ap = (SharePermission)rp.Result;
@@ -201,7 +201,7 @@ namespace PriviTro
 		// This is old
 		public static void CheckPermission(Channel channel, Account localUser, string remoteUserName, MyDrivePath path, CheckPermissionCallback cb)
 		{
-			Promise p = CheckPermission((ApiChannel)channel, localUser, remoteUserName, path);
+			Promise p = CheckPermission(channel, localUser, remoteUserName, path);
 			p.ThenOnEvent(delegate (Promise rp)
 			{
 				SharePermission ap = (SharePermission)rp.Result;
