@@ -1,6 +1,6 @@
 /*
  * Stand-in for native.dll, the screen encoder/decoder of remote desktop that
- * 002_PriviTro/src/CallModuleNative/callmodule.cs calls (rc_*). No package serves it, so this
+ * PriviTro/src/CallModuleNative/callmodule.cs calls (rc_*). No package serves it, so this
  * plain library has the same 13 exports and does the same work without a screen or a window:
  *
  * - Encoder "rle": screen 0 is a 640x480 picture drawn here (it changes with each frame);
@@ -12,7 +12,7 @@
  * - Encoder values: rc_Encoder_SetValue keeps any key; rc_Encoder_GetValue gives it back in
  *   malloc'd memory, which the caller frees; 1 for a key never set.
  *
- * Built by 002_PriviTro/PriviTro.csproj with gcc as libnative.so; PriviTro.exe.config maps
+ * Built by PriviTro/PriviTro.csproj with gcc as libnative.so; PriviTro.exe.config maps
  * native.dll to it.
  */
 #include <stdlib.h>
