@@ -71,8 +71,6 @@ public class CmdCreateFolder : MyDriveCmd
         ForwardTo(p.GetDestination());
     }
 
-    private static readonly string sep = Path.DirectorySeparatorChar.ToString();
-
     private void DoLocal()
     {
         ShareModule.CheckPermission(Channel, p).ThenOnBackground(onCheckPermission);
