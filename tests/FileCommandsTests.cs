@@ -295,6 +295,89 @@ public class FileCommandsTests : IClassFixture<FileCommandsTests.Devices>
         Assert.False(File.Exists(Path.Combine(d.B.Docs, "sync", "x (conflict - deleted on DeviceA).txt")));
     }
 
+    /// <summary>
+    /// A device played by the test on the program's own Connection: each channel that the other
+    /// side opens to it is taken, and each command on it goes to Answer.
+    /// </summary>
+    class SourceDevice : PriviTro.Connection
+    {
+        public Action<PriviTro.Channel, PriviTro.GCommand> Answer;
+
+        public SourceDevice() : base("Camera", true)
+        {
+        }
+
+        protected override void X_OpenChannel(PriviTro.OpenChannelPacket pkt, PriviTro.Destination to, PriviTro.Destination from)
+        {
+            AcceptChannel(pkt, to, from, true, pkt.HopCount);
+        }
+
+        protected override void X_RunCommand(PriviTro.Channel ch, PriviTro.GCommand command)
+        {
+            Answer(ch, command);
+        }
+    }
+
+    [Fact]
+    public void ACopyCancelledWhileItClosesAFileWritesNothingAfterItsAnswerAndTheDeviceGoesOn()
+    {
+        // A copies files of the device "Camera" (the test, on the same WebSocket); the cancel comes
+        // right after a file's EOF, while A still closes that file: first of two files, then of
+        // the last one, in a second copy on the same channel.
+        var text = new StringBuilder();
+        Func<int, string> file = n => "{\"name\":\"/alice@example.com/Camera/docs/p" + n + ".jpg\",\"size\":3,\"modified\":\"2024050110000000\"}";
+        var copies = new Queue<string>(new[] { file(1) + "," + file(2), file(3) });
+        Loop.Run(() =>
+        {
+            var ws = new NodeNet.WebSocket("ws://127.0.0.1:" + d.A.Port + "/mydrive/ws", 5000);
+            ws.ListenOnce(ws, "connect", o =>
+            {
+                var source = new SourceDevice();
+                source.SetOutgoingClientSocket(ws);
+                source.GetControlChannel(e => e.Channel.ExecuteCommand(DeviceClient.AliceLogin.Replace("Tester", "Camera")).ThenOnEvent(p =>
+                {
+                    PriviTro.ApiChannel client = e.Channel;
+                    NodeNet.GCallbackNoArgs next = () =>
+                    {
+                        if (copies.Count == 0)
+                        {
+                            ws.Close();
+                            Loop.Done();
+                        }
+                        else
+                            client.Execute("copy {\"files\":[" + copies.Dequeue() + "],\"to\":\"" + DA + "/late\",\"reportProgress\":\"true\"}");
+                    };
+                    source.Answer = (ch, command) =>
+                    {
+                        ch.Write("OK file{\"size\":3,\"modified\":\"2024050110000000\"}\n");
+                        ch.Flush();
+                        ch.Write(new byte[] { 1, 2, 3 });
+                        ch.EOF();
+                        client.Write("cancel");
+                        client.EOF();
+                    };
+                    client.SetFullPacketMode();
+                    client.OnInput(input =>
+                    {
+                        text.Append(input.IsEOF ? "<EOF>" : input.IsText ? input.Text : "");
+                        input.ConsumeAll();
+                        if (input.IsEOF)
+                            NodeNet.Node.SetTimeout(1500, next);
+                    });
+                    next();
+                    return null;
+                }));
+            });
+        }, 30000);
+        string[] replies = text.ToString().Split(new[] { "<EOF>" }, StringSplitOptions.None);
+        Assert.Equal(3, replies.Length);
+        Assert.EndsWith("\nerrAbort", replies[0]);
+        Assert.DoesNotContain("p2.jpg", replies[1]);
+        Assert.EndsWith("\nerrAbort", replies[1]);
+        Assert.Equal("", replies[2]);
+        Assert.Contains("DeviceA", d.A.Get("/mydrive/ver"));
+    }
+
     [Fact]
     public void DeleteRenameAndCreateFolderHereAndOnTheOtherDevice()
     {

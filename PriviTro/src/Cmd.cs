@@ -96,15 +96,16 @@ namespace PriviTro
             Node.Log(t, Name);
         }
 
+        // A command that has answered writes nothing more: its channel may already carry the next command.
         public void Write(string t)
         {
-            if (Channel != null)
+            if (Channel != null && !isFinished)
                 Channel.Write(t);
         }
 
         public void Write(byte[] b, int offset, int length)
         {
-            if (Channel != null)
+            if (Channel != null && !isFinished)
                 Channel.Write(b, offset, length);
         }
 
@@ -115,7 +116,7 @@ namespace PriviTro
                 Node.OnEventThread(Flush);
                 return;
             }
-            if (Channel != null)
+            if (Channel != null && !isFinished)
                 Channel.Flush();
         }
 
@@ -126,13 +127,13 @@ namespace PriviTro
                 Node.OnEventThread(EOF);
                 return;
             }
-            if (Channel != null)
+            if (Channel != null && !isFinished)
                 Channel.EOF();
         }
 
         public void Ping()
         {
-            if (Channel != null)
+            if (Channel != null && !isFinished)
                 Channel.Ping();
         }
 

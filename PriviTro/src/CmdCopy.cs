@@ -900,6 +900,9 @@ public class CmdCopy : MyDriveCmd {
 
 		void CopyNextFileDone() {
 			Node.AssertIsEventThread();
+			// A cancel while the last file closed has answered and closed the remote channel.
+			if(isCancelled)
+				return;
 			gnfTimer.End();
 			gnfWaitingTimer.End();
 			Write("OK");
