@@ -73,7 +73,7 @@ namespace PriviTro
 			string r = (string)p.Result;
 			if (r != "OK")
 			{
-				Assert.Fail("initIniFile - err=" + r);
+				Node.Log("initIniFile - err=" + r);
 				return null;
 			}
 
