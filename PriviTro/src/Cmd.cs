@@ -139,9 +139,6 @@ namespace PriviTro
 
         public void Finish(string result, object response = null)
         {
-            // A command answers once: its channel may already carry the next command.
-            if (isFinished)
-                return;
             if (response == null)
                 Write(result);
             else
