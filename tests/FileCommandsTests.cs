@@ -395,7 +395,8 @@ public class FileCommandsTests : IClassFixture<FileCommandsTests.Devices>
             "createfolder {\"name\":\"" + DA + "/drc/made\"}",
             "createfolder {\"name\":\"" + DB + "/drc/made\"}",
             "delete {\"files\":[\"" + DA + "/drc/gone.txt\"],\"reportProgress\":\"true\"}",
-            "rename {\"sourceFile\":\"" + DA + "/drc/new.txt\",\"name\":\"../out.txt\"}");
+            "rename {\"sourceFile\":\"" + DA + "/drc/new.txt\",\"name\":\"../out.txt\"}",
+            "delete {\"files\":[\"" + DA + "/drc/gone.txt\"]}");
 
         Assert.All(r.Take(6), x => Assert.Equal("OK", x.Text));
         foreach (DeviceProcess dev in new[] { d.A, d.B })
@@ -408,6 +409,7 @@ public class FileCommandsTests : IClassFixture<FileCommandsTests.Devices>
         }
         Assert.StartsWith("+{\"name\":\"" + DA + "/drc/gone.txt\",\"status\":\"errNotFound File does not exist.\"}", r[6].Text);
         Assert.StartsWith("errInvalid", r[7].Text);
+        Assert.StartsWith("errNotFound", r[8].Text);
     }
 
     [Fact]

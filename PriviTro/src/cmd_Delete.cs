@@ -163,7 +163,8 @@ public class CmdDelete : MyDriveCmd
 
             index++;
             if (index >= queue.Count) {
-                Finish("OK");
+                // Without progress lines the first failure is the answer.
+                Finish(failed ?? "OK");
                 break;
             }
 
@@ -189,6 +190,8 @@ public class CmdDelete : MyDriveCmd
     private void ItemFailed(string err)
     {
         ReportProgress(q, err);
+        if (!reportProgress && failed == null)
+            failed = err;
         if (looping == 2)
             GetNextFile();
         else
@@ -250,6 +253,7 @@ public class CmdDelete : MyDriveCmd
     }
 
     private int looping;
+    private string failed;
 }
 
 }
