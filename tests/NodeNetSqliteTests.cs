@@ -74,8 +74,14 @@ public class NodeNetSqliteTests
                                                 count.GetCount(c2 =>
                                                 {
                                                     seen.Add("count " + c2.RecordCount);
-                                                    db.Close();
-                                                    Node.Exit(0);
+                                                    // A NOT NULL text column added to a table that has rows.
+                                                    table.Fields.Add("note", DataType.VarText);
+                                                    db.CreateTable(table, added =>
+                                                    {
+                                                        seen.Add("add " + added.Status);
+                                                        db.Close();
+                                                        Node.Exit(0);
+                                                    });
                                                 });
                                             });
                                         });
@@ -87,7 +93,7 @@ public class NodeNetSqliteTests
                 });
             });
         });
-        Assert.Equal(new[] { "create OK", "insert 11", "select 1 bob", "update OK 1", "upsert UPDATED INSERTED", "delete 1", "count 2", "count 2" }, seen);
+        Assert.Equal(new[] { "create OK", "insert 11", "select 1 bob", "update OK 1", "upsert UPDATED INSERTED", "delete 1", "count 2", "count 2", "add OK" }, seen);
     }
 
     [Fact]

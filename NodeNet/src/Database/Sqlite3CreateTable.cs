@@ -251,8 +251,6 @@ namespace NodeNet.Database
             String sql = "";
             String defaultVal = null;
 
-            // VarText gets no default value, so a new NOT NULL VarText column is added without
-            // DEFAULT.
             DataType t = f.Type;
             if(t == DataType.Text)
             {
@@ -267,6 +265,7 @@ namespace NodeNet.Database
             else if(t == DataType.VarText)
             {
                 sql += "TEXT";
+                defaultVal = "''";
             }
             else if(t == DataType.Binary)
             {
