@@ -20,5 +20,17 @@ public class NodeNetFileTests
         f.SeekFromStart(1);
         Assert.Equal("ello!", System.Text.Encoding.ASCII.GetString(f.ReadBytes(100)));
         f.Close();
+
+        // A write that fails (here to a device that can neither seek nor store) answers -1, and the
+        // file still closes.
+        string result = null;
+        Loop.Run(() =>
+        {
+            var full = new NodeFile();
+            full.OpenForWrite("/dev/full", true);
+            full.WriteBytes(new byte[65536], 0, -1, w => result = "written " + w.Written);
+            full.Close(c => Node.Exit(0));
+        });
+        Assert.Equal("written -1", result);
     }
 }

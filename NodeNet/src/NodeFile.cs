@@ -240,14 +240,22 @@ namespace NodeNet
 			NodeFileWriteBytesArgs nodeFileWriteBytesArg = (NodeFileWriteBytesArgs)_e;
 			if (this.open())
 			{
-				this.fs.Seek(nodeFileWriteBytesArg.Position, System.IO.SeekOrigin.Begin);
-				// OpenForWrite queues a zero-length write so the file is created or rejected in
-				// order with the other operations.
-				if (nodeFileWriteBytesArg.Count > 0)
+				try
 				{
-					this.bw.Write(nodeFileWriteBytesArg.Chunk.Buffer, 0, nodeFileWriteBytesArg.Count);
+					this.fs.Seek(nodeFileWriteBytesArg.Position, System.IO.SeekOrigin.Begin);
+					// OpenForWrite queues a zero-length write so the file is created or rejected in
+					// order with the other operations.
+					if (nodeFileWriteBytesArg.Count > 0)
+					{
+						this.bw.Write(nodeFileWriteBytesArg.Chunk.Buffer, 0, nodeFileWriteBytesArg.Count);
+					}
+					nodeFileWriteBytesArg.Written = nodeFileWriteBytesArg.Count;
 				}
-				nodeFileWriteBytesArg.Written = nodeFileWriteBytesArg.Count;
+				catch (Exception exception)
+				{
+					this.Log(string.Concat("doWrite exception ", exception.ToString()));
+					nodeFileWriteBytesArg.Written = -1;
+				}
 			}
 			else
 			{
