@@ -713,6 +713,9 @@ namespace PriviTro
         {
             if (copier != null)
                 copier.Abort();
+            // An aborted attempt is no longer current, so its Completed never reaches
+            // Completed_EventThread: the keep-alive taken in SyncAll is released here.
+            Node.KeepAlive("photosync" + id, false);
         }
 
     }
