@@ -168,9 +168,6 @@ namespace PriviTro
 			if (isPlaying)
 				QueuePlay();
 
-			// Re-arms the guard so EndLoad completes the load command even if an earlier EndLoad
-			// already cleared it.
-			inBeginLoad = true;
 			EndLoad();
 		}
 

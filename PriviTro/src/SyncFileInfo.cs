@@ -52,7 +52,7 @@ namespace PriviTro
                 return false;
             }
             set {
-                Assert.AreEqual(false, value);
+                Assert.AreEqual(true, value);
                 PreviousLastModified = null;
             }
         }
