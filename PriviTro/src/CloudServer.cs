@@ -161,7 +161,11 @@ namespace PriviTro {
           }
         }
       });
-      ch.Execute("login {'username':'cloud@service.example','password':'password','machineName':'cloud'}");
+      var login = new Dictionary<string, string>();
+      login["username"] = App.Config.GetValue("cloudserver", "user", "cloud@service.example");
+      login["password"] = App.Config.GetValue("cloudserver", "password", "password");
+      login["machineName"] = "cloud";
+      ch.Execute("login", login);
     }
     void callConnectCallbacks() {
       // The list is detached before the calls, so a callback calling Connect again starts a new

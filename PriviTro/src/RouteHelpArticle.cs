@@ -79,8 +79,10 @@ namespace PriviTro {
 			}
 			// Download it!
 			string downloadUrl= null;
-			Assert.AreEqual(true, App.Client.CloudHttpUrl.StartsWith("http://"));
-			downloadUrl= App.Client.CloudHttpUrl+"/mydrive/help/"+fileName;
+			// The relay's HTTPS address is used when it has one.
+			string cloudUrl= App.Client.CloudHttpsUrl ?? App.Client.CloudHttpUrl;
+			Assert.AreEqual(true, cloudUrl.StartsWith("http://") || cloudUrl.StartsWith("https://"));
+			downloadUrl= cloudUrl+"/mydrive/help/"+fileName;
 			// After a successful download RenderPage runs again and finds the file on disk. A
 			// failed download of "404" goes to the built-in fallback, which stops the recursion.
 			HttpGet.Download(downloadUrl, filePath, delegate(HttpDownloadEventArg e) {
